@@ -1,0 +1,285 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Web;
+using System.Web.Http;
+using System.Web.Configuration;
+using Jil;
+using TLibs;
+using TWebApi;
+using MySql.Data.MySqlClient;
+
+namespace PosServer.Controllers
+{
+    public partial class TableController : ApiController
+    {
+        public async Task<IHttpActionResult> SearchNext()
+        {
+            try
+            {
+                RequestSearchNext T = await TWebUtil.RequestJson<RequestSearchNext>(Request);
+                string Sql = T.Sql.Remove(0, 1);
+                string OprAndCode = T.Operator == ">" ? String.Empty : "DESC ";
+                switch(Sql.Length)
+                {
+                    case 0:
+                        Sql = $"{"SELECT"+T.OtherFields+" FROM "}{T.TableName}{" WHERE Code"}{T.Operator}{"?Code"}{T.Cond}{" ORDER BY Code "}{OprAndCode}{"LIMIT 1"}";
+                        break;
+                    case 1:
+                        Sql = $"{"SELECT FROM "}{T.TableName}{" WHERE Code"}{T.Operator}{"?Code"}{T.Cond}{" ORDER BY Code "}{OprAndCode}{"LIMIT 1"}";
+                        break;
+                    default:
+                        string IfNext;
+                        if(Sql[0] != '>')
+                            IfNext = String.Empty;
+                        else
+                        {
+                            char Chr = Sql[0];
+                            IfNext = Chr.ToString() + "'";
+                        }
+                        string Sqls = Sql;
+                        Sql = $"{Sqls}{" WHERE "}{IfNext}{"Code"}{T.Operator}{"?Code"}{T.Cond}{" ORDER BY "}{IfNext}{"Code "}{OprAndCode}{"LIMIT 1"}";
+                        break;
+                }
+                MySqlParameter[] Pars;
+                if(T.Pars == null)
+                    Pars = new MySqlParameter[1] {DBConn.Par("Code", T.Code)};
+                else
+                {
+                    Pars = new MySqlParameter[T.Pars.Length+1];
+                    Array.Copy(T.Pars, Pars, T.Pars.Length);
+                    Pars[T.Pars.Length] = DBConn.Par("Code", T.Code);
+                }
+                using(MySqlDataReader DR = DBConn.Query(_BConn, Sql, Pars))
+                {
+                    if(DR.Read())
+                    {
+                        int Cnt = DR.FieldCount;
+                        string[] Res = new string[Cnt];
+                        for(int I = 0; I < Cnt; ++I)
+                            Res[I] = DR.GetValue(I).ToString();
+                        return Ok(JSON.Serialize(Res, _Opt));
+                    }
+                    else
+                        return OkNothing();
+                }
+            }
+            catch (Exception ex)
+            {
+                return Bad(ex);
+            }
+         }
+
+        public async Task<IHttpActionResult> SearchLike()
+        {
+            try
+            {
+                RequestSearchLike T = await TWebUtil.RequestJson<RequestSearchLike>(Request);
+                string Sql = T.Sql.Remove(0, 1);
+                switch(Sql.Length)
+                {
+                    case 0:
+                        Sql = $"{"SELECT"+T.OtherFields+" FROM "}{T.TableName}";
+                        break;
+                        
+                    case 1:
+                        Sql = $"{"SELECT FROM "}{T.TableName}";
+                        break;
+                }
+                string[] Vls = T.Value.Split(',');
+                string Val;
+                if(Vls.Length == 1)
+                    Val = Vls[0]+'%';
+                else
+                {
+                    Val = "";
+                    for(int I = 0; I < Vls.Length; ++I)
+                        Val = Val + Vls[I]+'%';
+                }
+                MySqlParameter[] Pars;
+                if(T.Pars == null)
+                {
+                    Pars = new MySqlParameter[1] {DBConn.Par("?Val", Val)};
+                }
+                else
+                {
+                    Pars = new MySqlParameter[T.Pars.Length+1];
+                    Array.Copy(T.Pars, Pars, T.Pars.Length);
+                    Pars[T.Pars.Length] = DBConn.Par("?Val", Val);
+                }
+                List<string[]> Res = new List<string[]>();
+                using(MySqlDataReader DR = DBConn.Query(_BConn, Sql+(T.IsWhere == 0 ? " WHERE "+T.Field+" LIKE ?Val"+T.Cond : T.Cond+" AND "+T.Field+" LIKE ?Val")+" ORDER BY "+T.Field+" LIMIT 100", Pars))
+                    DBConn.OutList(DR, Res);
+                return TWebUtil.OkJson(Res);
+            }
+            catch (Exception ex)
+            {
+                return Bad(ex);
+            }
+        }
+
+        public async Task<IHttpActionResult> ChangePassword()
+        {
+            try
+            {
+                 RequestChangePassword T = await TWebUtil.RequestJson<RequestChangePassword>(Request);
+
+                long LastId = 0;
+                int RowCount = 0;
+                DBConn.NonQuery(_BConn, $"{"UPDATE "}{T.TableName}{" SET "}{T.PpField}{" = ?NewPp WHERE Id = ?Id AND "}{T.PpField}{" = ?OldPp"}", ref LastId, ref RowCount,
+                    DBConn.Par("Id", MySqlDbType.Int64, T.UserId), 
+                    DBConn.Par("?OldPp", MySqlDbType.String, T.OldPp.Sha256()), 
+                    DBConn.Par("?NewPp", MySqlDbType.String, T.NewPp.Sha256()));
+                if(RowCount > 0)
+                    return Ok<object>(null);
+                else
+                    return OkNothing();
+            }
+            catch (Exception ex)
+            {
+                return Bad(ex);
+            }
+        }
+
+        public async Task<IHttpActionResult> NewRecord()
+        {
+            try
+            {
+                RequestNewRecord T = await TWebUtil.RequestJson<RequestNewRecord>(Request);
+                int I,J;
+                if(T.UniqIndex != 0)
+                {
+                    int Loop = T.UniqIndex;
+                    do
+                    {
+                        J = Loop % 10;
+                        Loop /= 10;
+
+                        int DataType = T.Pars[J].Type;
+                        string Value = T.Pars[J].Value;
+                        if(!TWebUtil.ParamEmpty[DataType](Value))
+                        {
+                            if(DBConn.GetCode(_BConn, $"{"SELECT Code FROM "}{T.TableName}{" WHERE "}{T.Pars[J].Name}{" = ?Uniq"}{T.UniqCond}", 
+                                DBConn.Par("?Uniq", TWebUtil.SqlDataTypes[DataType], TWebUtil.ParamValue[DataType](Value))) != null)
+                                return BadJson($"{"빠른갱신> 값이 겹치므로 고유값 설정에 실패했습니다 : "}{(T.Pars[J].Name.IsNumeric() ? "F"+T.Pars[J].Name:T.Pars[J].Name)}{Value}");
+                        }
+                    } while(Loop != 0);
+                }
+                I = T.ExecPar == 99 ? T.Pars.Length:T.ExecPar;
+
+                DBConn.MergePar(T.Pars, 0, I, 1, out MySqlParameter[] _Pars, out System.Text.StringBuilder _Comma, out System.Text.StringBuilder _Place);
+
+                System.Text.StringBuilder Txt = new System.Text.StringBuilder("INSERT INTO ", 50);
+                Txt.Append(T.TableName);
+                Txt.Append("(");
+                Txt.Append(_Comma);
+                Txt.Append(") VALUES(");
+                Txt.Append(_Place);
+                Txt.Append(")");
+                long LastId = 0;
+                int RowCount = 0;
+                DBConn.NonQuery(_BConn, Txt.ToString(), ref LastId, ref RowCount, _Pars);
+
+                if(T.ExecAfter != 0)
+                    Program.ExecAfter[(int)T.ExecAfter](_BConn, T.Pars, T.ExecPar, SqlTranType.NEW, (uint)LastId);
+
+                TLib.UserAct(_BConn, T.UserId, T.UserType, T.ActForm, (byte)UserActType.NEW, $"{"#"}{LastId}{T.ActInfo}");
+                return Ok(JSON.Serialize(LastId, _Opt));
+            }
+            catch (Exception ex)
+            {
+                return Bad(ex);
+            }
+        }
+
+        public async Task<IHttpActionResult> UpdateRecord()
+        {
+            try
+            {
+                RequestUpdateRecord T = await TWebUtil.RequestJson<RequestUpdateRecord>(Request);
+                int I,J;
+                if(T.UniqIndex != 0)
+                {
+                    int Loop = T.UniqIndex;
+                    do
+                    {
+                        J = Loop % 10;
+                        Loop /= 10;
+
+                        int DataType = T.Pars[J].Type;
+                        string Value = T.Pars[J].Value;
+                        if(!TWebUtil.ParamEmpty[DataType](Value))
+                        {
+                            if(DBConn.GetCode(_BConn, $"{"SELECT Code FROM "}{T.TableName}{" WHERE "}{T.Pars[J].Name}{" = ?Uniq AND Id!=?Id"}{T.UniqCond}", 
+                                DBConn.Par("?Uniq", TWebUtil.SqlDataTypes[DataType], TWebUtil.ParamValue[DataType](Value)),
+                                DBConn.Par("Id", MySqlDbType.Int32, T.Id)) != null)
+                                return BadJson($"{"빠른갱신> 값이 겹치므로 고유값 설정에 실패했습니다 : "}{(T.Pars[J].Name.IsNumeric() ? "F"+T.Pars[J].Name:T.Pars[J].Name)}{Value}");
+                        }
+                    } while(Loop != 0);
+                }
+                I = T.ExecPar == 99 ? T.Pars.Length:T.ExecPar;
+
+                DBConn.MergePar(T.Pars, 0, I, 1, out MySqlParameter[] _Pars, out System.Text.StringBuilder _Comma);
+
+                System.Text.StringBuilder Txt = new System.Text.StringBuilder("UPDATE ", 50);
+                Txt.Append(T.TableName);
+                Txt.Append(" SET ");
+                Txt.Append(_Comma);
+                Txt.Append(" WHERE ");
+                Txt.Append(T.Field == null ? "Id":T.Field);
+                Txt.Append('=');
+                Txt.Append(T.Id);
+                if(T.Cond != null)
+                    Txt.Append(T.Cond);
+                
+                long LastId = 0;
+                int RowCount = 0;
+                DBConn.NonQuery(_BConn, Txt.ToString(), ref LastId, ref RowCount, _Pars);
+
+                if(T.ExecAfter != 0)
+                    Program.ExecAfter[(int)T.ExecAfter](_BConn, T.Pars, T.ExecPar, SqlTranType.CHANGE, T.Id);
+
+                TLib.UserAct(_BConn, T.UserId, T.UserType, T.ActForm, (byte)UserActType.UPDATE, $"{"#"}{T.Id}{T.ActInfo}");
+                return Ok(JSON.Serialize(RowCount, _Opt));
+            }
+            catch (Exception ex)
+            {
+                return Bad(ex);
+            }
+        }
+
+        public async Task<IHttpActionResult> UpdateField()
+        {
+            try
+            {
+                RequestUpdateField T = await TWebUtil.RequestJson<RequestUpdateField>(Request);
+                int I,J;
+                I = T.ExecPar == 99 ? T.Pars.Length:T.ExecPar;
+                for(J = 0; J < I; ++J)
+                {
+                    T.Pars[J].Name = $"{":"+T.Pars[J].Name}";
+                }
+
+                DBConn.MergePar(T.Pars, 0, I, 0, out MySqlParameter[] _Pars, out System.Text.StringBuilder _Comma);
+
+                System.Text.StringBuilder Txt = new System.Text.StringBuilder("UPDATE ", 50);
+                Txt.Append(T.TableName);
+                Txt.Append(" SET ");
+                Txt.Append(_Comma);
+                Txt.Append(" WHERE "+(T.Field==null ? "Id":T.Field));
+                Txt.Append('=');
+                Txt.Append(T.Id);
+                DBConn.NonQuery(_BConn, (Txt).ToString());
+
+                TLib.UserAct(_BConn, T.UserId, T.UserType, T.ActForm, (byte)UserActType.UPDATE, $"{"필드 갱신 "}{T.Id}{T.ActInfo}");
+                return Ok(JSON.Serialize(_RowCount, _Opt));
+            }
+            catch (Exception ex)
+            {
+                return Bad(ex);
+            }
+        }
+    }
+}

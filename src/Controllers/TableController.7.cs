@@ -1,0 +1,333 @@
+using Jil;
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Web;
+using System.Web.Http;
+using System.Threading.Tasks;
+using System.Data;
+using System.IO;
+using MySql.Data.MySqlClient;
+using TWebApi;
+using TLibs;
+
+namespace PosServer.Controllers
+{
+	public partial class TableController : System.Web.Http.ApiController
+	{
+
+		public async Task<System.Web.Http.IHttpActionResult> GetFieldFromId()
+		{
+			try
+			{
+				var requestJson = await TWebUtil.RequestJson<RequestFieldFromId>(Request);
+				var requestObject = requestJson;
+				var sql = "select " + requestObject.Field + " from " + requestObject.TableName + " where id=@ID";
+				var result = Connection.ExecuteScalar(sql,
+						NewParameter("@ID", MySqlDbType.Int64, requestObject.Id)
+						);
+				return TWebUtil.OkJson(result == null ? string.Empty : "" + result);
+			}
+			catch (Exception ex)
+			{
+				return ErrorResult(ex);
+			}
+		}
+
+		public async Task<System.Web.Http.IHttpActionResult> GetFieldsFromId()
+		{
+			try
+			{
+				var requestJson = await TWebUtil.RequestJson<RequestFieldsFromId>(Request);
+				var requestObject = requestJson;
+				var sp = NewParameter("@ID", MySqlDbType.Int64, requestObject.Id);
+				var sql = "select " + requestObject.Fields + " from " + requestObject.TableName + " where id=@ID";
+				var result = new string[0];
+				using (var reader = Connection.ExecuteReader(sql, sp))
+				{
+					var f = reader.FieldCount;
+					if (reader.Read())
+					{
+						result = new string[f];
+						for (int i = 0; i < f; i++)
+						{
+							result[i] = "" + reader.GetValue(i);
+						}
+					}
+				}
+				return TWebUtil.OkJson(result);
+			}
+			catch (Exception ex)
+			{
+				return ErrorResult(ex);
+			}
+		}
+
+		public async Task<System.Web.Http.IHttpActionResult> CheckExist()
+		{
+			try
+			{
+				var requestJson = await TWebUtil.RequestJson<RequestIdCheckExist>(Request);
+				var requestObject = requestJson;
+				var found = Connection.ExecuteScalar("select id from " + requestObject.Table + " where " + requestObject.Cond + " limit 1", new MySqlParameter[0]);
+				return TWebUtil.OkJson(found == null ? 0 : 1);
+			}
+			catch (Exception ex)
+			{
+				return ErrorResult(ex);
+			}
+		}
+
+		public async Task<System.Web.Http.IHttpActionResult> CheckNameExist()
+		{
+			try
+			{
+				var requestJson = await TWebUtil.RequestJson<RequestIdName>(Request);
+				var requestObject = requestJson;
+				var nameParam = NewParameter("@NAME", MySqlDbType.String, requestObject.Name);
+				var found = Connection.ExecuteScalar("select id from " + requestObject.TableName + " where name=@NAME", nameParam);
+				if (found != null)
+				{
+					return this.Ok(JSON.Serialize(Convert.ToUInt32(found), JilOptions));
+				}
+
+				var newId = 0L;
+				var outRows = 0;
+				if (requestObject.AutoCode)
+				{
+					var code = GetAutoNumber(Connection, requestObject.TableName, requestObject.Name.GetField(), "");
+					Connection.Execute("insert into " + requestObject.TableName + " (code,name,actform) values (@CODE,@NAME,@ACTFORM)",
+						ref newId, ref outRows,
+						NewParameter("@CODE", MySqlDbType.String, code),
+						nameParam
+						);
+				}
+				else
+				{
+					Connection.Execute("insert into " + requestObject.TableName + " (name,actform) values (@NAME,@ACTFORM)",
+						ref newId, ref outRows,
+						nameParam);
+				}
+				return this.Ok(JSON.Serialize((uint)newId, JilOptions));
+			}
+			catch (Exception ex)
+			{
+				return ErrorResult(ex);
+			}
+		}
+
+		public async Task<System.Web.Http.IHttpActionResult> NonQuery()
+		{
+			try
+			{
+				var requestJson = await TWebUtil.RequestJson<RequestNonQuery>(Request);
+				var requestObject = requestJson;
+				var sql = requestObject.Sql.Replace("postgres.", "");
+
+				var spc = requestObject.ExecPar == 0 ? requestObject.Pars.Length : requestObject.ExecPar;
+				var sp = new MySqlParameter[0];
+				if (spc > 0)
+				{
+					sp = new MySqlParameter[spc];
+					for (var i = 0; i < spc; i++)
+					{
+						var type = requestObject.Pars[i].Type;
+						sp[i] = NewParameter(requestObject.Pars[i].Name, TWebUtil.SqlDataTypes[type], TWebUtil.ParamValue[type](requestObject.Pars[i].Value));
+					}
+				}
+				if (requestObject.Multiple != 0)
+				{
+					while (true)
+					{
+						var st = sql.IndexOf(';');
+						if (st == -1) break;
+						var single = Connection.Execute(sql.Substring(0, st), sp);
+						var s = sql.Substring(st + 1);
+						sql = s;
+					}
+				}
+				long nextId = 0;
+				int outRows = 0;
+				var executed = Connection.Execute(sql, ref nextId, ref outRows, sp);
+
+				if (requestObject.ExecAfter != 0)
+				{
+					Program.ExecAfter[requestObject.ExecAfter](Connection, requestObject.Pars, requestObject.ExecPar, SqlTranType.Update, (uint)nextId);
+				}
+				if (requestObject.UserId != 0)
+				{
+					LogN(Connection, requestObject.UserId, requestObject.UserType, requestObject.ActForm, (byte)(UserLogType.Update),
+						(nextId == 0 ? string.Empty : ("@" + nextId)) + requestObject.ActInfo);
+				}
+
+				return Ok(JSON.Serialize(new long[] { nextId, outRows }, JilOptions));
+			}
+			catch (Exception ex)
+			{
+				return ErrorResult(ex);
+			}
+		}
+
+		[HttpPost]
+		public async Task<System.Web.Http.IHttpActionResult> UploadFile()
+		{
+			var fileRootPath = 0;
+			var provider = new MultipartFormDataStreamProvider(Path.GetTempPath());
+			try
+			{
+				if (!Request.Content.IsMimeMultipartContent())
+				{
+					throw new HttpResponseException(HttpStatusCode.UnsupportedMediaType);
+				}
+				await Request.Content.ReadAsMultipartAsync(provider);
+				var files = provider.FileData.GetEnumerator();
+				while (files.MoveNext())
+				{
+					var file = files.Current;
+					var nv = provider.FormData;
+					fileRootPath = Convert.ToInt32(nv["fileRootPath"]);
+					var execAfterUpload = Convert.ToInt32(nv["execAfterUpload"]);
+					var result = Program.ExecAfterUpload[execAfterUpload](Connection, file.Headers, nv);
+					AddLog(FileLog, fileRootPath, "" + result);
+					break;
+				}
+
+				return Ok((object)null);
+			}
+			catch (Exception ex)
+			{
+				if (fileRootPath != 0)
+				{
+					AddLog(FileLog, fileRootPath, "Error: " + ex.Message + (ex.InnerException == null ? string.Empty : ": <" + ex.InnerException.Message) +
+												  (TApp.IsDebug ? ": @<" + ex.StackTrace.Replace("\r\n", ": @<") : string.Empty));
+				}
+				return BadRequest(string.Empty);
+			}
+		}
+
+		[HttpPost]
+		public async Task<System.Web.Http.IHttpActionResult> DeleteFile()
+		{
+			try
+			{
+				var requestJson = await TWebUtil.RequestJson<int>(Request);
+				var fileRootPath = requestJson;
+				string deleteLogs = null;
+				if (!DeleteFile(FileLog, fileRootPath, ref deleteLogs))
+				{
+				 deleteLogs = string.Empty;
+				}
+				return Ok(Jil.JSON.Serialize(deleteLogs, JilOptions));
+			}
+			catch (Exception ex)
+			{
+				return ErrorResult(ex);
+			}
+		}
+
+	}
+	partial class TableController
+	{
+		[Useful]
+		[System.Runtime.CompilerServices.CompilerGenerated]
+		public class RequestFieldFromId
+		{
+			#region Serializable Members
+
+			public string TableName { get; set; }
+
+			public string Field { get; set; }
+
+			public long Id { get; set; }
+
+			#endregion Serializable Members
+		}
+
+		[Useful]
+		[System.Runtime.CompilerServices.CompilerGenerated]
+		public class RequestFieldsFromId
+		{
+			#region Serializable Members
+
+			public string TableName { get; set; }
+
+			public string Fields { get; set; }
+
+			public long Id { get; set; }
+
+			#endregion Serializable Members
+		}
+
+		[Useful]
+		[System.Runtime.CompilerServices.CompilerGenerated]
+		public class RequestIdCheckExist
+		{
+			#region Serializable Members
+
+			public string Table { get; set; }
+
+			public string Cond { get; set; }
+
+			#endregion Serializable Members
+		}
+
+		[Useful]
+		[System.Runtime.CompilerServices.CompilerGenerated]
+		public class RequestIdName
+		{
+			#region Serializable Members
+
+			public string TableName { get; set; }
+
+			public string Name { get; set; }
+
+			public bool AutoCode { get; set; } = false;
+
+			#endregion Serializable Members
+		}
+
+		[Useful]
+		[System.Runtime.CompilerServices.CompilerGenerated]
+		public class RequestNonQuery
+		{
+			#region Serializable Members
+
+			public string Sql { get; set; }
+
+			public SqlParData[] Pars { get; set; } = new SqlParData[0];
+
+			public int ExecPar { get; set; } = 0;
+
+			public int ExecAfter { get; set; } = 0;
+
+			public byte Multiple { get; set; } = 0;
+
+			public uint UserId { get; set; } = 0;
+
+			public byte UserType { get; set; } = 0;
+
+			public uint ActForm { get; set; } = 0;
+
+			public string ActInfo { get; set; }
+
+			#endregion Serializable Members
+		}
+	}
+
+	partial class TableController
+	{
+		[Useful]
+		[System.Runtime.CompilerServices.CompilerGenerated]
+		public class RequestRetrieveFile
+		{
+			#region Serializable Members
+
+			public string FileName { get; set; }
+
+			#endregion Serializable Members
+		}
+	}
+}

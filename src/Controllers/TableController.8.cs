@@ -1,0 +1,277 @@
+using System;
+using System.Net.Http;
+using System.Web.Http;
+using System.Text.RegularExpressions;
+using System.Security.Cryptography;
+using MySql.Data.MySqlClient;
+using TLibs;
+using TWebApi;
+using System.Linq;
+using System.IO;
+using Jil;
+using System.Threading.Tasks;
+using System.Collections.Generic;
+using System.Data;
+using System.Web;
+using ExcelDataReader;
+using System.Drawing;
+using System.Runtime;
+
+namespace PosServer.Controllers
+{
+	public partial class TableController : ApiController
+	{
+		static string SqlName(string name)
+		{
+			return name == null ? null : Regex.Replace(name, @"[^\w.]", string.Empty);
+		}
+
+		async Task<IHttpActionResult> RetrieveFile()
+		{
+			RequestRetrieveFile arq;
+			try
+			{
+				arq = await Request.RequestJson<RequestRetrieveFile>();
+
+				string filename = TUploadServer.FilePath(UC, arq.SaveFolder, arq.Database, arq.ImageTable, 
+					arq.ImageId, arq.FileName);
+
+				return Ok<string>(Convert.ToBase64String(File.ReadAllBytes(filename)).JsonSerialize());
+			}
+			catch (Exception e)
+			{
+				return ErrorResult(e); 
+			}
+
+		}
+
+		async Task<IHttpActionResult> RetrieveDocument()
+		{
+			RequestRetrieveFile arq;
+			string filename;
+			byte[] bytes;
+
+			try
+			{
+				arq = await Request.RequestJson<RequestRetrieveFile>();
+
+				filename = TUploadServer.FilePath(UC, arq.SaveFolder, arq.Database, arq.ImageTable, arq.ImageId, arq.FileName);
+				if (filename.Length == 0)
+					return Ok<object>(null);
+
+				bytes = File.ReadAllBytes(filename);
+
+				Size size = bytes.DocSize();
+
+				return Ok<string[]>(new string[]
+				{
+					size.Height.ToString(),
+					size.Width.ToString(),
+					Convert.ToBase64String(bytes)
+				});
+			}
+			catch (Exception e)
+			{
+				return ErrorResult(e);
+			}
+
+		}
+
+		async Task<IHttpActionResult> UploadProgress()
+		{
+			try
+			{
+				string content = await Request.Content.ReadAsStringAsync();
+
+				int segment = int.Parse(content);
+				TWebUtil.ProgressRec rec = TWebUtil.GetProgress(segment);
+
+				return Ok<string>(rec == null ? "/" : $"{rec.Index}/{rec.MaxIndex}");
+			}
+			catch (Exception e)
+			{
+				return ErrorResult(e);
+			}
+
+		}
+
+		async Task<IHttpActionResult> MarkValue()
+		{
+			RequestMarkValue rmv;
+			MySqlParameter[] parameters; 
+			string sql; 
+
+			try
+			{
+				rmv = await Request.RequestJson<RequestMarkValue>();
+
+				parameters = new MySqlParameter[]
+				{
+					"@Rephraser".P(MySqlDbType.Bit, 1),
+					"@TimeStamp".P(MySqlDbType.Time, rmv.Value),
+					"@_User".P(MySqlDbType.UInt32, rmv.User)
+				};
+
+				sql = "update " + SqlName(rmv.TableName) + " set " + SqlName(rmv.Field) + " = TimeStamp where " +
+					SqlName(rmv.UserField) + " = @_User && Id = @Id";
+
+				foreach (uint id in rmv.IdArr)
+				{
+					parameters[0].Value = id;
+					UC.Execute(sql, parameters);
+				}
+
+				return Ok<object>(null);
+			}
+			catch (Exception e)
+			{
+				return ErrorResult(e);
+			}
+
+		}
+
+		async Task<IHttpActionResult> MarkTime()
+		{
+			RequestMarkTime rmt;
+			int timeStamp;
+			MySqlParameter[] parameters;
+			string sql;
+
+			try
+			{
+				rmt = await Request.RequestJson<RequestMarkTime>();
+
+				timeStamp = DateTime.Now.ToUnixTime();
+
+				parameters = new MySqlParameter[]
+				{
+					"@Rephraser".P(MySqlDbType.Bit, 1),
+					"@TimeStamp".P(MySqlDbType.Time, 0),
+					"@_User".P(MySqlDbType.UInt32, rmt.User)
+				};
+
+				sql = "update " + SqlName(rmt.TableName) + " set " + SqlName(rmt.Field) + " = if(@Rephraser = 0, null, @TimeStamp) where " +
+					SqlName(rmt.UserField) + " = @_User && Id = @Id";
+
+				foreach (IdCheckedRec rec in rmt.Items)
+				{
+					parameters[0].Value = rec.Id;
+					parameters[1].Value = (rec.Checked == 0 ? 0 : timeStamp);
+
+					UC.Execute(sql, parameters);
+				}
+
+				return Ok<string>((rmt.Items.Length + " items").JsonSerialize());
+			}
+			catch (Exception e)
+			{
+				return ErrorResult(e);
+			}
+
+		}	
+
+		async Task<IHttpActionResult> CountSubAccts()
+		{
+			RequestCountSubAccts rcs;
+			object count;
+
+			try
+			{
+				rcs = await Request.RequestJson<RequestCountSubAccts>();
+				if (rcs.Parent == 0)
+					return Ok<string>(0.JsonSerialize());
+
+				count = UC.ExecuteScalar($"select count(*) from {SqlName(rcs.TableName)} where Parent = @Parent", 
+					"@Parent".P(MySqlDbType.UInt32, rcs.Parent));
+
+				return Ok<string>(count.ToInt().JsonSerialize());
+			}
+			catch (Exception e)
+			{
+				return ErrorResult(e);
+			}
+			
+		}
+
+		async Task<IHttpActionResult> SaveSignatories()
+		{
+			RequestSaveSignatories rss;
+
+			MySqlParameter UserId;
+			MySqlParameter UserType;
+			MySqlParameter ActForm;
+			MySqlParameter CanSign;
+			MySqlParameter Category;
+			MySqlParameter Title;
+			MySqlParameter Names;
+			MySqlParameter TI;
+
+            string[][] ar;
+
+            try
+			{
+				rss = await Request.RequestJson<RequestSaveSignatories>();
+
+				UserId = "@UserId".P(MySqlDbType.UInt32, rss.UserId);
+				UserType = "@UserType".P(MySqlDbType.Int32, rss.UserType);
+				ActForm = "@ActForm".P(MySqlDbType.Int32, rss.ActForm);
+				CanSign = "@CanSign".P(MySqlDbType.Int32, 1);
+				Category = "@Category".P(MySqlDbType.String, string.Empty);
+				Title = "@Title".P(MySqlDbType.String, string.Empty);
+				Names = "@Names".P(MySqlDbType.String, string.Empty);
+				TI = "@TimeStamp".P(MySqlDbType.Time, 0);
+
+				UC.Execute("delete from signatories where UserId = @UserId && UserType = @UserType && ActForm = @ActForm", UserId, UserType, ActForm);
+                ar = rss.Data;
+
+
+                for (int e = 0; e < ar.Length; e++)
+                {
+                    CanSign.Value = e;
+                    Category.Value = ar[e][0];
+                    Title.Value = ar[e][1];
+                    Names.Value = ar[e][2];
+                    TI.Value = ar[e][3].ul();
+
+                    UC.Execute("insert into signatories (UserId, UserType, ActForm, CanSign, Category, Title, Names, TimeStamp) values (@UserId, @UserType, @ActForm, @CanSign, @Category, @Title, @Names, @TimeStamp)", UserId, UserType, ActForm, CanSign, Category, Title, Names, TI);
+                }
+
+				return Ok<object>(null);
+			}
+			catch (Exception e)
+			{
+				return ErrorResult(e);
+			}
+
+		}
+
+		async Task<IHttpActionResult> GetSignatories()
+		{
+			RequestGetSignatories rgs;
+			MySqlParameter UserId;
+			MySqlParameter UserType;
+			MySqlParameter ActForm;
+			List<NoNamePosition> list;
+
+			try
+			{
+				rgs = await Request.RequestJson<RequestGetSignatories>();
+				if (rgs.UserId == 0 || rgs.UserType == 0 || rgs.ActForm == 0)
+					return Ok<string>(Array.Empty<object>().JsonSerialize());
+
+				UserId = "@UserId".P(MySqlDbType.UInt32, rgs.UserId);
+				UserType = "@UserType".P(MySqlDbType.Int32, rgs.UserType);
+				ActForm = "@ActForm".P(MySqlDbType.Int32, rgs.ActForm);
+
+				list = UC.SelectList<NoNamePosition>("select Category, Title, Names from signatories where UserId = @UserId && UserType = @UserType && ActForm = @ActForm", UserId, UserType, ActForm);
+
+				return Ok<string>(list.JsonSerialize());
+			}
+			catch (Exception e)
+			{
+				return ErrorResult(e);
+			}
+
+		}
+	}
+}
