@@ -18,6 +18,16 @@ using ExcelDataReader;
 namespace PosServer {
   public class Program {
     public static string SiasDb;
+    public static TConnection CalvanorDb;
+    /// <summary>
+    /// The company's accounts, a table of TApp.Database.
+    /// </summary>
+    public static readonly string dbAccounts = "accounts";
+    public static readonly Options j5 = JHelper.Op;
+    /// <summary>
+    /// Separates the parts of a ticket's state that a client sends in one parameter.
+    /// </summary>
+    public const char SplitCode = '|';
     /// <summary>
     /// These are setup scripts indexed by step, and slot 0 does nothing. The shop-type rows use
     /// replace with fixed ids, so running this step again restores those rows instead of adding
@@ -258,6 +268,45 @@ namespace PosServer {
     }
 
     public static void LoadSetup(TConnection conn) { }
+
+    public static MySqlParameter Field(string name, MySqlDbType type, object value) {
+      return TSQL.Parameter(name, type, value);
+    }
+
+    /// <summary>
+    /// Adds the field to an insert's field and value lists and to an update's list, each part
+    /// after a comma, and its parameter to pars.
+    /// </summary>
+    static void SetField(ref string fields, ref string values, ref string updates, List<MySqlParameter> pars, string name, MySqlDbType type, object value) {
+      fields = string.Concat(fields, ",", name);
+      values = string.Concat(values, ",?", name);
+      updates = string.Concat(updates, ",", name, "=?", name);
+      pars.Add(Field(name, type, value));
+    }
+
+    static uint ToUInt(object o) {
+      return o == null || o is DBNull ? 0 : Convert.ToUInt32(o);
+    }
+
+    static byte ToByte(object o) {
+      return o == null || o is DBNull ? (byte)0 : Convert.ToByte(o);
+    }
+
+    static int ToInt(object o) {
+      return o == null || o is DBNull ? 0 : Convert.ToInt32(o);
+    }
+
+    static ushort ToUInt16(object o) {
+      return o == null || o is DBNull ? (ushort)0 : Convert.ToUInt16(o);
+    }
+
+    static decimal ToDecimal(object o) {
+      return o == null || o is DBNull ? 0m : Convert.ToDecimal(o, System.Globalization.CultureInfo.InvariantCulture);
+    }
+
+    static string ToAmt(decimal amount) {
+      return amount.ToMoney(2, true, false);
+    }
 
     static void SaveVoucher(TConnection conn, RequestParam[] param, short group, SqlTranType type, uint id) {
       // Groups are numbered from 700, so group 700 uses param[0], 701 uses param[1], and so on. A

@@ -38,6 +38,7 @@ namespace PosServer.Controllers {
                 conn.ExecuteSQL("UPDATE useracc " +
                     "SET govt = @govt, checkprereq = @checkprereq, expPayRec = @expPayRec " +
                     "WHERE useracc.UserId = @userId;"
+                    , new MySqlParameter("@userId", MySqlDbType.UInt16) { Value = body.UserId }
                     , new MySqlParameter("@govt", MySqlDbType.Byte) { Value = body.Govt }
                     , new MySqlParameter("@checkprereq", MySqlDbType.UByte) { Value = body.CheckPrereq }
                     , new MySqlParameter("@expPayRec", MySqlDbType.UInt16) { Value = body.ExpPayRec }

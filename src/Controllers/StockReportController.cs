@@ -48,7 +48,7 @@ namespace PosServer.Controllers
                 _pStart = cnn.Where(C.DATE_TIME_FROM, MySqlDbType.Datetime, r.Start - (86400 * 31));
                 _pEnd = cnn.Where(C.DATE_TIME, MySqlDbType.Datetime, r.Start);
                 _pBegin = cnn.Where(C.DATE_TIME_TO, MySqlDbType.Datetime, r.End);
-                _pExportedOnly = cnn.Where(C.LEDGER_EXPORT, MySqlDbType.Bool, r.Begin);
+                _pExportedOnly = cnn.Where(C.LEDGER_EXPORT, MySqlDbType.Bit, r.Begin);
 
                 // The order matters. Books must be loaded before Rows looks up titles. Stockin and
                 // Sales fill _Balances, and Header must add the first row before Rows appends to
@@ -78,8 +78,8 @@ namespace PosServer.Controllers
         private void Stockin()
         {
             string filter = String.Empty;
-            filter.Append(C.STATION_BIND, _Station > 0);
-            filter.Append(C.LEDGER_EXPORT, _pExportedOnly.Value.Equals(true), _pExportedOnly.Value.Equals(false));
+            filter = filter.Append(C.STATION_BIND, _Station > 0);
+            filter = filter.Append(C.LEDGER_EXPORT, _pExportedOnly.Value.Equals(true), _pExportedOnly.Value.Equals(false));
 
             using (var r = cnn.Reader(BQ.BACKOFFICE.A215.Format(filter), _pStation, _pStart, _pExportedOnly))
                 while (r.Read())
@@ -110,8 +110,8 @@ namespace PosServer.Controllers
             var subq = begin < start ? BQ.BACKOFFICE.A217 : BQ.BACKOFFICE.A216;
 
             string filter = String.Empty;
-            filter.Append(C.STATION_BIND, _Station > 0);
-            filter.Append(BQ.BACKOFFICE.A218.Format(subq), _pExportedOnly.Value.Equals(true), _pExportedOnly.Value.Equals(false));
+            filter = filter.Append(C.STATION_BIND, _Station > 0);
+            filter = filter.Append(BQ.BACKOFFICE.A218.Format(subq), _pExportedOnly.Value.Equals(true), _pExportedOnly.Value.Equals(false));
 
             using (var r = cnn.Reader(BQ.BACKOFFICE.A219.Format(filter), _pStation, _pEnd, _pBegin, _pExportedOnly))
                 while (r.Read())
@@ -187,8 +187,8 @@ namespace PosServer.Controllers
                 t[7] += y;
                 _Rows.Add(T);
             }
-            // The data rows are re-sorted after the title ordering. The header row is inside _Rows
-            // and is sorted too.
+            // The data rows are re-sorted after the title ordering. The header row is inside _Rows,
+            // and SortColumn keeps it first.
             _Rows.Sort(SortColumn);
 
             string[] a = new string[8];
@@ -205,6 +205,19 @@ namespace PosServer.Controllers
             var m = _Books.Ch(pair.Key);
             return m.Title;
         }
+
+        /// <summary>
+        /// The header row first, then the books by category and title.
+        /// </summary>
+        private int SortColumn(string[] x, string[] y)
+        {
+            bool hx = x.SequenceEqual(_Csv), hy = y.SequenceEqual(_Csv);
+            if (hx || hy) return hx == hy ? 0 : hx ? -1 : 1;
+            int c = string.CompareOrdinal(x[0], y[0]);
+            return c != 0 ? c : string.CompareOrdinal(x[1], y[1]);
+        }
+
+        private IHttpActionResult Exception(Exception ex) => TWebUtil.Error(ex);
 
         private class StockBalance
         {

@@ -99,19 +99,22 @@ namespace PosServer.Controllers
             public string TranTables;
             public string Cond;
             public uint Id;
+            public string TranNo, TableName, TranField, TranWhere;
         }
 
         public class RequestQuery
         {
-            public byte[] Sql;
+            public string Sql;
             public TWebApi.RequestParam[] Pars;
         }
 
         public class RequestQueryProgress
         {
-            public byte[] Sql;
+            public string Sql;
             public TWebApi.RequestParam[] Pars;
             public int ProgressId;
+            public int ProgressMaxValue;
+            public int SendInterval;
         }
 
         public class RequestIdFromField
@@ -144,7 +147,7 @@ namespace PosServer.Controllers
 
         public class RequestNonQuery
         {
-            public byte[] Sql;
+            public string Sql;
             public TWebApi.RequestParam[] Pars;
             public byte Multiple;
             public byte ExecAfter;
@@ -210,7 +213,7 @@ namespace PosServer.Controllers
         }
         #endregion
 
-        public async Task<IHttpActionResult> PostAccountList()
+        public async Task<IHttpActionResult> Login(string accounts)
         {
             try
             {
@@ -225,12 +228,11 @@ namespace PosServer.Controllers
             catch (Exception ex) { return TConnection.ErrMsg(ex); }
         }
 
-        async Task<IHttpActionResult> PostLogin()
+        async Task<IHttpActionResult> Login(RequestLoginData rb)
         {
             try
             {
-                RequestLoginData rb = await TWebApi.TWebUtil.RequestJson<RequestLoginData>(Request);
-                string s = Program.UserSql[rb.Select];
+                string s = Program.UserSql[rb.Select]();
 
                 if (rb.Select == 0) s = TStrUtil.ReplaceEx(s, rb.TableName);
 
@@ -285,11 +287,10 @@ namespace PosServer.Controllers
         }
 
         #region REST API implementaion via conn.Read* and conn.Write* functions
-        public async Task<IHttpActionResult> PostSearchId()
+        public async Task<IHttpActionResult> Id(RequestSearchId rb)
         {
             try
             {
-                RequestSearchId rb = await TWebApi.TWebUtil.RequestJson<RequestSearchId>(Request);
                 string x = TUri.Esc(rb.Sql);
                 string s;
 
@@ -336,11 +337,10 @@ namespace PosServer.Controllers
             catch (Exception e) { return TConnection.ErrMsg(e); }
         }
 
-        public async Task<IHttpActionResult> PostSearchCode()
+        public async Task<IHttpActionResult> Code(RequestSearchCode rb)
         {
             try
             {
-                RequestSearchCode rb = await TWebApi.TWebUtil.RequestJson<RequestSearchCode>(Request);
                 string x = TUri.Esc(rb.Sql);
                 string s;
 

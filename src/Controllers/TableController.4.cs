@@ -15,20 +15,19 @@ namespace PosServer.Controllers
 {
     public partial class TableController : ApiController
     {
-        public async Task<IHttpActionResult> SearchNext()
+        public async Task<IHttpActionResult> Next(RequestSearchNext T)
         {
             try
             {
-                RequestSearchNext T = await TWebUtil.RequestJson<RequestSearchNext>(Request);
                 string Sql = T.Sql.Remove(0, 1);
                 string OprAndCode = T.Operator == ">" ? String.Empty : "DESC ";
                 switch(Sql.Length)
                 {
                     case 0:
-                        Sql = $"{"SELECT"+T.OtherFields+" FROM "}{T.TableName}{" WHERE Code"}{T.Operator}{"?Code"}{T.Cond}{" ORDER BY Code "}{OprAndCode}{"LIMIT 1"}";
+                        Sql = $"{"SELECT "+T.OtherFields+" FROM "}{T.TableName}{" WHERE Code"}{T.Operator}{"?Code"}{T.Cond}{" ORDER BY Code "}{OprAndCode}{"LIMIT 1"}";
                         break;
                     case 1:
-                        Sql = $"{"SELECT FROM "}{T.TableName}{" WHERE Code"}{T.Operator}{"?Code"}{T.Cond}{" ORDER BY Code "}{OprAndCode}{"LIMIT 1"}";
+                        Sql = $"{"SELECT * FROM "}{T.TableName}{" WHERE Code"}{T.Operator}{"?Code"}{T.Cond}{" ORDER BY Code "}{OprAndCode}{"LIMIT 1"}";
                         break;
                     default:
                         string IfNext;
@@ -49,7 +48,7 @@ namespace PosServer.Controllers
                 else
                 {
                     Pars = new MySqlParameter[T.Pars.Length+1];
-                    Array.Copy(T.Pars, Pars, T.Pars.Length);
+                    Array.Copy(T.Pars.ToArray(), Pars, T.Pars.Length);
                     Pars[T.Pars.Length] = DBConn.Par("Code", T.Code);
                 }
                 using(MySqlDataReader DR = DBConn.Query(_BConn, Sql, Pars))
@@ -72,20 +71,19 @@ namespace PosServer.Controllers
             }
          }
 
-        public async Task<IHttpActionResult> SearchLike()
+        public async Task<IHttpActionResult> Like(RequestSearchLike T)
         {
             try
             {
-                RequestSearchLike T = await TWebUtil.RequestJson<RequestSearchLike>(Request);
                 string Sql = T.Sql.Remove(0, 1);
                 switch(Sql.Length)
                 {
                     case 0:
-                        Sql = $"{"SELECT"+T.OtherFields+" FROM "}{T.TableName}";
+                        Sql = $"{"SELECT "+T.OtherFields+" FROM "}{T.TableName}";
                         break;
                         
                     case 1:
-                        Sql = $"{"SELECT FROM "}{T.TableName}";
+                        Sql = $"{"SELECT * FROM "}{T.TableName}";
                         break;
                 }
                 string[] Vls = T.Value.Split(',');
@@ -106,7 +104,7 @@ namespace PosServer.Controllers
                 else
                 {
                     Pars = new MySqlParameter[T.Pars.Length+1];
-                    Array.Copy(T.Pars, Pars, T.Pars.Length);
+                    Array.Copy(T.Pars.ToArray(), Pars, T.Pars.Length);
                     Pars[T.Pars.Length] = DBConn.Par("?Val", Val);
                 }
                 List<string[]> Res = new List<string[]>();
@@ -120,11 +118,10 @@ namespace PosServer.Controllers
             }
         }
 
-        public async Task<IHttpActionResult> ChangePassword()
+        public async Task<IHttpActionResult> ChangePw(RequestChangePassword T)
         {
             try
             {
-                 RequestChangePassword T = await TWebUtil.RequestJson<RequestChangePassword>(Request);
 
                 long LastId = 0;
                 int RowCount = 0;
@@ -143,7 +140,7 @@ namespace PosServer.Controllers
             }
         }
 
-        public async Task<IHttpActionResult> NewRecord()
+        public async Task<IHttpActionResult> New(string body)
         {
             try
             {
@@ -194,7 +191,7 @@ namespace PosServer.Controllers
             }
         }
 
-        public async Task<IHttpActionResult> UpdateRecord()
+        public async Task<IHttpActionResult> Update(string body)
         {
             try
             {
@@ -243,38 +240,6 @@ namespace PosServer.Controllers
 
                 TLib.UserAct(_BConn, T.UserId, T.UserType, T.ActForm, (byte)UserActType.UPDATE, $"{"#"}{T.Id}{T.ActInfo}");
                 return Ok(JSON.Serialize(RowCount, _Opt));
-            }
-            catch (Exception ex)
-            {
-                return Bad(ex);
-            }
-        }
-
-        public async Task<IHttpActionResult> UpdateField()
-        {
-            try
-            {
-                RequestUpdateField T = await TWebUtil.RequestJson<RequestUpdateField>(Request);
-                int I,J;
-                I = T.ExecPar == 99 ? T.Pars.Length:T.ExecPar;
-                for(J = 0; J < I; ++J)
-                {
-                    T.Pars[J].Name = $"{":"+T.Pars[J].Name}";
-                }
-
-                DBConn.MergePar(T.Pars, 0, I, 0, out MySqlParameter[] _Pars, out System.Text.StringBuilder _Comma);
-
-                System.Text.StringBuilder Txt = new System.Text.StringBuilder("UPDATE ", 50);
-                Txt.Append(T.TableName);
-                Txt.Append(" SET ");
-                Txt.Append(_Comma);
-                Txt.Append(" WHERE "+(T.Field==null ? "Id":T.Field));
-                Txt.Append('=');
-                Txt.Append(T.Id);
-                DBConn.NonQuery(_BConn, (Txt).ToString());
-
-                TLib.UserAct(_BConn, T.UserId, T.UserType, T.ActForm, (byte)UserActType.UPDATE, $"{"필드 갱신 "}{T.Id}{T.ActInfo}");
-                return Ok(JSON.Serialize(_RowCount, _Opt));
             }
             catch (Exception ex)
             {

@@ -17,7 +17,7 @@ namespace PosServer.Controllers
         [Route("Table/UpdateField")]
         [HttpPost]
         [TWebFilter(FilterProcCond.CheckTran)]
-        public async Task<IHttpActionResult> RequestUpdateField()
+        public async Task<IHttpActionResult> UpdateF(string body = null)
         {
             try
             {
@@ -39,13 +39,13 @@ namespace PosServer.Controllers
         [Route("Table/MultiUpdateField")]
         [HttpPost]
         [TWebFilter(FilterProcCond.CheckTran)]
-        public async Task<IHttpActionResult> RequestMultiUpdateField()
+        public async Task<IHttpActionResult> UpdateFs(string body = null)
         {
             try
             {
                 var request = await TWebUtil.RequestJson<RequestUpdateFields>(Request);
                 TWebUtil.ConvertParToSqlPar(request.Pars, 0, request.Pars.Length, out var xPars, out var paramSql);
-                SQLExt.AppendText("Update `", paramSql, "` Where Id = " + request.Id);
+                SQLExt.AppendText("Update `" + request.TableName + "` Set ", paramSql, " Where Id = " + request.Id);
 
                 bool ret = X.ExecQuery(paramSql.ToString(), xPars);
                 return Ok();
@@ -60,7 +60,7 @@ namespace PosServer.Controllers
         [Route("Table/DeleteTableRecord")]
         [HttpPost]
         [TWebFilter(FilterProcCond.CheckTran)]
-        public async Task<IHttpActionResult> RequestDeleteRecord()
+        public async Task<IHttpActionResult> Delete(string body = null)
         {
             try
             {
@@ -105,7 +105,7 @@ namespace PosServer.Controllers
         [Route("Table/NewTranId")]
         [HttpPost]
         [TWebFilter(FilterProcCond.CheckTran)]
-        public async Task<IHttpActionResult> RequestNewTranId()
+        public async Task<IHttpActionResult> NewTran()
         {
             try
             {
@@ -158,7 +158,7 @@ namespace PosServer.Controllers
         [Route("Table/NewTranNo")]
         [HttpPost]
         [TWebFilter(FilterProcCond.CheckTran)]
-        public async Task<IHttpActionResult> RequestNewTranNo()
+        public async Task<IHttpActionResult> NewNo()
         {
             try
             {
@@ -217,7 +217,7 @@ namespace PosServer.Controllers
         [Route("Track/TranExist")]
         [HttpPost]
         [TWebFilter(FilterProcCond.CheckTran)]
-        public async Task<IHttpActionResult> RequestTranExist()
+        public async Task<IHttpActionResult> TrackTranExist()
         {
             try
             {

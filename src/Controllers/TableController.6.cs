@@ -13,7 +13,7 @@ namespace PosServer.Controllers
 {
     public partial class TableController : ApiController
     {
-        public async Task<IHttpActionResult> column()
+        public async Task<IHttpActionResult> IsTran(string body)
         {
             try
             {
@@ -39,7 +39,7 @@ namespace PosServer.Controllers
             }
         }
 
-        public async Task<IHttpActionResult> query()
+        public async Task<IHttpActionResult> query(string body)
         {
             try
             {
@@ -60,7 +60,7 @@ namespace PosServer.Controllers
             }
         }
 
-        public async Task<IHttpActionResult> queryprogress()
+        public async Task<IHttpActionResult> queryprogress(string body)
         {
             try
             {
@@ -99,7 +99,7 @@ namespace PosServer.Controllers
             }
         }
         
-        public async Task<IHttpActionResult> querymultitable() // string sql ending with ';', MySqlParameter[] pars
+        public async Task<IHttpActionResult> queryRecords(string body) // string sql ending with ';', MySqlParameter[] pars
         {
             try
             {
@@ -136,7 +136,7 @@ namespace PosServer.Controllers
             }
         }
 
-        public async Task<IHttpActionResult> querysingle() // string sql, MySqlParameter[] pars
+        public async Task<IHttpActionResult> queryRow(string body) // string sql, MySqlParameter[] pars
         {
             try
             {
@@ -169,7 +169,7 @@ namespace PosServer.Controllers
             }
         }
 
-        public async Task<IHttpActionResult> querytabledata() // string sql, MySqlParameter[] pars
+        public async Task<IHttpActionResult> queryCol(string body) // string sql, MySqlParameter[] pars
         {
             try
             {
@@ -193,7 +193,7 @@ namespace PosServer.Controllers
             }
         }
         
-        public async Task<IHttpActionResult> querysinglevalue() // string sql, MySqlParameter[] pars
+        public async Task<IHttpActionResult> queryScalar(string body) // string sql, MySqlParameter[] pars
         {
             try
             {
@@ -211,7 +211,7 @@ namespace PosServer.Controllers
             }
         }
 
-        public async Task<IHttpActionResult> queryidfromfield() // string table, string field, object value
+        public async Task<IHttpActionResult> IdFromFld(string body) // string table, string field, object value
         {
             try
             {

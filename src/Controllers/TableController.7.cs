@@ -19,7 +19,7 @@ namespace PosServer.Controllers
 	public partial class TableController : System.Web.Http.ApiController
 	{
 
-		public async Task<System.Web.Http.IHttpActionResult> GetFieldFromId()
+		public async Task<System.Web.Http.IHttpActionResult> FldFromId(string body)
 		{
 			try
 			{
@@ -37,7 +37,7 @@ namespace PosServer.Controllers
 			}
 		}
 
-		public async Task<System.Web.Http.IHttpActionResult> GetFieldsFromId()
+		public async Task<System.Web.Http.IHttpActionResult> FldsFromId(string body)
 		{
 			try
 			{
@@ -66,7 +66,7 @@ namespace PosServer.Controllers
 			}
 		}
 
-		public async Task<System.Web.Http.IHttpActionResult> CheckExist()
+		public async Task<System.Web.Http.IHttpActionResult> IdExist(string body)
 		{
 			try
 			{
@@ -81,7 +81,7 @@ namespace PosServer.Controllers
 			}
 		}
 
-		public async Task<System.Web.Http.IHttpActionResult> CheckNameExist()
+		public async Task<System.Web.Http.IHttpActionResult> GetIdName(string body)
 		{
 			try
 			{
@@ -102,14 +102,15 @@ namespace PosServer.Controllers
 					Connection.Execute("insert into " + requestObject.TableName + " (code,name,actform) values (@CODE,@NAME,@ACTFORM)",
 						ref newId, ref outRows,
 						NewParameter("@CODE", MySqlDbType.String, code),
-						nameParam
+						nameParam,
+						NewParameter("@ACTFORM", MySqlDbType.UByte, 0)
 						);
 				}
 				else
 				{
 					Connection.Execute("insert into " + requestObject.TableName + " (name,actform) values (@NAME,@ACTFORM)",
 						ref newId, ref outRows,
-						nameParam);
+						nameParam, NewParameter("@ACTFORM", MySqlDbType.UByte, 0));
 				}
 				return this.Ok(JSON.Serialize((uint)newId, JilOptions));
 			}
@@ -119,7 +120,7 @@ namespace PosServer.Controllers
 			}
 		}
 
-		public async Task<System.Web.Http.IHttpActionResult> NonQuery()
+		public async Task<System.Web.Http.IHttpActionResult> executeNonQuery(string body)
 		{
 			try
 			{
@@ -172,7 +173,7 @@ namespace PosServer.Controllers
 		}
 
 		[HttpPost]
-		public async Task<System.Web.Http.IHttpActionResult> UploadFile()
+		public async Task<System.Web.Http.IHttpActionResult> UploadFileProcess(HttpPostedFile posted)
 		{
 			var fileRootPath = 0;
 			var provider = new MultipartFormDataStreamProvider(Path.GetTempPath());
@@ -190,7 +191,9 @@ namespace PosServer.Controllers
 					var nv = provider.FormData;
 					fileRootPath = Convert.ToInt32(nv["fileRootPath"]);
 					var execAfterUpload = Convert.ToInt32(nv["execAfterUpload"]);
-					var result = Program.ExecAfterUpload[execAfterUpload](Connection, file.Headers, nv);
+					var saved = file.LocalFileName + Path.GetExtension(posted.FileName);
+					posted.SaveAs(saved);
+					var result = Program.ExecAfterUpload[execAfterUpload](Connection, saved, nv);
 					AddLog(FileLog, fileRootPath, "" + result);
 					break;
 				}
@@ -209,7 +212,7 @@ namespace PosServer.Controllers
 		}
 
 		[HttpPost]
-		public async Task<System.Web.Http.IHttpActionResult> DeleteFile()
+		public async Task<System.Web.Http.IHttpActionResult> UploadResult(HttpRequestMessage request)
 		{
 			try
 			{
@@ -228,106 +231,5 @@ namespace PosServer.Controllers
 			}
 		}
 
-	}
-	partial class TableController
-	{
-		[Useful]
-		[System.Runtime.CompilerServices.CompilerGenerated]
-		public class RequestFieldFromId
-		{
-			#region Serializable Members
-
-			public string TableName { get; set; }
-
-			public string Field { get; set; }
-
-			public long Id { get; set; }
-
-			#endregion Serializable Members
-		}
-
-		[Useful]
-		[System.Runtime.CompilerServices.CompilerGenerated]
-		public class RequestFieldsFromId
-		{
-			#region Serializable Members
-
-			public string TableName { get; set; }
-
-			public string Fields { get; set; }
-
-			public long Id { get; set; }
-
-			#endregion Serializable Members
-		}
-
-		[Useful]
-		[System.Runtime.CompilerServices.CompilerGenerated]
-		public class RequestIdCheckExist
-		{
-			#region Serializable Members
-
-			public string Table { get; set; }
-
-			public string Cond { get; set; }
-
-			#endregion Serializable Members
-		}
-
-		[Useful]
-		[System.Runtime.CompilerServices.CompilerGenerated]
-		public class RequestIdName
-		{
-			#region Serializable Members
-
-			public string TableName { get; set; }
-
-			public string Name { get; set; }
-
-			public bool AutoCode { get; set; } = false;
-
-			#endregion Serializable Members
-		}
-
-		[Useful]
-		[System.Runtime.CompilerServices.CompilerGenerated]
-		public class RequestNonQuery
-		{
-			#region Serializable Members
-
-			public string Sql { get; set; }
-
-			public SqlParData[] Pars { get; set; } = new SqlParData[0];
-
-			public int ExecPar { get; set; } = 0;
-
-			public int ExecAfter { get; set; } = 0;
-
-			public byte Multiple { get; set; } = 0;
-
-			public uint UserId { get; set; } = 0;
-
-			public byte UserType { get; set; } = 0;
-
-			public uint ActForm { get; set; } = 0;
-
-			public string ActInfo { get; set; }
-
-			#endregion Serializable Members
-		}
-	}
-
-	partial class TableController
-	{
-		[Useful]
-		[System.Runtime.CompilerServices.CompilerGenerated]
-		public class RequestRetrieveFile
-		{
-			#region Serializable Members
-
-			public string FileName { get; set; }
-
-			#endregion Serializable Members
-		}
 	}
 }

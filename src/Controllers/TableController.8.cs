@@ -26,7 +26,7 @@ namespace PosServer.Controllers
 			return name == null ? null : Regex.Replace(name, @"[^\w.]", string.Empty);
 		}
 
-		async Task<IHttpActionResult> RetrieveFile()
+		async Task<IHttpActionResult> ReadFile(HttpRequestMessage request)
 		{
 			RequestRetrieveFile arq;
 			try
@@ -45,7 +45,7 @@ namespace PosServer.Controllers
 
 		}
 
-		async Task<IHttpActionResult> RetrieveDocument()
+		IHttpActionResult SaveFile(string body)
 		{
 			RequestRetrieveFile arq;
 			string filename;
@@ -53,7 +53,7 @@ namespace PosServer.Controllers
 
 			try
 			{
-				arq = await Request.RequestJson<RequestRetrieveFile>();
+				arq = JSON.Deserialize<RequestRetrieveFile>(body);
 
 				filename = TUploadServer.FilePath(UC, arq.SaveFolder, arq.Database, arq.ImageTable, arq.ImageId, arq.FileName);
 				if (filename.Length == 0)
@@ -77,7 +77,7 @@ namespace PosServer.Controllers
 
 		}
 
-		async Task<IHttpActionResult> UploadProgress()
+		async Task<IHttpActionResult> GetProgress(string body)
 		{
 			try
 			{
@@ -95,7 +95,7 @@ namespace PosServer.Controllers
 
 		}
 
-		async Task<IHttpActionResult> MarkValue()
+		async Task<IHttpActionResult> MarkValueMicro(string body)
 		{
 			RequestMarkValue rmv;
 			MySqlParameter[] parameters; 
@@ -107,7 +107,7 @@ namespace PosServer.Controllers
 
 				parameters = new MySqlParameter[]
 				{
-					"@Rephraser".P(MySqlDbType.Bit, 1),
+					"@Id".P(MySqlDbType.UInt32, 0),
 					"@TimeStamp".P(MySqlDbType.Time, rmv.Value),
 					"@_User".P(MySqlDbType.UInt32, rmv.User)
 				};
@@ -130,7 +130,7 @@ namespace PosServer.Controllers
 
 		}
 
-		async Task<IHttpActionResult> MarkTime()
+		async Task<IHttpActionResult> MarkDateTime(string body)
 		{
 			RequestMarkTime rmt;
 			int timeStamp;
@@ -145,12 +145,12 @@ namespace PosServer.Controllers
 
 				parameters = new MySqlParameter[]
 				{
-					"@Rephraser".P(MySqlDbType.Bit, 1),
-					"@TimeStamp".P(MySqlDbType.Time, 0),
+					"@Id".P(MySqlDbType.UInt32, 0),
+					"@TimeStamp".P(MySqlDbType.Int32, 0),
 					"@_User".P(MySqlDbType.UInt32, rmt.User)
 				};
 
-				sql = "update " + SqlName(rmt.TableName) + " set " + SqlName(rmt.Field) + " = if(@Rephraser = 0, null, @TimeStamp) where " +
+				sql = "update " + SqlName(rmt.TableName) + " set " + SqlName(rmt.Field) + " = if(@TimeStamp = 0, null, @TimeStamp) where " +
 					SqlName(rmt.UserField) + " = @_User && Id = @Id";
 
 				foreach (IdCheckedRec rec in rmt.Items)
@@ -170,7 +170,7 @@ namespace PosServer.Controllers
 
 		}	
 
-		async Task<IHttpActionResult> CountSubAccts()
+		async Task<IHttpActionResult> CountSubAccounts(HttpRequestMessage request)
 		{
 			RequestCountSubAccts rcs;
 			object count;
@@ -193,9 +193,8 @@ namespace PosServer.Controllers
 			
 		}
 
-		async Task<IHttpActionResult> SaveSignatories()
+		async Task<IHttpActionResult> SaveSignatory(RequestSaveSignatories rss)
 		{
-			RequestSaveSignatories rss;
 
 			MySqlParameter UserId;
 			MySqlParameter UserType;
@@ -210,8 +209,6 @@ namespace PosServer.Controllers
 
             try
 			{
-				rss = await Request.RequestJson<RequestSaveSignatories>();
-
 				UserId = "@UserId".P(MySqlDbType.UInt32, rss.UserId);
 				UserType = "@UserType".P(MySqlDbType.Int32, rss.UserType);
 				ActForm = "@ActForm".P(MySqlDbType.Int32, rss.ActForm);
@@ -219,7 +216,7 @@ namespace PosServer.Controllers
 				Category = "@Category".P(MySqlDbType.String, string.Empty);
 				Title = "@Title".P(MySqlDbType.String, string.Empty);
 				Names = "@Names".P(MySqlDbType.String, string.Empty);
-				TI = "@TimeStamp".P(MySqlDbType.Time, 0);
+				TI = "@TimeStamp".P(MySqlDbType.UInt64, 0);
 
 				UC.Execute("delete from signatories where UserId = @UserId && UserType = @UserType && ActForm = @ActForm", UserId, UserType, ActForm);
                 ar = rss.Data;
@@ -245,7 +242,7 @@ namespace PosServer.Controllers
 
 		}
 
-		async Task<IHttpActionResult> GetSignatories()
+		async Task<IHttpActionResult> GetSignatoriesTable()
 		{
 			RequestGetSignatories rgs;
 			MySqlParameter UserId;

@@ -35,7 +35,7 @@ namespace PosServer.Controllers
             public ushort Width;
         }
 
-        public async Task<IHttpActionResult> PostGetSignatories()
+        public async Task<IHttpActionResult> GetSignatory(string body)
         {
             try
             {

@@ -36,7 +36,7 @@ namespace PosServer.Controllers
         {
             public string TableName;
             public uint Id;
-            public byte[] Sql;
+            public string Sql;
             public string OtherFields;
             public string Cond;
             public RequestParam[] Pars;
@@ -48,7 +48,7 @@ namespace PosServer.Controllers
         {
             public string TableName;
             public string Code;
-            public byte[] Sql;
+            public string Sql;
             public string OtherFields;
             public string Cond;
             public RequestParam[] Pars;
@@ -60,11 +60,13 @@ namespace PosServer.Controllers
         {
             public string TableName;
             public string Code;
-            public byte[] Sql;
+            public string Sql;
             public string OtherFields;
             public string Operator;
             public string Cond;
             public RequestParam[] Pars;
+            public string Selected;
+            public uint I;
         }
         [HttpPost, Route("searchnext")]
         public async System.Threading.Tasks.Task<IHttpActionResult> SearchNext() => await Next(await ReadRequest<RequestSearchNext>(Request));
@@ -74,7 +76,7 @@ namespace PosServer.Controllers
             public string TableName;
             public string Field;
             public string Value;
-            public byte[] Sql;
+            public string Sql;
             public string OtherFields;
             public byte IsWhere;
             public string Cond;
@@ -131,7 +133,7 @@ namespace PosServer.Controllers
 
 
         [Route("queryprogress"), HttpPost]
-        public async System.Threading.Tasks.Task<IHttpActionResult> QueryProgress() => await Progress(await ReadRequest<string>(Request));
+        public async System.Threading.Tasks.Task<IHttpActionResult> QueryProgress() => await queryprogress(await ReadRequest<string>(Request));
 
 
         [Route("queries"), HttpPost]
@@ -230,7 +232,7 @@ namespace PosServer.Controllers
 
 
         [Route("progress"), HttpPost]
-        public async System.Threading.Tasks.Task<IHttpActionResult> Progress() => await GetProgress(await ReadRequest<string>(Request));
+        public async System.Threading.Tasks.Task<IHttpActionResult> ReadProgress() => await GetProgress(await ReadRequest<string>(Request));
 
 
         [BasicAuthenticationFilter, Route("markvalue"), HttpPost]
@@ -245,7 +247,7 @@ namespace PosServer.Controllers
 
 
         [BasicAuthenticationFilter, Route("savesignatories"), HttpPost]
-        public async System.Threading.Tasks.Task<IHttpActionResult> SaveSignatories() => await SaveSignatory(await ReadRequest<SignatoriesPayload>(Request));
+        public async System.Threading.Tasks.Task<IHttpActionResult> SaveSignatories() => await SaveSignatory(await ReadRequest<RequestSaveSignatories>(Request));
 
 
         [Route("getsignatories"), HttpPost]

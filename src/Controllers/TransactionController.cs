@@ -102,6 +102,7 @@ namespace PosServer.Controllers
                 using var dtReader = Conn.ExReader(""
                     + "select "
                     + "period, "
+                    + "(select ep.description from nub.enrollment_period ep where ep.id = transaction_head.period) as description, "
                     + "registration_date, "
                     + "level, "
                     + "course, "

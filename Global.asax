@@ -1,0 +1,1 @@
+<%@ Application Inherits="PosServer.WebApiApplication" Language="C#" %>
