@@ -25,7 +25,7 @@ namespace PosServer.Controllers
                     string[] temp = tran.Split(new char[] { ' ' });
                     string alias = temp.Length == 2 ? reqex.Field : temp[2];
                     string query = "SELECT " + temp[0] + "." + alias + " " +
-                                   "FROM " + tran + " " +
+                                   "FROM " + temp[0] + " " +
                                    "WHERE " + reqex.Cond + "=@pId";
                     if (X.SelectScalar(query, par) != null)
                         return Ok(JSON.Serialize<string>(temp[1], JHelper.Op));
