@@ -13,16 +13,16 @@ namespace PosServer.Tests
 
         static long NewProduct(string code) => Exec("insert into products (Code, Name) values (@0, 'x')", code);
 
-        static object UserAct(long id) => Scalar("select concat(Action, ' ', Info) from useract where Info like concat('%', @0, '%') order by Id desc limit 1", id.ToString());
+        static object UserAct(string info) => Scalar("select Action from useract where Info = @0", info);
 
         [Fact]
         public void NewRecordInsertsLogsAndRefusesADuplicate()
         {
             string code = Unique("R");
-            object Body() => new { TableName = "products", Pars = new[] { Text("Code", code), Par("Price", 3, "2.5") }, UniqIndex = 10, ExecPar = 99, UserId = 7, UserType = 1, ActForm = 6, ActInfo = " new" };
+            object Body() => new { TableName = "products", Pars = new[] { Par("Price", 3, "2.5"), Text("Code", code) }, UniqIndex = 1, ExecPar = 99, UserId = 7, UserType = 1, ActForm = 6, ActInfo = " new" };
             long id = Ask<long>("newrecord", Body());
             Assert.Equal(2.5m, Scalar("select Price from products where Id = @0 and Code = @1", id, code));
-            Assert.Equal("1 #" + id + " new", UserAct(id));
+            Assert.Equal((byte)1, UserAct("#" + id + " new"));
             var (status, body) = Post("newrecord", Body());
             Assert.Equal(HttpStatusCode.BadRequest, status);
             Assert.Contains("Code" + code, body);
@@ -35,10 +35,10 @@ namespace PosServer.Tests
             string code = Unique("U"), taken = Unique("T");
             long id = NewProduct(code);
             NewProduct(taken);
-            object Body(string c) => new { TableName = "products", Id = id, Pars = new[] { Text("Code", c), Text("Name", "renamed") }, UniqIndex = 10, ExecPar = 99, UserId = 7 };
+            object Body(string c) => new { TableName = "products", Id = id, Pars = new[] { Text("Name", "renamed"), Text("Code", c) }, UniqIndex = 1, ExecPar = 99, UserId = 7 };
             Assert.Equal(1, Ask<int>("updaterecord", Body(code)));
             Assert.Equal("renamed", Scalar("select Name from products where Id = @0", id));
-            Assert.Equal("2 #" + id, UserAct(id));
+            Assert.Equal((byte)2, UserAct("#" + id));
             Assert.Equal(HttpStatusCode.BadRequest, Post("updaterecord", Body(taken)).Status);
             Assert.Equal(code, Scalar("select Code from products where Id = @0", id));
         }
@@ -74,7 +74,7 @@ namespace PosServer.Tests
             Assert.Equal(1L, Scalar("select count(*) from products where Id = @0", used));
             Assert.Equal(1, Ask<int>("deleterecord", Body(free)));
             Assert.Null(Scalar("select Id from products where Id = @0", free));
-            Assert.Equal("3 Id = " + free + " gone", Scalar("select concat(Action, ' ', Info) from useract where Info = @0", "Id = " + free + " gone"));
+            Assert.Equal((byte)3, UserAct("Id = " + free + " gone"));
             long other = NewProduct(Unique("D"));
             Assert.Equal(1, Ask<int>("Table/DeleteTableRecord", Body(other)));
         }
@@ -115,6 +115,7 @@ namespace PosServer.Tests
         [Fact]
         public void SaveVoucherReplacesTheShopTypeNamedByTheGroup()
         {
+            Exec("delete from products where Id = 243; delete from im_pos_type where id = 243");
             Ask<long>("newrecord", new { TableName = "products", Pars = new[] { Par("Id", 1, 243), Text("Name", "voucher") }, ExecAfter = 1, ExecPar = 700 });
             Assert.Equal(1L, Scalar("select count(*) from im_pos_type where id = 243"));
         }

@@ -106,7 +106,7 @@ namespace PosServer.Controllers
                 RequestQuery req = await TWebUtil.RequestJson<RequestQuery>(Request);
 
                 string query = req.Sql.Replace("\\n", "\n");
-                string[] queries = query.Split(new char[] { ';' });
+                string[] queries = query.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                 MySqlParameter[] pars = req.Pars.ToArray();
 
                 List<List<string[]>> result = new List<List<string[]>>();
