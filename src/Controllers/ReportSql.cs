@@ -14,8 +14,8 @@ namespace PosServer.Controllers
         public const string SQL_SHOPS = "SELECT code, branch FROM shops ORDER BY branch DESC";
         // Followed by the conditions, then SQL_PROMORATES.
         public const string SQL_ITEMRATES = "SELECT code, branch, effective, cost, rate FROM rates WHERE ";
-        // Each item and branch in order of the date that its rate takes effect.
-        public const string SQL_PROMORATES = " ORDER BY code, branch, effective";
+        // Each item and branch from its latest rate back: ItemRates keeps the first row of a key.
+        public const string SQL_PROMORATES = " ORDER BY code, branch, effective DESC";
     }
 
     public static class ItemForm
