@@ -1,6 +1,8 @@
 using System;
 using System.Text;
 
+#pragma warning disable CS0649 // assigned by the binders through reflection
+
 namespace A
 {
     // The call proxies of PInvoke.cs and PInvokeS.cs: each X is a delegate field that the binders

@@ -165,7 +165,7 @@ namespace TLibs
         /// </summary>
         public MySqlParameter Where(string name, MySqlDbType type, object value)
         {
-            if (type == MySqlDbType.Datetime) value = DateTimeOffset.FromUnixTimeSeconds(Convert.ToInt64(value)).LocalDateTime;
+            if (type == MySqlDbType.DateTime) value = DateTimeOffset.FromUnixTimeSeconds(Convert.ToInt64(value)).LocalDateTime;
             else if (type == MySqlDbType.Bit) value = Convert.ToBoolean(value);
             return TSQL.Parameter(name, type, value);
         }
