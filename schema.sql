@@ -125,14 +125,15 @@ begin
   update im_pos_sales s set s.carry_scene = if(s.pos_posting_id = '', '0', '1') where s.id = id and s.src = src;
 end//
 
--- Adds the times and amount of an item to the ticket's service-sales row.
+-- Adds the times and amount of an item to the ticket's service-sales row and sets its item and item type.
 create procedure im_cacl_item_times(in sales_id int unsigned, in tran_type tinyint unsigned, in item_id int unsigned,
   in times int, in amount decimal(12,2), in item_type smallint unsigned)
 begin
   insert into im_pos_sales4_item (id, src, item_id, times, amount, item_type)
   values (sales_id, tran_type, item_id, times, amount, item_type)
   on duplicate key update im_pos_sales4_item.times = im_pos_sales4_item.times + times,
-    im_pos_sales4_item.amount = im_pos_sales4_item.amount + amount;
+    im_pos_sales4_item.amount = im_pos_sales4_item.amount + amount,
+    im_pos_sales4_item.item_id = item_id, im_pos_sales4_item.item_type = item_type;
 end//
 delimiter ;
 

@@ -23,11 +23,11 @@ namespace PosServer.Tests
         static object Marked(long id) => Scalar("select Marked from products where Id = @0", id);
 
         [Fact]
-        public void MarkValueCopiesTheTimeStampOfTheUsersRows()
+        public void MarkValueSetsTheValueOnTheUsersRows()
         {
             long[] ids = Three(out _);
-            Ask<object>("markvalue", new { TableName = "products", Field = "Marked", Value = 1, UserField = "UserId", User = 5, IdArr = ids });
-            Assert.Equal(new object[] { 11, 22, null }, ids.Select(Marked));
+            Ask<object>("markvalue", new { TableName = "products", Field = "Marked", Value = 7, UserField = "UserId", User = 5, IdArr = ids });
+            Assert.Equal(new object[] { 7, 7, null }, ids.Select(Marked));
         }
 
         [Fact]

@@ -127,7 +127,7 @@ namespace PosServer.Tests
             Assert.Equal(new[] { System.Convert.ToInt64(Scalar("select Id from products where Code = @0", code)), 1L }, answer);
             Assert.Equal("2 @" + answer[0] + " nq", Scalar("select concat(Action, ' ', Info) from useract where UserId = 9 order by Id desc limit 1"));
             string sql = $"UPDATE products SET Price = 1 WHERE Code = '{code}';UPDATE products SET Price = Price + 1 WHERE Code = '{code}'";
-            Assert.Equal(new[] { 0L, 1L }, Ask<long[]>("nonquery", new { Sql = sql, Pars = new object[0], Multiple = 1 }));
+            Assert.Equal(new[] { 0L, 1L }, Ask<long[]>("nonquery", new { Sql = sql, Multiple = 1 }));
             Assert.Equal(2m, Scalar("select Price from products where Code = @0", code));
         }
     }

@@ -101,6 +101,21 @@ namespace PosServer.Tests
         }
 
         [Fact]
+        public void NewTranIdAndNoKeepToTheirStation()
+        {
+            string no = System.Random.Shared.Next(1000, int.MaxValue).ToString();
+            foreach (int station in new[] { 3, 7, 0 })
+            {
+                object Body() => new { TranTable = "sales_head", TranType = 6, TranField = "TranNo", TranNo = no, StationField = "StationId", StationId = station, User = 3 };
+                long id = Ask<long>("newtranid", Body());
+                Assert.Equal(station, System.Convert.ToInt32(Scalar("select StationId from sales_head where Id = @0 and TranNo = @1", id, no)));
+                Assert.Equal(1, Ask<long>("newtranid", Body()));
+                Assert.Equal(1u, Ask<uint>("newtranno", Body()));
+            }
+            Assert.Equal(3L, Scalar("select count(*) from Track_TranNoInfo where TranType = 6"));
+        }
+
+        [Fact]
         public void TranExistFindsTheTableThatUsesTheId()
         {
             long id = NewProduct(Unique("E"));
@@ -138,8 +153,8 @@ namespace PosServer.Tests
             object Body(string state) => new { TableName = "im_pos_sales", Id = id, Pars = new[] { Text("machine_id", "M"), Text("state", state) }, ExecAfter = 2, ExecPar = 1 };
             Ask<int>("updaterecord", Body(id + "|10|4|3|0|0|55|12.5|1"));
             Assert.Equal("10 55 3 12.50 1", Scalar("select concat(src, ' ', item_id, ' ', card_type, ' ', amount, ' ', item_type) from im_pos_sales4_item where sales_id = @0", id));
-            Ask<int>("updaterecord", Body(id + "|10|4|3|0|2|55|12.5|1"));
-            Assert.Equal("3 -12.50", Scalar("select concat(times, ' ', amount) from im_pos_sales4_item where sales_id = @0", id));
+            Ask<int>("updaterecord", Body(id + "|10|1|6|0|2|77|3.5|2"));
+            Assert.Equal("77 2 6 -3.50", Scalar("select concat(item_id, ' ', item_type, ' ', times, ' ', amount) from im_pos_sales4_item where sales_id = @0", id));
             Assert.Equal("_qty", Scalar("select c_mark from im_oplog where c_id = @0 limit 1", id));
         }
 

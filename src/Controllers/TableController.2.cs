@@ -148,7 +148,7 @@ namespace PosServer.Controllers
         public class RequestNonQuery
         {
             public string Sql;
-            public TWebApi.RequestParam[] Pars;
+            public TWebApi.RequestParam[] Pars = new TWebApi.RequestParam[0];
             public byte Multiple;
             public byte ExecAfter;
             public short ExecPar;

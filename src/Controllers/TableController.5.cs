@@ -118,7 +118,7 @@ namespace PosServer.Controllers
 
                 uint newTranId = X.StaticLock.UpgradeableReadLock($"Track_TranById{request.TranType.ToString().PadRight(12, '\0')}{request.StationId.ToString().PadLeft(8, '0')}", (xLock) =>
                 {
-                    string xStationWhere = request.StationField.Length == 0 ? string.Empty : $" And " + request.StationField;
+                    string xStationWhere = request.StationField.Length == 0 ? string.Empty : $" And " + request.StationField + " = @StationId";
 
                     var iau = X.ExecScalar($"Select Id From `{request.TranTable}` Where `{request.TranField}` = @TranNo {xStationWhere}", xTranNoPar, xStationPar);
                     if (iau != null)
@@ -171,7 +171,7 @@ namespace PosServer.Controllers
 
                 uint newTranId = X.StaticLock.UpgradeableReadLock($"Track_TranNo{request.TranType.ToString().PadRight(12, '\0')}{request.StationId.ToString().PadLeft(8, '0')}", (xLock) =>
                 {
-                    string xStationField = request.StationField.Length == 0 ? string.Empty : $" And {request.StationField}";
+                    string xStationField = request.StationField.Length == 0 ? string.Empty : $" And {request.StationField} = @StationId";
                     string xSQLQuery = $"Select MaxTranNo From Track_TranNoInfo Where TranType = @TranType And User = @User {xStationField}";
 
                     //쿼리 최하단에 WriteLock 하는 코드 있음

@@ -108,11 +108,11 @@ namespace PosServer.Controllers
 				parameters = new MySqlParameter[]
 				{
 					"@Id".P(MySqlDbType.UInt32, 0),
-					"@TimeStamp".P(MySqlDbType.Time, rmv.Value),
+					"@TimeStamp".P(MySqlDbType.UByte, rmv.Value),
 					"@_User".P(MySqlDbType.UInt32, rmv.User)
 				};
 
-				sql = "update " + SqlName(rmv.TableName) + " set " + SqlName(rmv.Field) + " = TimeStamp where " +
+				sql = "update " + SqlName(rmv.TableName) + " set " + SqlName(rmv.Field) + " = @TimeStamp where " +
 					SqlName(rmv.UserField) + " = @_User && Id = @Id";
 
 				foreach (uint id in rmv.IdArr)
