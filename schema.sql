@@ -95,17 +95,15 @@ create table im_pos_sales_item (
   src tinyint unsigned not null default 0
 );
 
--- Service-sales items: sales_id follows id, so a row replaced by its id is found by sales_id.
+-- Service-sales items, one row a ticket.
 create table im_pos_sales4_item (
-  id int unsigned not null primary key,
-  sales_id int unsigned as (id) persistent,
+  sales_id int unsigned not null primary key,
   src tinyint unsigned not null default 0,
   item_id int unsigned not null default 0,
   card_type int not null default 0,
   amount decimal(12,2) not null default 0,
   item_type smallint unsigned not null default 0,
-  times int not null default 0,
-  key idx_sales (sales_id)
+  times int not null default 0
 );
 
 create table im_oplog (
@@ -129,7 +127,7 @@ end//
 create procedure im_cacl_item_times(in sales_id int unsigned, in tran_type tinyint unsigned, in item_id int unsigned,
   in times int, in amount decimal(12,2), in item_type smallint unsigned)
 begin
-  insert into im_pos_sales4_item (id, src, item_id, times, amount, item_type)
+  insert into im_pos_sales4_item (sales_id, src, item_id, times, amount, item_type)
   values (sales_id, tran_type, item_id, times, amount, item_type)
   on duplicate key update im_pos_sales4_item.times = im_pos_sales4_item.times + times,
     im_pos_sales4_item.amount = im_pos_sales4_item.amount + amount,

@@ -138,7 +138,7 @@ namespace PosServer {
       string.Empty,
       "im_pos_sales_item", "im_pos_sales_pay", "im_pos_sales_pay", "im_pos_sales_pay", "im_pos_sales_pay",
       "im_pos_sales_pay_card", "im_pos_sales_pay_card", "im_pos_sales_pay_card", "im_pos_sales_pay_card",
-      "im_pos_sales4"
+      "im_pos_sales4_item"
     };
     public static readonly string[] CardImageTables = new string[] {
       string.Empty,
@@ -368,7 +368,7 @@ namespace PosServer {
         decimal curr = ToDecimal(arr[7]);
         ushort isGift = ToUInt16(arr[8]);
         // The bare row is replaced first so that the update below always has a row to set src on.
-        conn.Execute("replace im_pos_sales4_item (id) values (?id)", param2[0]);
+        conn.Execute("replace im_pos_sales4_item (sales_id) values (?id)", param2[0]);
         bool ok = conn.Execute(@"
           update im_pos_sales4_item set src=?src
           where sales_id=?id

@@ -167,7 +167,7 @@ namespace PosServer.Tests
                 Pars = new[] { Par("src", 1, 10), Text("machine_id", "M4"), Text("pos_id", "-"), Par("type", 1, 10), Par("card", 1, 2), Par("amount", 3, "9.5"), Par("times", 1, 4), Par("item", 2, 66) }
             });
             Assert.Equal("M4", Scalar("select machine_id from im_pos_sales where id = @0", id));
-            Assert.Equal("10 66 4 9.50 2", Scalar("select concat(src, ' ', item_id, ' ', times, ' ', amount, ' ', item_type) from im_pos_sales4_item where id = @0", id));
+            Assert.Equal("10 66 4 9.50 2", Scalar("select concat(src, ' ', item_id, ' ', times, ' ', amount, ' ', item_type) from im_pos_sales4_item where sales_id = @0", id));
         }
     }
 }
