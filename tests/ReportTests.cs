@@ -18,7 +18,10 @@ namespace PosServer.Tests
         {
             ushort user = (ushort)Random.Shared.Next(1, 65535);
             Exec("replace useracc (UserId) values (@0); replace sekolah (UserId) values (@0)", user);
-            Ask<object>("saveoptionsadmin", new { UserId = user, Govt = 1, Period = 2026, CheckPrereq = 1, GrSys = 2, SchedStart = 7, SchedEnd = 17, SchedQtrLong = true, ExpPayRec = 30 });
+            var options = new { UserId = user, Govt = 1, Period = 2026, CheckPrereq = 1, GrSys = 2, SchedStart = 7, SchedEnd = 17, SchedQtrLong = true, ExpPayRec = 30 };
+            Assert.Equal(HttpStatusCode.Unauthorized, Post("saveoptionsadmin", options, auth: false).Status);
+            Assert.Equal("0 0 0", Scalar("select concat(govt, ' ', checkprereq, ' ', expPayRec) from useracc where UserId = @0", user));
+            Ask<object>("saveoptionsadmin", options);
             Assert.Equal("1 1 30", Scalar("select concat(govt, ' ', checkprereq, ' ', expPayRec) from useracc where UserId = @0", user));
             Assert.Equal("2026 2 7 17 1", Scalar("select concat_ws(' ', Period, GrSys, SchedStart, SchedEnd, SchedQtrLong) from sekolah where UserId = @0", user));
         }
@@ -28,6 +31,7 @@ namespace PosServer.Tests
         {
             ushort user = (ushort)Random.Shared.Next(1, 65535);
             Exec("replace sekolah (UserId, SchedStart) values (@0, 5)", user);
+            Assert.Equal(HttpStatusCode.Unauthorized, Post("saveoptionsinst", new { UserId = user, Period = 2027, GrSys = 3 }, auth: false).Status);
             Ask<object>("saveoptionsinst", new { UserId = user, Period = 2027, GrSys = 3 });
             Assert.Equal("2027 3 5", Scalar("select concat_ws(' ', Period, GrSys, SchedStart) from sekolah where UserId = @0", user));
         }

@@ -30,6 +30,7 @@ namespace PosServer.Controllers {
 
         static readonly TConnection conn = CGlobal.Get.ConDafault;
 
+        [BasicAuthenticationFilter]
         [Route("saveoptionsadmin")]
         [HttpPost]
         public async Task<IHttpActionResult> SaveOptionsAdmin() {
@@ -63,6 +64,7 @@ namespace PosServer.Controllers {
             }
         }
 
+        [BasicAuthenticationFilter]
         [Route("saveoptionsinst")]
         [HttpPost]
         public async Task<IHttpActionResult> SaveOptionsInst() {

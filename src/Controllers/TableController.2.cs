@@ -234,10 +234,10 @@ namespace PosServer.Controllers
             {
                 string s = Program.UserSql[rb.Select]();
 
-                if (rb.Select == 0) s = TStrUtil.ReplaceEx(s, rb.TableName);
+                if (rb.Select == 0) s = TStrUtil.ReplaceEx(s, SqlName(rb.TableName));
 
                 s = TStr.N(s.Replace("database", TApp.Database).Replace("fixed", "1"),
-                    " AND ", rb.PpField, " = ?pp AND ", rb.Cond);
+                    " AND ", SqlName(rb.PpField), " = ?pp AND ", rb.Cond);
 
                 using (MySqlDataReader r = Conn.Query(s, new MySqlParameter[] { 
                     TParam.B4("code", rb.Cc), TParam.B16("pp", rb.Pp.To16B()) }))
@@ -296,9 +296,9 @@ namespace PosServer.Controllers
 
                 switch (x.Length)
                 {
-                    case 0: s = TStr.N("SELECT ", rb.OtherFields, " FROM ", rb.TableName, " WHERE (1=1) AND ", rb.Cond);
+                    case 0: s = TStr.N("SELECT ", TQSql.ListToFieldNames(rb.OtherFields), " FROM ", SqlName(rb.TableName), " WHERE (1=1) AND ", rb.Cond);
                         break;
-                    case 1: s = "SELECT * FROM " + rb.TableName + " WHERE (1=1) AND " + rb.Cond;
+                    case 1: s = "SELECT * FROM " + SqlName(rb.TableName) + " WHERE (1=1) AND " + rb.Cond;
                         break;
                     default:
                         string alias = x[1] != ' ' ? string.Empty : x[0].ToString() + ".";
@@ -346,9 +346,9 @@ namespace PosServer.Controllers
 
                 switch (x.Length)
                 {
-                    case 0: s = TStr.N("SELECT ", rb.OtherFields, " FROM ", rb.TableName, " WHERE (1=1) AND ", rb.Cond);
+                    case 0: s = TStr.N("SELECT ", TQSql.ListToFieldNames(rb.OtherFields), " FROM ", SqlName(rb.TableName), " WHERE (1=1) AND ", rb.Cond);
                         break;
-                    case 1: s = "SELECT * FROM " + rb.TableName + " WHERE (1=1) AND " + rb.Cond;
+                    case 1: s = "SELECT * FROM " + SqlName(rb.TableName) + " WHERE (1=1) AND " + rb.Cond;
                         break;
                     default:
                         string alias = x[1] != ' ' ? string.Empty : x[0].ToString() + ".";
@@ -392,10 +392,10 @@ namespace PosServer.Controllers
             try
             {
                 RequestSearchNext rb = await TWebApi.TWebUtil.RequestJson<RequestSearchNext>(Request);
-                string s = TStr.N("SELECT SQL_CALC_FOUND_ROWS DISTINCT ", TQSql.ListToFieldNames(rb.OtherFields), " FROM ", rb.TableName, 
-                    " WHERE (1=1) AND ", rb.Cond, " ORDER BY ", TQSql.ListToFieldNames(rb.OtherFields), " WHERE ", rb.Selected, 
-                    " UNION ALL SELECT DISTINCT ", TQSql.ListToFieldNames(rb.OtherFields), " FROM ", rb.TableName, " WHERE Parent = 0 AND (1=1)"
-                    , TQSql.ListToFieldNames(rb.OtherFields), " NOT IN (SELECT DISTINCT ", TQSql.ListToFieldNames(rb.OtherFields), " FROM ", rb.TableName, " WHERE ",
+                string s = TStr.N("SELECT SQL_CALC_FOUND_ROWS DISTINCT ", TQSql.ListToFieldNames(rb.OtherFields), " FROM ", SqlName(rb.TableName), 
+                    " WHERE (1=1)", rb.Cond, " AND ", rb.Selected, 
+                    " UNION ALL SELECT DISTINCT ", TQSql.ListToFieldNames(rb.OtherFields), " FROM ", SqlName(rb.TableName), " WHERE Parent = 0 AND (1=1) AND "
+                    , TQSql.ListToFieldNames(rb.OtherFields), " NOT IN (SELECT DISTINCT ", TQSql.ListToFieldNames(rb.OtherFields), " FROM ", SqlName(rb.TableName), " WHERE ",
                     rb.Selected, ")", rb.Cond, " ORDER BY ", TQSql.ListToFieldNames(rb.OtherFields));
 
                 MySqlParameter[] ps;

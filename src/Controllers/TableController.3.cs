@@ -67,7 +67,7 @@ namespace PosServer.Controllers
         /// </summary>
         static string GetAutoNumber(TConnection conn, string table, string prefix, string cond, int digits = 4)
         {
-            object max = conn.ExecuteScalar(TStr.N("SELECT MAX(CAST(SUBSTRING(Code, @From) AS UNSIGNED)) FROM ", table, " WHERE Code LIKE @Prefix AND ", cond),
+            object max = conn.ExecuteScalar(TStr.N("SELECT MAX(CAST(SUBSTRING(Code, @From) AS UNSIGNED)) FROM ", SqlName(table), " WHERE Code LIKE @Prefix AND ", cond),
                 NewParameter("@From", MySqlDbType.Int32, prefix.Length + 1),
                 NewParameter("@Prefix", MySqlDbType.VarChar, prefix + "%"));
             return prefix + (Convert.ToUInt64(max) + 1).ToString().PadLeft(digits, '0');

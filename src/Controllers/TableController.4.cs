@@ -21,13 +21,14 @@ namespace PosServer.Controllers
             {
                 string Sql = T.Sql.Remove(0, 1);
                 string OprAndCode = T.Operator == ">" ? String.Empty : "DESC ";
+                string Opr = T.Operator == ">" ? ">" : "<";
                 switch(Sql.Length)
                 {
                     case 0:
-                        Sql = $"{"SELECT "+T.OtherFields+" FROM "}{T.TableName}{" WHERE Code"}{T.Operator}{"?Code"}{T.Cond}{" ORDER BY Code "}{OprAndCode}{"LIMIT 1"}";
+                        Sql = $"{"SELECT "+TQSql.ListToFieldNames(T.OtherFields)+" FROM "}{SqlName(T.TableName)}{" WHERE Code"}{Opr}{"?Code"}{T.Cond}{" ORDER BY Code "}{OprAndCode}{"LIMIT 1"}";
                         break;
                     case 1:
-                        Sql = $"{"SELECT * FROM "}{T.TableName}{" WHERE Code"}{T.Operator}{"?Code"}{T.Cond}{" ORDER BY Code "}{OprAndCode}{"LIMIT 1"}";
+                        Sql = $"{"SELECT * FROM "}{SqlName(T.TableName)}{" WHERE Code"}{Opr}{"?Code"}{T.Cond}{" ORDER BY Code "}{OprAndCode}{"LIMIT 1"}";
                         break;
                     default:
                         string IfNext;
@@ -39,7 +40,7 @@ namespace PosServer.Controllers
                             IfNext = Chr.ToString() + "'";
                         }
                         string Sqls = Sql;
-                        Sql = $"{Sqls}{" WHERE "}{IfNext}{"Code"}{T.Operator}{"?Code"}{T.Cond}{" ORDER BY "}{IfNext}{"Code "}{OprAndCode}{"LIMIT 1"}";
+                        Sql = $"{Sqls}{" WHERE "}{IfNext}{"Code"}{Opr}{"?Code"}{T.Cond}{" ORDER BY "}{IfNext}{"Code "}{OprAndCode}{"LIMIT 1"}";
                         break;
                 }
                 MySqlParameter[] Pars;
@@ -79,11 +80,11 @@ namespace PosServer.Controllers
                 switch(Sql.Length)
                 {
                     case 0:
-                        Sql = $"{"SELECT "+T.OtherFields+" FROM "}{T.TableName}";
+                        Sql = $"{"SELECT "+TQSql.ListToFieldNames(T.OtherFields)+" FROM "}{SqlName(T.TableName)}";
                         break;
                         
                     case 1:
-                        Sql = $"{"SELECT * FROM "}{T.TableName}";
+                        Sql = $"{"SELECT * FROM "}{SqlName(T.TableName)}";
                         break;
                 }
                 string[] Vls = T.Value.Split(',');
@@ -108,7 +109,7 @@ namespace PosServer.Controllers
                     Pars[T.Pars.Length] = DBConn.Par("?Val", Val);
                 }
                 List<string[]> Res = new List<string[]>();
-                using(MySqlDataReader DR = DBConn.Query(_BConn, Sql+(T.IsWhere == 0 ? " WHERE "+T.Field+" LIKE ?Val"+T.Cond : T.Cond+" AND "+T.Field+" LIKE ?Val")+" ORDER BY "+T.Field+" LIMIT 100", Pars))
+                using(MySqlDataReader DR = DBConn.Query(_BConn, Sql+(T.IsWhere == 0 ? " WHERE "+SqlName(T.Field)+" LIKE ?Val"+T.Cond : T.Cond+" AND "+SqlName(T.Field)+" LIKE ?Val")+" ORDER BY "+SqlName(T.Field)+" LIMIT 100", Pars))
                     DBConn.OutList(DR, Res);
                 return TWebUtil.OkJson(Res);
             }
@@ -125,7 +126,7 @@ namespace PosServer.Controllers
 
                 long LastId = 0;
                 int RowCount = 0;
-                DBConn.NonQuery(_BConn, $"{"UPDATE "}{T.TableName}{" SET "}{T.PpField}{" = ?NewPp WHERE Id = ?Id AND "}{T.PpField}{" = ?OldPp"}", ref LastId, ref RowCount,
+                DBConn.NonQuery(_BConn, $"{"UPDATE "}{SqlName(T.TableName)}{" SET "}{SqlName(T.PpField)}{" = ?NewPp WHERE Id = ?Id AND "}{SqlName(T.PpField)}{" = ?OldPp"}", ref LastId, ref RowCount,
                     DBConn.Par("Id", MySqlDbType.Int64, T.UserId), 
                     DBConn.Par("?OldPp", MySqlDbType.String, T.OldPp.Sha256()), 
                     DBConn.Par("?NewPp", MySqlDbType.String, T.NewPp.Sha256()));
@@ -158,7 +159,7 @@ namespace PosServer.Controllers
                         string Value = T.Pars[J].Value;
                         if(!TWebUtil.ParamEmpty[DataType](Value))
                         {
-                            if(DBConn.GetCode(_BConn, $"{"SELECT Code FROM "}{T.TableName}{" WHERE "}{T.Pars[J].Name}{" = ?Uniq"}{T.UniqCond}", 
+                            if(DBConn.GetCode(_BConn, $"{"SELECT Code FROM "}{SqlName(T.TableName)}{" WHERE "}{SqlName(T.Pars[J].Name)}{" = ?Uniq"}{T.UniqCond}", 
                                 DBConn.Par("?Uniq", TWebUtil.SqlDataTypes[DataType], TWebUtil.ParamValue[DataType](Value))) != null)
                                 return BadJson($"{"빠른갱신> 값이 겹치므로 고유값 설정에 실패했습니다 : "}{(T.Pars[J].Name.IsNumeric() ? "F"+T.Pars[J].Name:T.Pars[J].Name)}{Value}");
                         }
@@ -169,7 +170,7 @@ namespace PosServer.Controllers
                 DBConn.MergePar(T.Pars, 0, I, 1, out MySqlParameter[] _Pars, out System.Text.StringBuilder _Comma, out System.Text.StringBuilder _Place);
 
                 System.Text.StringBuilder Txt = new System.Text.StringBuilder("INSERT INTO ", 50);
-                Txt.Append(T.TableName);
+                Txt.Append(SqlName(T.TableName));
                 Txt.Append("(");
                 Txt.Append(_Comma);
                 Txt.Append(") VALUES(");
@@ -209,7 +210,7 @@ namespace PosServer.Controllers
                         string Value = T.Pars[J].Value;
                         if(!TWebUtil.ParamEmpty[DataType](Value))
                         {
-                            if(DBConn.GetCode(_BConn, $"{"SELECT Code FROM "}{T.TableName}{" WHERE "}{T.Pars[J].Name}{" = ?Uniq AND Id!=?Id"}{T.UniqCond}", 
+                            if(DBConn.GetCode(_BConn, $"{"SELECT Code FROM "}{SqlName(T.TableName)}{" WHERE "}{SqlName(T.Pars[J].Name)}{" = ?Uniq AND Id!=?Id"}{T.UniqCond}", 
                                 DBConn.Par("?Uniq", TWebUtil.SqlDataTypes[DataType], TWebUtil.ParamValue[DataType](Value)),
                                 DBConn.Par("Id", MySqlDbType.Int32, T.Id)) != null)
                                 return BadJson($"{"빠른갱신> 값이 겹치므로 고유값 설정에 실패했습니다 : "}{(T.Pars[J].Name.IsNumeric() ? "F"+T.Pars[J].Name:T.Pars[J].Name)}{Value}");
@@ -221,11 +222,11 @@ namespace PosServer.Controllers
                 DBConn.MergePar(T.Pars, 0, I, 1, out MySqlParameter[] _Pars, out System.Text.StringBuilder _Comma);
 
                 System.Text.StringBuilder Txt = new System.Text.StringBuilder("UPDATE ", 50);
-                Txt.Append(T.TableName);
+                Txt.Append(SqlName(T.TableName));
                 Txt.Append(" SET ");
                 Txt.Append(_Comma);
                 Txt.Append(" WHERE ");
-                Txt.Append(T.Field == null ? "Id":T.Field);
+                Txt.Append(T.Field == null ? "Id":SqlName(T.Field));
                 Txt.Append('=');
                 Txt.Append(T.Id);
                 if(T.Cond != null)

@@ -26,7 +26,7 @@ namespace PosServer.Controllers
                 var sType = request.Par.Type;
                 MySqlParameter xPar = new MySqlParameter("_xPar", TWebUtil.SqlDataTypes[sType]) { Value = TWebUtil.ParamValue[sType](request.Par.Value) };
 
-                string strSql = $"Update `{request.TableName}` Set `{request.Par.Name}` = @_xPar Where Id = {request.Id}";
+                string strSql = $"Update `{SqlName(request.TableName)}` Set `{SqlName(request.Par.Name)}` = @_xPar Where Id = {request.Id}";
                 X.ExecQuery(strSql, xPar);
                 return Ok();
             }
@@ -45,7 +45,7 @@ namespace PosServer.Controllers
             {
                 var request = await TWebUtil.RequestJson<RequestUpdateFields>(Request);
                 TWebUtil.ConvertParToSqlPar(request.Pars, 0, request.Pars.Length, out var xPars, out var paramSql);
-                SQLExt.AppendText("Update `" + request.TableName + "` Set ", paramSql, " Where Id = " + request.Id);
+                SQLExt.AppendText("Update `" + SqlName(request.TableName) + "` Set ", paramSql, " Where Id = " + request.Id);
 
                 bool ret = X.ExecQuery(paramSql.ToString(), xPars);
                 return Ok();
@@ -72,8 +72,8 @@ namespace PosServer.Controllers
                     foreach (var tableAndField in request.TranTables.Split(','))
                     {
                         string[] tv = tableAndField.Split(';');
-                        string tableFieldString = tv.Length == 1 ? request.TableName : tv[1];
-                        var obj = X.ExecScalar($"Select Id From `{tv[0]}` Where `{tableFieldString}` =  @Id {request.TranCond} Limit 1", id);
+                        string tableFieldString = SqlName(tv.Length == 1 ? request.TableName : tv[1]);
+                        var obj = X.ExecScalar($"Select Id From `{SqlName(tv[0])}` Where `{tableFieldString}` =  @Id {request.TranCond} Limit 1", id);
                         if (obj != null)
                         {
                             return Ok(JSON.Serialize($"{tv[0]} 테이블의 {tableFieldString} 필드값을 기준으로 다른 테이블에서 사용중입니다.", JilCode.Config));
@@ -86,7 +86,7 @@ namespace PosServer.Controllers
                     Program.BeforeDelete[request.BeforeDelete](X, request.Id);
                 }
 
-                X.ExecQueryDeleteFirst($"Delete From `{request.TableName}` Where Id = @Id {request.Cond} Limit 1", out long lastId, out int xDeleteWho, new MySqlParameter("Id", request.Id));
+                X.ExecQueryDeleteFirst($"Delete From `{SqlName(request.TableName)}` Where Id = @Id {request.Cond} Limit 1", out long lastId, out int xDeleteWho, new MySqlParameter("Id", request.Id));
                 if (request.ExecAfter > 0)
                 {
                     Program.ExecAfter[request.ExecAfter].Invoke(X, request.ExecPars, 0, TWebApi.SqlTranType.Edit, request.Id);
@@ -118,9 +118,9 @@ namespace PosServer.Controllers
 
                 uint newTranId = X.StaticLock.UpgradeableReadLock($"Track_TranById{request.TranType.ToString().PadRight(12, '\0')}{request.StationId.ToString().PadLeft(8, '0')}", (xLock) =>
                 {
-                    string xStationWhere = request.StationField.Length == 0 ? string.Empty : $" And " + request.StationField + " = @StationId";
+                    string xStationWhere = request.StationField.Length == 0 ? string.Empty : $" And " + SqlName(request.StationField) + " = @StationId";
 
-                    var iau = X.ExecScalar($"Select Id From `{request.TranTable}` Where `{request.TranField}` = @TranNo {xStationWhere}", xTranNoPar, xStationPar);
+                    var iau = X.ExecScalar($"Select Id From `{SqlName(request.TranTable)}` Where `{SqlName(request.TranField)}` = @TranNo {xStationWhere}", xTranNoPar, xStationPar);
                     if (iau != null)
                     {
                         return 1u;
@@ -129,10 +129,10 @@ namespace PosServer.Controllers
                     {
                         using (xLock.WriteLock())
                         {
-                            string xPStation = request.StationField.Length == 0 ? string.Empty : ", " + request.StationField;
+                            string xPStation = request.StationField.Length == 0 ? string.Empty : ", " + SqlName(request.StationField);
                             string xPStationValue = request.StationField.Length == 0 ? string.Empty : ", @StationId";
 
-                            X.ExecQueryDeleteFirst(string.Format("Insert Into `" + request.TranTable + "` (TranNo, User{0}) Values (@TranNo, @User{1})", xPStation, xPStationValue), out long lastId, out int affected, xTranNoPar, xStationPar, xUserPar);
+                            X.ExecQueryDeleteFirst(string.Format("Insert Into `" + SqlName(request.TranTable) + "` (TranNo, User{0}) Values (@TranNo, @User{1})", xPStation, xPStationValue), out long lastId, out int affected, xTranNoPar, xStationPar, xUserPar);
 
                             uint tranId = (uint)lastId;
                             return tranId;
@@ -171,7 +171,7 @@ namespace PosServer.Controllers
 
                 uint newTranId = X.StaticLock.UpgradeableReadLock($"Track_TranNo{request.TranType.ToString().PadRight(12, '\0')}{request.StationId.ToString().PadLeft(8, '0')}", (xLock) =>
                 {
-                    string xStationField = request.StationField.Length == 0 ? string.Empty : $" And {request.StationField} = @StationId";
+                    string xStationField = request.StationField.Length == 0 ? string.Empty : $" And {SqlName(request.StationField)} = @StationId";
                     string xSQLQuery = $"Select MaxTranNo From Track_TranNoInfo Where TranType = @TranType And User = @User {xStationField}";
 
                     //쿼리 최하단에 WriteLock 하는 코드 있음
@@ -183,7 +183,7 @@ namespace PosServer.Controllers
                         tranId = Convert.ToUInt32(objTranNo);
                         maxTranNo.Value = tranId;
 
-                        if (X.ExecScalar($"Select Id From `{request.TranTable}` Where TranNo = @TranNo {xStationField}", maxTranNo, xStationPar) == null)
+                        if (X.ExecScalar($"Select Id From `{SqlName(request.TranTable)}` Where TranNo = @TranNo {xStationField}", maxTranNo, xStationPar) == null)
                         {
                             return tranId;
                         }
@@ -193,7 +193,7 @@ namespace PosServer.Controllers
                     {
                         tranId = Convert.ToUInt32(X.ExecScalar("Select Max(MaxTranNo) From Track_TranNoInfo Where TranType = @TranType" + xStationField, xTranTypePar, xStationPar)) + 1;
 
-                        string insertStation = request.StationField.Length == 0 ? string.Empty : $", " + request.StationField;
+                        string insertStation = request.StationField.Length == 0 ? string.Empty : $", " + SqlName(request.StationField);
                         string insertStationValue = request.StationField.Length == 0 ? string.Empty : $", @StationId";
                         maxTranNo.Value = tranId;
                         bool ret = X.ExecQuery($"Insert Into Track_TranNoInfo (TranType, User, MaxTranNo " + insertStation + ")" +
@@ -224,7 +224,7 @@ namespace PosServer.Controllers
                 var request = await TWebUtil.RequestJson<RequestTranExist>(Request);
                 MySqlParameter tranNo = new MySqlParameter("TranNo", MySqlDbType.VarChar) { Value = request.TranNo };
 
-                string strSql = $"Select Id From `{request.TableName}` Where {request.TranField} = @TranNo {request.TranWhere}  Limit 1";
+                string strSql = $"Select Id From `{SqlName(request.TableName)}` Where {SqlName(request.TranField)} = @TranNo {request.TranWhere}  Limit 1";
 
                 var ret = X.ExecScalar(strSql, tranNo);
 

@@ -23,10 +23,10 @@ namespace PosServer.Controllers
                 foreach(string tran in reqex.TranTables.Split(new char[] { ',' }))
                 {
                     string[] temp = tran.Split(new char[] { ' ' });
-                    string alias = temp.Length == 2 ? reqex.Field : temp[2];
-                    string query = "SELECT " + temp[0] + "." + alias + " " +
-                                   "FROM " + temp[0] + " " +
-                                   "WHERE " + reqex.Cond + "=@pId";
+                    string alias = SqlName(temp.Length == 2 ? reqex.Field : temp[2]);
+                    string query = "SELECT " + SqlName(temp[0]) + "." + alias + " " +
+                                   "FROM " + SqlName(temp[0]) + " " +
+                                   "WHERE " + SqlName(reqex.Cond) + "=@pId";
                     if (X.SelectScalar(query, par) != null)
                         return Ok(JSON.Serialize<string>(temp[1], JHelper.Op));
                 }
@@ -62,9 +62,10 @@ namespace PosServer.Controllers
 
         public async Task<IHttpActionResult> queryprogress(string body)
         {
+            RequestQueryProgress req = null;
             try
             {
-                RequestQueryProgress req = await TWebUtil.RequestJson<RequestQueryProgress>(Request);
+                req = await TWebUtil.RequestJson<RequestQueryProgress>(Request);
 
                 string query = req.Sql.Replace("\\n", "\n");
                 MySqlParameter[] pars = req.Pars.ToArray();
@@ -95,6 +96,8 @@ namespace PosServer.Controllers
             }
             catch (Exception e)
             {
+                if (req != null)
+                    Progress.End(req.ProgressId);
                 return TWebUtil.Error(e);
             }
         }
@@ -219,8 +222,8 @@ namespace PosServer.Controllers
 
                 object id = X.SelectScalar(
                     "SELECT Id " +
-                    "FROM " + req.TableName + " " +
-                    "WHERE " + req.Field + "=@pValue", MySqlParameterType.Value("@pValue", req.Value));
+                    "FROM " + SqlName(req.TableName) + " " +
+                    "WHERE " + SqlName(req.Field) + "=@pValue", MySqlParameterType.Value("@pValue", req.Value));
 
                 return TWebUtil.OkJson<uint>(id == null ? 0u : id.Uint());
             }

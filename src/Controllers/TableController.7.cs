@@ -25,7 +25,7 @@ namespace PosServer.Controllers
 			{
 				var requestJson = await TWebUtil.RequestJson<RequestFieldFromId>(Request);
 				var requestObject = requestJson;
-				var sql = "select " + requestObject.Field + " from " + requestObject.TableName + " where id=@ID";
+				var sql = "select " + SqlName(requestObject.Field) + " from " + SqlName(requestObject.TableName) + " where id=@ID";
 				var result = Connection.ExecuteScalar(sql,
 						NewParameter("@ID", MySqlDbType.Int64, requestObject.Id)
 						);
@@ -44,7 +44,7 @@ namespace PosServer.Controllers
 				var requestJson = await TWebUtil.RequestJson<RequestFieldsFromId>(Request);
 				var requestObject = requestJson;
 				var sp = NewParameter("@ID", MySqlDbType.Int64, requestObject.Id);
-				var sql = "select " + requestObject.Fields + " from " + requestObject.TableName + " where id=@ID";
+				var sql = "select " + TQSql.ListToFieldNames(requestObject.Fields) + " from " + SqlName(requestObject.TableName) + " where id=@ID";
 				var result = new string[0];
 				using (var reader = Connection.ExecuteReader(sql, sp))
 				{
@@ -72,7 +72,7 @@ namespace PosServer.Controllers
 			{
 				var requestJson = await TWebUtil.RequestJson<RequestIdCheckExist>(Request);
 				var requestObject = requestJson;
-				var found = Connection.ExecuteScalar("select id from " + requestObject.Table + " where " + requestObject.Cond + " limit 1", new MySqlParameter[0]);
+				var found = Connection.ExecuteScalar("select id from " + SqlName(requestObject.Table) + " where " + requestObject.Cond + " limit 1", new MySqlParameter[0]);
 				return TWebUtil.OkJson(found == null ? 0 : 1);
 			}
 			catch (Exception ex)
@@ -88,7 +88,7 @@ namespace PosServer.Controllers
 				var requestJson = await TWebUtil.RequestJson<RequestIdName>(Request);
 				var requestObject = requestJson;
 				var nameParam = NewParameter("@NAME", MySqlDbType.String, requestObject.Name);
-				var found = Connection.ExecuteScalar("select id from " + requestObject.TableName + " where name=@NAME", nameParam);
+				var found = Connection.ExecuteScalar("select id from " + SqlName(requestObject.TableName) + " where name=@NAME", nameParam);
 				if (found != null)
 				{
 					return this.Ok(JSON.Serialize(Convert.ToUInt32(found), JilOptions));
@@ -99,7 +99,7 @@ namespace PosServer.Controllers
 				if (requestObject.AutoCode)
 				{
 					var code = GetAutoNumber(Connection, requestObject.TableName, requestObject.Name.GetField(), "");
-					Connection.Execute("insert into " + requestObject.TableName + " (code,name,actform) values (@CODE,@NAME,@ACTFORM)",
+					Connection.Execute("insert into " + SqlName(requestObject.TableName) + " (code,name,actform) values (@CODE,@NAME,@ACTFORM)",
 						ref newId, ref outRows,
 						NewParameter("@CODE", MySqlDbType.String, code),
 						nameParam,
@@ -108,7 +108,7 @@ namespace PosServer.Controllers
 				}
 				else
 				{
-					Connection.Execute("insert into " + requestObject.TableName + " (name,actform) values (@NAME,@ACTFORM)",
+					Connection.Execute("insert into " + SqlName(requestObject.TableName) + " (name,actform) values (@NAME,@ACTFORM)",
 						ref newId, ref outRows,
 						nameParam, NewParameter("@ACTFORM", MySqlDbType.UByte, 0));
 				}
@@ -208,6 +208,14 @@ namespace PosServer.Controllers
 												  (TApp.IsDebug ? ": @<" + ex.StackTrace.Replace("\r\n", ": @<") : string.Empty));
 				}
 				return BadRequest(string.Empty);
+			}
+			finally
+			{
+				foreach (var file in provider.FileData)
+				{
+					File.Delete(file.LocalFileName);
+					File.Delete(file.LocalFileName + Path.GetExtension(posted.FileName));
+				}
 			}
 		}
 

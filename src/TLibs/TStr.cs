@@ -52,7 +52,7 @@ namespace TLibs
     {
         public static string ListToFieldNames(string list)
         {
-            return string.Join(",", list.Split(',').Select(f => "`" + f.Trim() + "`"));
+            return string.Join(",", list.Split(',').Select(f => "`" + f.Trim().Replace("`", "``") + "`"));
         }
     }
 

@@ -28,7 +28,7 @@ namespace TWebApi
             string name = Path.GetFileName(fileName ?? string.Empty);
             if (imageId != 0)
             {
-                if (conn.ExecuteScalar("SELECT Id FROM `" + database + "`.`" + imageTable + "` WHERE Id = @Id", TSQL.Parameter("@Id", MySqlDbType.UInt32, imageId)) == null)
+                if (conn.ExecuteScalar("SELECT Id FROM `" + database.Replace("`", "``") + "`.`" + imageTable.Replace("`", "``") + "` WHERE Id = @Id", TSQL.Parameter("@Id", MySqlDbType.UInt32, imageId)) == null)
                     return string.Empty;
                 name = imageId.ToString();
             }
@@ -59,7 +59,7 @@ namespace TWebApi
             string database = data["database"], imageTable = data["imageTable"];
             long id = 0;
             int rows = 0;
-            conn.Execute("INSERT INTO `" + database + "`.`" + imageTable + "` (FileName, Size) VALUES (@FileName, @Size)", ref id, ref rows,
+            conn.Execute("INSERT INTO `" + database.Replace("`", "``") + "`.`" + imageTable.Replace("`", "``") + "` (FileName, Size) VALUES (@FileName, @Size)", ref id, ref rows,
                 TSQL.Parameter("@FileName", MySqlDbType.VarChar, Path.GetFileName(file)),
                 TSQL.Parameter("@Size", MySqlDbType.UInt32, new FileInfo(file).Length));
             string folder = TUploadServer.Folder(data["saveFolder"], database, imageTable);
