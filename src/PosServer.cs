@@ -207,7 +207,7 @@ namespace PosServer {
           if (id == 0) {
             long id0 = 0; int flag = 0;
             // Each built list starts with one separator character, which Substring(1) strips off.
-            conn.Insert(string.Concat(@"
+            conn.Execute(string.Concat(@"
               insert into im_pos_sales (", fields.Substring(1), @")
               values (", values.Substring(1), ")"), ref id0, ref flag, dataArr.ToArray());
             id = (uint)id0;

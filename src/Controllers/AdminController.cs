@@ -36,7 +36,7 @@ namespace PosServer.Controllers {
         public async Task<IHttpActionResult> SaveOptionsAdmin() {
             try {
                 RequestSaveOptionsAdmin body = await TWebUtil.RequestJson<RequestSaveOptionsAdmin>(this);
-                conn.ExecuteSQL("UPDATE useracc " +
+                conn.Execute("UPDATE useracc " +
                     "SET govt = @govt, checkprereq = @checkprereq, expPayRec = @expPayRec " +
                     "WHERE useracc.UserId = @userId;"
                     , new MySqlParameter("@userId", MySqlDbType.UInt16) { Value = body.UserId }
@@ -46,7 +46,7 @@ namespace PosServer.Controllers {
                     );
 
 
-                conn.ExecuteSQL("UPDATE sekolah " +
+                conn.Execute("UPDATE sekolah " +
                     "SET Period = @Period, GrSys = @GrSys, SchedStart = @SchedStart " +
                     ", SchedEnd = @SchedEnd, SchedQtrLong = @SchedQtrLong " +
                     "WHERE sekolah.UserId = @UserId;"
@@ -71,7 +71,7 @@ namespace PosServer.Controllers {
             try {
                 var body = await TWebUtil.RequestJson<RequestSaveOptionsInst>(this);
 
-                conn.ExecuteSQL("UPDATE sekolah " +
+                conn.Execute("UPDATE sekolah " +
                     "SET Period = @Period, GrSys = @GrSys " +
                     "WHERE sekolah.UserId = @UserId;"
                     , new MySqlParameter("@UserId", MySqlDbType.UInt16) { Value = body.UserId }

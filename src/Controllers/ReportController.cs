@@ -18,7 +18,7 @@ namespace PosServer.Controllers {
             try {
                 await ServerAuth.Required();
                 Dictionary<ushort, string> SD = new Dictionary<ushort, string>();
-                using (MySqlDataReader reader = DB.RowReaderBySql(Constants.SQL_ITEMNAMES)) {
+                using (MySqlDataReader reader = DB.ExecuteReader(Constants.SQL_ITEMNAMES)) {
                     while (reader.Read()) {
                         // A duplicate item code makes Add throw, which returns 500.
                         SD.Add(reader.GetUInt16(ItemForm.CODE), reader.GetString(ItemForm.NAM));
@@ -40,7 +40,7 @@ namespace PosServer.Controllers {
                 await ServerAuth.Required();
                 // With no shops the reply is an empty array.
                 CodeBranch[] arCBs = new CodeBranch[0];
-                using (MySqlDataReader reader = DB.RowReaderBySql(Constants.SQL_SHOPS)) {
+                using (MySqlDataReader reader = DB.ExecuteReader(Constants.SQL_SHOPS)) {
                     if (reader.Read()) {
                         byte BR = reader.GetByte(ShopForm.BR);
                         // The array is sized from the first row's branch, so rows must come
@@ -84,7 +84,7 @@ namespace PosServer.Controllers {
                 UString.Concat(ref SZ_WHERE, $"{ItemRateForm.BR}=@{Constants.PAR_BRANCH}", (RIR.Branch > Constants.FORALL_BRANCHES), false);
                 // The end date bound is always applied.
                 UString.Concat(ref SZ_WHERE, $"{ItemRateForm.EFF}<=@{Constants.PAR_END}", true, true);
-                using (MySqlDataReader reader = DB.RowReaderBySql(string.Concat(Constants.SQL_ITEMRATES, SZ_WHERE, Constants.SQL_PROMORATES), BR, END)) {
+                using (MySqlDataReader reader = DB.ExecuteReader(string.Concat(Constants.SQL_ITEMRATES, SZ_WHERE, Constants.SQL_PROMORATES), BR, END)) {
                     byte BR0 = 0;
                     int EFF0 = 0;
                     ushort COD0 = 0;

@@ -66,7 +66,7 @@ namespace PosServer.Controllers
         private void Books()
         {
             _Books.Clear();
-            using (var r = cnn.Reader(BQ.BACKOFFICE.A213))
+            using (var r = cnn.ExecuteReader(BQ.BACKOFFICE.A213))
                 while (r.Read())
                     _Books.Add(r.GetUInt16(C.BOOK_ID), new BookInfo
                     {
@@ -81,7 +81,7 @@ namespace PosServer.Controllers
             filter = filter.Append(C.STATION_BIND, _Station > 0);
             filter = filter.Append(C.LEDGER_EXPORT, _pExportedOnly.Value.Equals(true), _pExportedOnly.Value.Equals(false));
 
-            using (var r = cnn.Reader(BQ.BACKOFFICE.A215.Format(filter), _pStation, _pStart, _pExportedOnly))
+            using (var r = cnn.ExecuteReader(BQ.BACKOFFICE.A215.Format(filter), _pStation, _pStart, _pExportedOnly))
                 while (r.Read())
                 {
                     ushort bookId = r.GetUInt16(C.BOOK_ID);
@@ -113,7 +113,7 @@ namespace PosServer.Controllers
             filter = filter.Append(C.STATION_BIND, _Station > 0);
             filter = filter.Append(BQ.BACKOFFICE.A218.Format(subq), _pExportedOnly.Value.Equals(true), _pExportedOnly.Value.Equals(false));
 
-            using (var r = cnn.Reader(BQ.BACKOFFICE.A219.Format(filter), _pStation, _pEnd, _pBegin, _pExportedOnly))
+            using (var r = cnn.ExecuteReader(BQ.BACKOFFICE.A219.Format(filter), _pStation, _pEnd, _pBegin, _pExportedOnly))
                 while (r.Read())
                 {
                     ushort bookId = r.GetUInt16(C.BOOK_ID);

@@ -33,7 +33,7 @@ namespace PosServer.Controllers
 			{
 				arq = await Request.RequestJson<RequestRetrieveFile>();
 
-				string filename = TUploadServer.FilePath(UC, arq.SaveFolder, arq.Database, arq.ImageTable, 
+				string filename = TUploadServer.FilePath(Connection, arq.SaveFolder, arq.Database, arq.ImageTable, 
 					arq.ImageId, arq.FileName);
 
 				return Ok<string>(Convert.ToBase64String(File.ReadAllBytes(filename)).JsonSerialize());
@@ -55,7 +55,7 @@ namespace PosServer.Controllers
 			{
 				arq = JSON.Deserialize<RequestRetrieveFile>(body);
 
-				filename = TUploadServer.FilePath(UC, arq.SaveFolder, arq.Database, arq.ImageTable, arq.ImageId, arq.FileName);
+				filename = TUploadServer.FilePath(Connection, arq.SaveFolder, arq.Database, arq.ImageTable, arq.ImageId, arq.FileName);
 				if (filename.Length == 0)
 					return Ok<object>(null);
 
@@ -118,7 +118,7 @@ namespace PosServer.Controllers
 				foreach (uint id in rmv.IdArr)
 				{
 					parameters[0].Value = id;
-					UC.Execute(sql, parameters);
+					Connection.Execute(sql, parameters);
 				}
 
 				return Ok<object>(null);
@@ -158,7 +158,7 @@ namespace PosServer.Controllers
 					parameters[0].Value = rec.Id;
 					parameters[1].Value = (rec.Checked == 0 ? 0 : timeStamp);
 
-					UC.Execute(sql, parameters);
+					Connection.Execute(sql, parameters);
 				}
 
 				return Ok<string>((rmt.Items.Length + " items").JsonSerialize());
@@ -181,7 +181,7 @@ namespace PosServer.Controllers
 				if (rcs.Parent == 0)
 					return Ok<string>(0.JsonSerialize());
 
-				count = UC.ExecuteScalar($"select count(*) from {SqlName(rcs.TableName)} where Parent = @Parent", 
+				count = Connection.ExecuteScalar($"select count(*) from {SqlName(rcs.TableName)} where Parent = @Parent", 
 					"@Parent".P(MySqlDbType.UInt32, rcs.Parent));
 
 				return Ok<string>(count.ToInt().JsonSerialize());
@@ -218,7 +218,7 @@ namespace PosServer.Controllers
 				Names = "@Names".P(MySqlDbType.String, string.Empty);
 				TI = "@TimeStamp".P(MySqlDbType.UInt64, 0);
 
-				UC.Execute("delete from signatories where UserId = @UserId && UserType = @UserType && ActForm = @ActForm", UserId, UserType, ActForm);
+				Connection.Execute("delete from signatories where UserId = @UserId && UserType = @UserType && ActForm = @ActForm", UserId, UserType, ActForm);
                 ar = rss.Data;
 
 
@@ -230,7 +230,7 @@ namespace PosServer.Controllers
                     Names.Value = ar[e][2];
                     TI.Value = ar[e][3].ul();
 
-                    UC.Execute("insert into signatories (UserId, UserType, ActForm, CanSign, Category, Title, Names, TimeStamp) values (@UserId, @UserType, @ActForm, @CanSign, @Category, @Title, @Names, @TimeStamp)", UserId, UserType, ActForm, CanSign, Category, Title, Names, TI);
+                    Connection.Execute("insert into signatories (UserId, UserType, ActForm, CanSign, Category, Title, Names, TimeStamp) values (@UserId, @UserType, @ActForm, @CanSign, @Category, @Title, @Names, @TimeStamp)", UserId, UserType, ActForm, CanSign, Category, Title, Names, TI);
                 }
 
 				return Ok<object>(null);
@@ -260,7 +260,7 @@ namespace PosServer.Controllers
 				UserType = "@UserType".P(MySqlDbType.Int32, rgs.UserType);
 				ActForm = "@ActForm".P(MySqlDbType.Int32, rgs.ActForm);
 
-				list = UC.SelectList<NoNamePosition>("select Category, Title, Names from signatories where UserId = @UserId && UserType = @UserType && ActForm = @ActForm", UserId, UserType, ActForm);
+				list = Connection.SelectList<NoNamePosition>("select Category, Title, Names from signatories where UserId = @UserId && UserType = @UserType && ActForm = @ActForm", UserId, UserType, ActForm);
 
 				return Ok<string>(list.JsonSerialize());
 			}

@@ -13,13 +13,6 @@ namespace PosServer.Controllers
 {
     public partial class TableController
     {
-        // The one database of the app, under the names that the parts use.
-        static TConnection Conn => _mcon;
-        static TConnection _BConn => _mcon;
-        static TConnection X => _mcon;
-        static TConnection Connection => _mcon;
-        static TConnection UC => _mcon;
-
         static Options _Opt => JHelper.Op;
         static Options JilOptions => JHelper.Op;
 

@@ -27,7 +27,7 @@ namespace PosServer.Controllers
                     string query = "SELECT " + SqlName(temp[0]) + "." + alias + " " +
                                    "FROM " + SqlName(temp[0]) + " " +
                                    "WHERE " + SqlName(reqex.Cond) + "=@pId";
-                    if (X.SelectScalar(query, par) != null)
+                    if (Connection.ExecuteScalar(query, par) != null)
                         return Ok(JSON.Serialize<string>(temp[1], JHelper.Op));
                 }
 
@@ -49,7 +49,7 @@ namespace PosServer.Controllers
                 MySqlParameter[] pars = req.Pars.ToArray();
 
                 List<string[]> result = new List<string[]>();
-                using (MySqlDataReader reader = X.SelectQuery(query, pars))
+                using (MySqlDataReader reader = Connection.ExecuteReader(query, pars))
                     reader.Send(result);
 
                 return TWebUtil.OkJson<List<string[]>>(result);
@@ -72,7 +72,7 @@ namespace PosServer.Controllers
 
                 Progress.Set(req.ProgressId, 0, (uint)req.ProgressMaxValue);
                 List<string[]> result;
-                using (MySqlDataReader reader = X.SelectQuery(query, pars))
+                using (MySqlDataReader reader = Connection.ExecuteReader(query, pars))
                 {
                     int fcount = reader.FieldCount;
                     result = new List<string[]>();
@@ -115,7 +115,7 @@ namespace PosServer.Controllers
                 List<List<string[]>> result = new List<List<string[]>>();
                 foreach (string q in queries)
                 {
-                    using (MySqlDataReader reader = X.SelectQuery(q, pars))
+                    using (MySqlDataReader reader = Connection.ExecuteReader(q, pars))
                     {
                         int fcount = reader.FieldCount;
                         List<string[]> curresult = new List<string[]>();
@@ -149,7 +149,7 @@ namespace PosServer.Controllers
                 MySqlParameter[] pars = req.Pars.ToArray();
 
                 string[] result;
-                using (MySqlDataReader reader = X.SelectQuery(query, pars))
+                using (MySqlDataReader reader = Connection.ExecuteReader(query, pars))
                 {
                     int fcount = reader.FieldCount;
                     if (reader.Read())
@@ -182,7 +182,7 @@ namespace PosServer.Controllers
                 MySqlParameter[] pars = req.Pars.ToArray();
 
                 List<string> result = new List<string>();
-                using (MySqlDataReader reader = X.SelectQuery(query, pars))
+                using (MySqlDataReader reader = Connection.ExecuteReader(query, pars))
                 {
                     while (reader.Read())
                         result.AddNotNEmpty(reader[0].Str());
@@ -205,7 +205,7 @@ namespace PosServer.Controllers
                 string query = req.Sql.Replace("\\n", "\n");
                 MySqlParameter[] pars = req.Pars.ToArray();
 
-                object result = X.SelectScalar(query, pars);
+                object result = Connection.ExecuteScalar(query, pars);
                 return result == null ? Ok<object>(null) : Ok<string>(JSON.Serialize<string>(result.Str(), JHelper.Op));
             }
             catch (Exception e)
@@ -220,7 +220,7 @@ namespace PosServer.Controllers
             {
                 RequestIdFromField req = await TWebUtil.RequestJson<RequestIdFromField>(Request);
 
-                object id = X.SelectScalar(
+                object id = Connection.ExecuteScalar(
                     "SELECT Id " +
                     "FROM " + SqlName(req.TableName) + " " +
                     "WHERE " + SqlName(req.Field) + "=@pValue", MySqlParameterType.Value("@pValue", req.Value));

@@ -52,7 +52,7 @@ namespace PosServer.Controllers
                     Array.Copy(T.Pars.ToArray(), Pars, T.Pars.Length);
                     Pars[T.Pars.Length] = DBConn.Par("Code", T.Code);
                 }
-                using(MySqlDataReader DR = DBConn.Query(_BConn, Sql, Pars))
+                using(MySqlDataReader DR = DBConn.Query(Connection, Sql, Pars))
                 {
                     if(DR.Read())
                     {
@@ -109,7 +109,7 @@ namespace PosServer.Controllers
                     Pars[T.Pars.Length] = DBConn.Par("?Val", Val);
                 }
                 List<string[]> Res = new List<string[]>();
-                using(MySqlDataReader DR = DBConn.Query(_BConn, Sql+(T.IsWhere == 0 ? " WHERE "+SqlName(T.Field)+" LIKE ?Val"+T.Cond : T.Cond+" AND "+SqlName(T.Field)+" LIKE ?Val")+" ORDER BY "+SqlName(T.Field)+" LIMIT 100", Pars))
+                using(MySqlDataReader DR = DBConn.Query(Connection, Sql+(T.IsWhere == 0 ? " WHERE "+SqlName(T.Field)+" LIKE ?Val"+T.Cond : T.Cond+" AND "+SqlName(T.Field)+" LIKE ?Val")+" ORDER BY "+SqlName(T.Field)+" LIMIT 100", Pars))
                     DBConn.OutList(DR, Res);
                 return TWebUtil.OkJson(Res);
             }
@@ -126,7 +126,7 @@ namespace PosServer.Controllers
 
                 long LastId = 0;
                 int RowCount = 0;
-                DBConn.NonQuery(_BConn, $"{"UPDATE "}{SqlName(T.TableName)}{" SET "}{SqlName(T.PpField)}{" = ?NewPp WHERE Id = ?Id AND "}{SqlName(T.PpField)}{" = ?OldPp"}", ref LastId, ref RowCount,
+                DBConn.NonQuery(Connection, $"{"UPDATE "}{SqlName(T.TableName)}{" SET "}{SqlName(T.PpField)}{" = ?NewPp WHERE Id = ?Id AND "}{SqlName(T.PpField)}{" = ?OldPp"}", ref LastId, ref RowCount,
                     DBConn.Par("Id", MySqlDbType.Int64, T.UserId), 
                     DBConn.Par("?OldPp", MySqlDbType.String, T.OldPp.Sha256()), 
                     DBConn.Par("?NewPp", MySqlDbType.String, T.NewPp.Sha256()));
@@ -159,7 +159,7 @@ namespace PosServer.Controllers
                         string Value = T.Pars[J].Value;
                         if(!TWebUtil.ParamEmpty[DataType](Value))
                         {
-                            if(DBConn.GetCode(_BConn, $"{"SELECT Code FROM "}{SqlName(T.TableName)}{" WHERE "}{SqlName(T.Pars[J].Name)}{" = ?Uniq"}{T.UniqCond}", 
+                            if(DBConn.GetCode(Connection, $"{"SELECT Code FROM "}{SqlName(T.TableName)}{" WHERE "}{SqlName(T.Pars[J].Name)}{" = ?Uniq"}{T.UniqCond}", 
                                 DBConn.Par("?Uniq", TWebUtil.SqlDataTypes[DataType], TWebUtil.ParamValue[DataType](Value))) != null)
                                 return BadJson($"{"빠른갱신> 값이 겹치므로 고유값 설정에 실패했습니다 : "}{(T.Pars[J].Name.IsNumeric() ? "F"+T.Pars[J].Name:T.Pars[J].Name)}{Value}");
                         }
@@ -178,12 +178,12 @@ namespace PosServer.Controllers
                 Txt.Append(")");
                 long LastId = 0;
                 int RowCount = 0;
-                DBConn.NonQuery(_BConn, Txt.ToString(), ref LastId, ref RowCount, _Pars);
+                DBConn.NonQuery(Connection, Txt.ToString(), ref LastId, ref RowCount, _Pars);
 
                 if(T.ExecAfter != 0)
-                    Program.ExecAfter[(int)T.ExecAfter](_BConn, T.Pars, T.ExecPar, SqlTranType.NEW, (uint)LastId);
+                    Program.ExecAfter[(int)T.ExecAfter](Connection, T.Pars, T.ExecPar, SqlTranType.NEW, (uint)LastId);
 
-                TLib.UserAct(_BConn, T.UserId, T.UserType, T.ActForm, (byte)UserActType.NEW, $"{"#"}{LastId}{T.ActInfo}");
+                TLib.UserAct(Connection, T.UserId, T.UserType, T.ActForm, (byte)UserActType.NEW, $"{"#"}{LastId}{T.ActInfo}");
                 return Ok(JSON.Serialize(LastId, _Opt));
             }
             catch (Exception ex)
@@ -210,7 +210,7 @@ namespace PosServer.Controllers
                         string Value = T.Pars[J].Value;
                         if(!TWebUtil.ParamEmpty[DataType](Value))
                         {
-                            if(DBConn.GetCode(_BConn, $"{"SELECT Code FROM "}{SqlName(T.TableName)}{" WHERE "}{SqlName(T.Pars[J].Name)}{" = ?Uniq AND Id!=?Id"}{T.UniqCond}", 
+                            if(DBConn.GetCode(Connection, $"{"SELECT Code FROM "}{SqlName(T.TableName)}{" WHERE "}{SqlName(T.Pars[J].Name)}{" = ?Uniq AND Id!=?Id"}{T.UniqCond}", 
                                 DBConn.Par("?Uniq", TWebUtil.SqlDataTypes[DataType], TWebUtil.ParamValue[DataType](Value)),
                                 DBConn.Par("Id", MySqlDbType.Int32, T.Id)) != null)
                                 return BadJson($"{"빠른갱신> 값이 겹치므로 고유값 설정에 실패했습니다 : "}{(T.Pars[J].Name.IsNumeric() ? "F"+T.Pars[J].Name:T.Pars[J].Name)}{Value}");
@@ -234,12 +234,12 @@ namespace PosServer.Controllers
                 
                 long LastId = 0;
                 int RowCount = 0;
-                DBConn.NonQuery(_BConn, Txt.ToString(), ref LastId, ref RowCount, _Pars);
+                DBConn.NonQuery(Connection, Txt.ToString(), ref LastId, ref RowCount, _Pars);
 
                 if(T.ExecAfter != 0)
-                    Program.ExecAfter[(int)T.ExecAfter](_BConn, T.Pars, T.ExecPar, SqlTranType.CHANGE, T.Id);
+                    Program.ExecAfter[(int)T.ExecAfter](Connection, T.Pars, T.ExecPar, SqlTranType.CHANGE, T.Id);
 
-                TLib.UserAct(_BConn, T.UserId, T.UserType, T.ActForm, (byte)UserActType.UPDATE, $"{"#"}{T.Id}{T.ActInfo}");
+                TLib.UserAct(Connection, T.UserId, T.UserType, T.ActForm, (byte)UserActType.UPDATE, $"{"#"}{T.Id}{T.ActInfo}");
                 return Ok(JSON.Serialize(RowCount, _Opt));
             }
             catch (Exception ex)

@@ -219,7 +219,7 @@ namespace PosServer.Controllers
             {
                 await Task.CompletedTask;
 
-                using (MySqlDataReader r = Conn.Query("SELECT Id, Name, Description, AccNo, BrNo FROM " + TApp.Database + "." + Program.dbAccounts + " WHERE IsActive = 1", new MySqlParameter[] { }))
+                using (MySqlDataReader r = Connection.Query("SELECT Id, Name, Description, AccNo, BrNo FROM " + TApp.Database + "." + Program.dbAccounts + " WHERE IsActive = 1", new MySqlParameter[] { }))
                     if (r.HasRows) return Ok(new string[] {
                         TStr.SpaceNot(r.RString(1).TrimEnd('\0')), TStr.SpaceNot(r.RString(2).TrimEnd('\0')), TApp.Database
                     });
@@ -239,7 +239,7 @@ namespace PosServer.Controllers
                 s = TStr.N(s.Replace("database", TApp.Database).Replace("fixed", "1"),
                     " AND ", SqlName(rb.PpField), " = ?pp AND ", rb.Cond);
 
-                using (MySqlDataReader r = Conn.Query(s, new MySqlParameter[] { 
+                using (MySqlDataReader r = Connection.Query(s, new MySqlParameter[] { 
                     TParam.B4("code", rb.Cc), TParam.B16("pp", rb.Pp.To16B()) }))
                     if (r.HasRows)
                     {
@@ -319,7 +319,7 @@ namespace PosServer.Controllers
                     ps[rb.Pars.Length] = new MySqlParameter("id", rb.Id);
                 }
 
-                using (MySqlDataReader r = Conn.Query(s, ps))
+                using (MySqlDataReader r = Connection.Query(s, ps))
                 {
                     if (r.HasRows)
                     {
@@ -369,7 +369,7 @@ namespace PosServer.Controllers
                     ps[rb.Pars.Length] = new MySqlParameter("code", rb.Code);
                 }
                 
-                using (MySqlDataReader r = Conn.Query(s, ps))
+                using (MySqlDataReader r = Connection.Query(s, ps))
                 {
                     if (r.HasRows)
                     {
@@ -411,7 +411,7 @@ namespace PosServer.Controllers
                     ps[rb.Pars.Length] = TParam.B("id", rb.I);
                 }
 
-                using (MySqlDataReader r = Conn.Query(s, ps))
+                using (MySqlDataReader r = Connection.Query(s, ps))
                 {
                     if (r.HasRows)
                     {

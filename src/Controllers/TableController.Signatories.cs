@@ -46,7 +46,7 @@ namespace PosServer.Controllers
                 var list = new List<NoNamePosition>();
                 // The using block disposes the reader even if Read or a column read throws. Any
                 // such exception goes to the catch and is returned through Error.
-                using (var r = X.DataReader($"PostGetSignatories", p1, p2, p3))
+                using (var r = Connection.ExecuteReader("PostGetSignatories", p1, p2, p3))
                     while (r.Read())
                         list.Add(new NoNamePosition()
                         {

@@ -27,12 +27,12 @@ namespace PosServer.Controllers
                 MySqlParameter xPar = new MySqlParameter("_xPar", TWebUtil.SqlDataTypes[sType]) { Value = TWebUtil.ParamValue[sType](request.Par.Value) };
 
                 string strSql = $"Update `{SqlName(request.TableName)}` Set `{SqlName(request.Par.Name)}` = @_xPar Where Id = {request.Id}";
-                X.ExecQuery(strSql, xPar);
+                Connection.Execute(strSql, xPar);
                 return Ok();
             }
             catch (Exception ex)
             {
-                return X.InternalException(ex);
+                return Error(ex);
             }
         }
 
@@ -47,12 +47,12 @@ namespace PosServer.Controllers
                 TWebUtil.ConvertParToSqlPar(request.Pars, 0, request.Pars.Length, out var xPars, out var paramSql);
                 SQLExt.AppendText("Update `" + SqlName(request.TableName) + "` Set ", paramSql, " Where Id = " + request.Id);
 
-                bool ret = X.ExecQuery(paramSql.ToString(), xPars);
+                Connection.Execute(paramSql.ToString(), xPars);
                 return Ok();
             }
             catch (Exception ex)
             {
-                return X.InternalException(ex);
+                return Error(ex);
             }
         }
 
@@ -73,7 +73,7 @@ namespace PosServer.Controllers
                     {
                         string[] tv = tableAndField.Split(';');
                         string tableFieldString = SqlName(tv.Length == 1 ? request.TableName : tv[1]);
-                        var obj = X.ExecScalar($"Select Id From `{SqlName(tv[0])}` Where `{tableFieldString}` =  @Id {request.TranCond} Limit 1", id);
+                        var obj = Connection.ExecuteScalar($"Select Id From `{SqlName(tv[0])}` Where `{tableFieldString}` =  @Id {request.TranCond} Limit 1", id);
                         if (obj != null)
                         {
                             return Ok(JSON.Serialize($"{tv[0]} 테이블의 {tableFieldString} 필드값을 기준으로 다른 테이블에서 사용중입니다.", JilCode.Config));
@@ -83,22 +83,22 @@ namespace PosServer.Controllers
 
                 if (request.BeforeDelete > 0)
                 {
-                    Program.BeforeDelete[request.BeforeDelete](X, request.Id);
+                    Program.BeforeDelete[request.BeforeDelete](Connection, request.Id);
                 }
 
-                X.ExecQueryDeleteFirst($"Delete From `{SqlName(request.TableName)}` Where Id = @Id {request.Cond} Limit 1", out long lastId, out int xDeleteWho, new MySqlParameter("Id", request.Id));
+                Connection.ExecQueryDeleteFirst($"Delete From `{SqlName(request.TableName)}` Where Id = @Id {request.Cond} Limit 1", out long lastId, out int xDeleteWho, new MySqlParameter("Id", request.Id));
                 if (request.ExecAfter > 0)
                 {
-                    Program.ExecAfter[request.ExecAfter].Invoke(X, request.ExecPars, 0, TWebApi.SqlTranType.Edit, request.Id);
+                    Program.ExecAfter[request.ExecAfter].Invoke(Connection, request.ExecPars, 0, SqlTranType.Edit, request.Id);
                 }
 
-                X.StackTranBackUp(request.UserId, request.UserType, request.ActForm, (byte)Table_Action.Del, $"Id = {request.Id} " + request.ActInfo);
+                TLib.UserAct(Connection, request.UserId, request.UserType, request.ActForm, (byte)Table_Action.Del, $"Id = {request.Id} " + request.ActInfo);
 
                 return Ok(JSON.Serialize(xDeleteWho, JilCode.Config));
             }
             catch (Exception ex)
             {
-                return X.InternalException(ex);
+                return Error(ex);
             }
         }
 
@@ -116,11 +116,11 @@ namespace PosServer.Controllers
                 MySqlParameter xTranNoPar = new MySqlParameter("TranNo", MySqlDbType.VarChar) { Value = request.TranNo };
 
 
-                uint newTranId = X.StaticLock.UpgradeableReadLock($"Track_TranById{request.TranType.ToString().PadRight(12, '\0')}{request.StationId.ToString().PadLeft(8, '0')}", (xLock) =>
+                uint newTranId = Connection.StaticLock.UpgradeableReadLock($"Track_TranById{request.TranType.ToString().PadRight(12, '\0')}{request.StationId.ToString().PadLeft(8, '0')}", (xLock) =>
                 {
                     string xStationWhere = request.StationField.Length == 0 ? string.Empty : $" And " + SqlName(request.StationField) + " = @StationId";
 
-                    var iau = X.ExecScalar($"Select Id From `{SqlName(request.TranTable)}` Where `{SqlName(request.TranField)}` = @TranNo {xStationWhere}", xTranNoPar, xStationPar);
+                    var iau = Connection.ExecuteScalar($"Select Id From `{SqlName(request.TranTable)}` Where `{SqlName(request.TranField)}` = @TranNo {xStationWhere}", xTranNoPar, xStationPar);
                     if (iau != null)
                     {
                         return 1u;
@@ -132,7 +132,7 @@ namespace PosServer.Controllers
                             string xPStation = request.StationField.Length == 0 ? string.Empty : ", " + SqlName(request.StationField);
                             string xPStationValue = request.StationField.Length == 0 ? string.Empty : ", @StationId";
 
-                            X.ExecQueryDeleteFirst(string.Format("Insert Into `" + SqlName(request.TranTable) + "` (TranNo, User{0}) Values (@TranNo, @User{1})", xPStation, xPStationValue), out long lastId, out int affected, xTranNoPar, xStationPar, xUserPar);
+                            Connection.ExecQueryDeleteFirst(string.Format("Insert Into `" + SqlName(request.TranTable) + "` (TranNo, User{0}) Values (@TranNo, @User{1})", xPStation, xPStationValue), out long lastId, out int affected, xTranNoPar, xStationPar, xUserPar);
 
                             uint tranId = (uint)lastId;
                             return tranId;
@@ -151,7 +151,7 @@ namespace PosServer.Controllers
             }
             catch (Exception ex)
             {
-                return X.InternalException(ex);
+                return Error(ex);
             }
         }
 
@@ -169,13 +169,13 @@ namespace PosServer.Controllers
                 MySqlParameter xUserPar = new MySqlParameter("User", MySqlDbType.VarChar) { Value = request.User };
                 MySqlParameter maxTranNo = new MySqlParameter("TranNo", MySqlDbType.Int32) { Value = 0 };
 
-                uint newTranId = X.StaticLock.UpgradeableReadLock($"Track_TranNo{request.TranType.ToString().PadRight(12, '\0')}{request.StationId.ToString().PadLeft(8, '0')}", (xLock) =>
+                uint newTranId = Connection.StaticLock.UpgradeableReadLock($"Track_TranNo{request.TranType.ToString().PadRight(12, '\0')}{request.StationId.ToString().PadLeft(8, '0')}", (xLock) =>
                 {
                     string xStationField = request.StationField.Length == 0 ? string.Empty : $" And {SqlName(request.StationField)} = @StationId";
                     string xSQLQuery = $"Select MaxTranNo From Track_TranNoInfo Where TranType = @TranType And User = @User {xStationField}";
 
                     //쿼리 최하단에 WriteLock 하는 코드 있음
-                    object objTranNo = X.ExecScalar(xSQLQuery, xTranTypePar, xStationPar, xUserPar);
+                    object objTranNo = Connection.ExecuteScalar(xSQLQuery, xTranTypePar, xStationPar, xUserPar);
 
                     uint tranId;
                     if (objTranNo != null)
@@ -183,7 +183,7 @@ namespace PosServer.Controllers
                         tranId = Convert.ToUInt32(objTranNo);
                         maxTranNo.Value = tranId;
 
-                        if (X.ExecScalar($"Select Id From `{SqlName(request.TranTable)}` Where TranNo = @TranNo {xStationField}", maxTranNo, xStationPar) == null)
+                        if (Connection.ExecuteScalar($"Select Id From `{SqlName(request.TranTable)}` Where TranNo = @TranNo {xStationField}", maxTranNo, xStationPar) == null)
                         {
                             return tranId;
                         }
@@ -191,12 +191,12 @@ namespace PosServer.Controllers
 
                     using (xLock.WriteLock())
                     {
-                        tranId = Convert.ToUInt32(X.ExecScalar("Select Max(MaxTranNo) From Track_TranNoInfo Where TranType = @TranType" + xStationField, xTranTypePar, xStationPar)) + 1;
+                        tranId = Convert.ToUInt32(Connection.ExecuteScalar("Select Max(MaxTranNo) From Track_TranNoInfo Where TranType = @TranType" + xStationField, xTranTypePar, xStationPar)) + 1;
 
                         string insertStation = request.StationField.Length == 0 ? string.Empty : $", " + SqlName(request.StationField);
                         string insertStationValue = request.StationField.Length == 0 ? string.Empty : $", @StationId";
                         maxTranNo.Value = tranId;
-                        bool ret = X.ExecQuery($"Insert Into Track_TranNoInfo (TranType, User, MaxTranNo " + insertStation + ")" +
+                        Connection.Execute($"Insert Into Track_TranNoInfo (TranType, User, MaxTranNo " + insertStation + ")" +
                             $" Values(@TranType, @User, @TranNo {insertStationValue})" +
                             $" On Duplicate Key Update MaxTranNo = @TranNo", xTranTypePar, xStationPar, xUserPar, maxTranNo);
 
@@ -210,7 +210,7 @@ namespace PosServer.Controllers
             }
             catch (Exception ex)
             {
-                return X.InternalException(ex);
+                return Error(ex);
             }
         }
 
@@ -226,13 +226,13 @@ namespace PosServer.Controllers
 
                 string strSql = $"Select Id From `{SqlName(request.TableName)}` Where {SqlName(request.TranField)} = @TranNo {request.TranWhere}  Limit 1";
 
-                var ret = X.ExecScalar(strSql, tranNo);
+                var ret = Connection.ExecuteScalar(strSql, tranNo);
 
                 return Ok(JSON.Serialize(ret == null ? false : true, JilCode.Config));
             }
             catch (Exception ex)
             {
-                return X.InternalException(ex);
+                return Error(ex);
             }
         }
 

@@ -256,7 +256,7 @@ namespace PosServer.Controllers
 
         [Route("newcode"), HttpPost]
         public async System.Threading.Tasks.Task<IHttpActionResult> NewCode() => await NewCodeMicro(await ReadRequest<string>(Request));
-        static readonly TConnection _mcon = App.MCon();
+        static readonly TConnection Connection = App.MCon();
         static System.Collections.Concurrent.ConcurrentDictionary<int, string> _dbconns = App.DBConns();
     }
 }

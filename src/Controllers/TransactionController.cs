@@ -24,11 +24,11 @@ namespace PosServer.Controllers
                 var ps0 = TSQL.Parameter("@stock_in", MySqlDbType.UInt32, req.StockIn);
                 var ps1 = TSQL.Parameter("@stock_out", MySqlDbType.UInt32, req.StockOut);
 
-                _ = Conn.ExQuery(""
+                _ = Conn.Execute(""
                     + "update nub.transaction_head set "
                     + "stock_in = stock_out, status = 3 where status = 2 and stock_in = @stock_in limit 1", ps0);
 
-                _ = Conn.ExQuery(""
+                _ = Conn.Execute(""
                     + "update nub.transaction_head set stock_in = @stock_out where stock_in = @stock_in limit 1", ps0, ps1);
 
                 return Ok<object>
@@ -58,7 +58,7 @@ namespace PosServer.Controllers
                 var ps1 = TSQL.Parameter("@course", MySqlDbType.UInt16, request.Course);
                 var ps2 = TSQL.Parameter("@now", MySqlDbType.Datetime, DateTime.Now);
 
-                using var acReader = Conn.ExReader(""
+                using var acReader = Conn.ExecuteReader(""
                     + "select "
                     + "id, "
                     + "student, "
@@ -99,7 +99,7 @@ namespace PosServer.Controllers
 
                 var ps0 = TSQL.Parameter("@id", MySqlDbType.UInt32, request.Sub);
 
-                using var dtReader = Conn.ExReader(""
+                using var dtReader = Conn.ExecuteReader(""
                     + "select "
                     + "period, "
                     + "(select ep.description from nub.enrollment_period ep where ep.id = transaction_head.period) as description, "

@@ -130,34 +130,12 @@ namespace TLibs
             return list;
         }
 
-        public bool ExecQuery(string sql, params MySqlParameter[] ps) => Execute(sql, ps);
-
-        public bool ExQuery(string sql, params MySqlParameter[] ps) => Execute(sql, ps);
-
-        public bool ExecuteSQL(string sql, params MySqlParameter[] ps) => Execute(sql, ps);
-
-        public bool Insert(string sql, ref long lastId, ref int rows, params MySqlParameter[] ps) => Execute(sql, ref lastId, ref rows, ps);
-
         public bool ExecQueryDeleteFirst(string sql, out long lastId, out int rows, params MySqlParameter[] ps)
         {
             lastId = 0;
             rows = 0;
             return Execute(sql, ref lastId, ref rows, ps);
         }
-
-        public object ExecScalar(string sql, params MySqlParameter[] ps) => ExecuteScalar(sql, ps);
-
-        public object SelectScalar(string sql, params MySqlParameter[] ps) => ExecuteScalar(sql, ps);
-
-        public MySqlDataReader SelectQuery(string sql, params MySqlParameter[] ps) => ExecuteReader(sql, ps);
-
-        public MySqlDataReader DataReader(string sql, params MySqlParameter[] ps) => ExecuteReader(sql, ps);
-
-        public MySqlDataReader ExReader(string sql, params MySqlParameter[] ps) => ExecuteReader(sql, ps);
-
-        public MySqlDataReader RowReaderBySql(string sql, params MySqlParameter[] ps) => ExecuteReader(sql, ps);
-
-        public MySqlDataReader Reader(string sql, params MySqlParameter[] ps) => ExecuteReader(sql, ps);
 
         /// <summary>
         /// A parameter for a report's filter: a whole number is taken as Unix seconds for a date,
@@ -169,10 +147,6 @@ namespace TLibs
             else if (type == MySqlDbType.Bit) value = Convert.ToBoolean(value);
             return TSQL.Parameter(name, type, value);
         }
-
-        public void StackTranBackUp(uint userId, byte userType, byte actForm, byte action, string info) => TLib.UserAct(this, userId, userType, actForm, action, info);
-
-        public IHttpActionResult InternalException(Exception ex) => TWebUtil.Error(ex);
 
         public static IHttpActionResult ErrMsg(Exception ex) => TWebUtil.Error(ex);
     }
