@@ -60,7 +60,7 @@ namespace PosServer.Controllers {
                 return Ok<object>(null);
             }
             catch (System.Exception ex) {
-                return ex.ToInternalServerError();
+                return TWebUtil.Error(ex);
             }
         }
 
@@ -82,7 +82,7 @@ namespace PosServer.Controllers {
                 return Ok<object>(null);
             }
             catch (System.Exception ex) {
-                return ex.ToInternalServerError();
+                return TWebUtil.Error(ex);
             }
         }
     }

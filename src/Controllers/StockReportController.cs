@@ -60,7 +60,7 @@ namespace PosServer.Controllers
                 Rows();
                 return Ok(Jil.JSON.Serialize(_Rows, Options.ISO8601PrettyPrintExcludeNullsIncludeInherited));
             }
-            catch (Exception ex) { return Exception(ex); }
+            catch (Exception ex) { return TWebUtil.Error(ex); }
         }
 
         private void Books()
@@ -216,8 +216,6 @@ namespace PosServer.Controllers
             int c = string.CompareOrdinal(x[0], y[0]);
             return c != 0 ? c : string.CompareOrdinal(x[1], y[1]);
         }
-
-        private IHttpActionResult Exception(Exception ex) => TWebUtil.Error(ex);
 
         private class StockBalance
         {

@@ -40,7 +40,7 @@ namespace PosServer.Controllers
 			}
 			catch (Exception e)
 			{
-				return ErrorResult(e); 
+				return Error(e); 
 			}
 
 		}
@@ -72,7 +72,7 @@ namespace PosServer.Controllers
 			}
 			catch (Exception e)
 			{
-				return ErrorResult(e);
+				return Error(e);
 			}
 
 		}
@@ -90,7 +90,7 @@ namespace PosServer.Controllers
 			}
 			catch (Exception e)
 			{
-				return ErrorResult(e);
+				return Error(e);
 			}
 
 		}
@@ -125,7 +125,7 @@ namespace PosServer.Controllers
 			}
 			catch (Exception e)
 			{
-				return ErrorResult(e);
+				return Error(e);
 			}
 
 		}
@@ -165,7 +165,7 @@ namespace PosServer.Controllers
 			}
 			catch (Exception e)
 			{
-				return ErrorResult(e);
+				return Error(e);
 			}
 
 		}	
@@ -188,7 +188,7 @@ namespace PosServer.Controllers
 			}
 			catch (Exception e)
 			{
-				return ErrorResult(e);
+				return Error(e);
 			}
 			
 		}
@@ -237,7 +237,7 @@ namespace PosServer.Controllers
 			}
 			catch (Exception e)
 			{
-				return ErrorResult(e);
+				return Error(e);
 			}
 
 		}
@@ -266,7 +266,7 @@ namespace PosServer.Controllers
 			}
 			catch (Exception e)
 			{
-				return ErrorResult(e);
+				return Error(e);
 			}
 
 		}

@@ -25,10 +25,6 @@ namespace PosServer.Controllers
 
         IHttpActionResult Error(Exception ex) => TWebUtil.Error(ex);
 
-        IHttpActionResult Bad(Exception ex) => TWebUtil.Error(ex);
-
-        IHttpActionResult ErrorResult(Exception ex) => TWebUtil.Error(ex);
-
         /// <summary>
         /// Nothing found or changed: 204 with no body.
         /// </summary>
@@ -75,7 +71,7 @@ namespace PosServer.Controllers
             }
             catch (Exception ex)
             {
-                return ErrorResult(ex);
+                return Error(ex);
             }
         }
     }

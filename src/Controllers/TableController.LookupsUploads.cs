@@ -33,7 +33,7 @@ namespace PosServer.Controllers
 			}
 			catch (Exception ex)
 			{
-				return ErrorResult(ex);
+				return Error(ex);
 			}
 		}
 
@@ -62,7 +62,7 @@ namespace PosServer.Controllers
 			}
 			catch (Exception ex)
 			{
-				return ErrorResult(ex);
+				return Error(ex);
 			}
 		}
 
@@ -77,7 +77,7 @@ namespace PosServer.Controllers
 			}
 			catch (Exception ex)
 			{
-				return ErrorResult(ex);
+				return Error(ex);
 			}
 		}
 
@@ -116,7 +116,7 @@ namespace PosServer.Controllers
 			}
 			catch (Exception ex)
 			{
-				return ErrorResult(ex);
+				return Error(ex);
 			}
 		}
 
@@ -168,7 +168,7 @@ namespace PosServer.Controllers
 			}
 			catch (Exception ex)
 			{
-				return ErrorResult(ex);
+				return Error(ex);
 			}
 		}
 
@@ -235,7 +235,7 @@ namespace PosServer.Controllers
 			}
 			catch (Exception ex)
 			{
-				return ErrorResult(ex);
+				return Error(ex);
 			}
 		}
 

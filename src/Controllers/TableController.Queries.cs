@@ -35,7 +35,7 @@ namespace PosServer.Controllers
             }
             catch (Exception e)
             {
-                return TWebUtil.Error(e);
+                return Error(e);
             }
         }
 
@@ -56,7 +56,7 @@ namespace PosServer.Controllers
             }
             catch (Exception e)
             {
-                return TWebUtil.Error(e);
+                return Error(e);
             }
         }
 
@@ -98,7 +98,7 @@ namespace PosServer.Controllers
             {
                 if (req != null)
                     Progress.End(req.ProgressId);
-                return TWebUtil.Error(e);
+                return Error(e);
             }
         }
         
@@ -135,7 +135,7 @@ namespace PosServer.Controllers
             }
             catch (Exception e)
             {
-                return TWebUtil.Error(e);
+                return Error(e);
             }
         }
 
@@ -168,7 +168,7 @@ namespace PosServer.Controllers
             }
             catch (Exception e)
             {
-                return TWebUtil.Error(e);
+                return Error(e);
             }
         }
 
@@ -192,7 +192,7 @@ namespace PosServer.Controllers
             }
             catch (Exception e)
             {
-                return TWebUtil.Error(e);
+                return Error(e);
             }
         }
         
@@ -210,7 +210,7 @@ namespace PosServer.Controllers
             }
             catch (Exception e)
             {
-                return TWebUtil.Error(e);
+                return Error(e);
             }
         }
 
@@ -229,7 +229,7 @@ namespace PosServer.Controllers
             }
             catch (Exception e)
             {
-                return TWebUtil.Error(e);
+                return Error(e);
             }
         }
     }

@@ -68,7 +68,7 @@ namespace PosServer.Controllers
             }
             catch (Exception ex)
             {
-                return Bad(ex);
+                return Error(ex);
             }
          }
 
@@ -115,7 +115,7 @@ namespace PosServer.Controllers
             }
             catch (Exception ex)
             {
-                return Bad(ex);
+                return Error(ex);
             }
         }
 
@@ -137,7 +137,7 @@ namespace PosServer.Controllers
             }
             catch (Exception ex)
             {
-                return Bad(ex);
+                return Error(ex);
             }
         }
 
@@ -188,7 +188,7 @@ namespace PosServer.Controllers
             }
             catch (Exception ex)
             {
-                return Bad(ex);
+                return Error(ex);
             }
         }
 
@@ -244,7 +244,7 @@ namespace PosServer.Controllers
             }
             catch (Exception ex)
             {
-                return Bad(ex);
+                return Error(ex);
             }
         }
     }

@@ -225,7 +225,7 @@ namespace PosServer.Controllers
                     });
                     else return Ok((object)null);
             }
-            catch (Exception ex) { return TConnection.ErrMsg(ex); }
+            catch (Exception ex) { return Error(ex); }
         }
 
         async Task<IHttpActionResult> Login(RequestLoginData rb)
@@ -283,7 +283,7 @@ namespace PosServer.Controllers
                     }
                     else return Ok((object)null);
             }
-            catch (Exception e) { return TConnection.ErrMsg(e); }
+            catch (Exception e) { return Error(e); }
         }
 
         #region REST API implementaion via conn.Read* and conn.Write* functions
@@ -334,7 +334,7 @@ namespace PosServer.Controllers
                     else return Ok((object)null);
                 }
             }
-            catch (Exception e) { return TConnection.ErrMsg(e); }
+            catch (Exception e) { return Error(e); }
         }
 
         public async Task<IHttpActionResult> Code(RequestSearchCode rb)
@@ -384,7 +384,7 @@ namespace PosServer.Controllers
                     else return Ok(new string[] { });
                 }
             }
-            catch (Exception e) { return TConnection.ErrMsg(e); }
+            catch (Exception e) { return Error(e); }
         }
 
         public async Task<IHttpActionResult> PostSearchNext()
@@ -426,7 +426,7 @@ namespace PosServer.Controllers
                     else return Ok((object)null);
                 }
             }
-            catch (Exception e) { return TConnection.ErrMsg(e); }
+            catch (Exception e) { return Error(e); }
         }
         #endregion
     }

@@ -36,7 +36,7 @@ namespace PosServer.Controllers
                     null
                 );
             }
-            catch (Exception eX) { return eX.ToHttpResult(); }
+            catch (Exception ex) { return TWebUtil.Error(ex); }
         }
         public class RequestRetrieveStockOut
         {
@@ -79,7 +79,7 @@ namespace PosServer.Controllers
                     JSON.Serialize(response, Caching.JsonOptions)
                 );
             }
-            catch (Exception eX) { return eX.ToHttpResult(); }
+            catch (Exception ex) { return TWebUtil.Error(ex); }
         }
         public class RequestEnrollPeriod
         {
@@ -140,7 +140,7 @@ namespace PosServer.Controllers
                     JSON.Serialize(response.ToArray(), Caching.JsonOptions)
                 );
             }
-            catch (Exception eX) { return eX.ToHttpResult(); }
+            catch (Exception ex) { return TWebUtil.Error(ex); }
         }
         public class RequestStmtAcct
         {

@@ -147,8 +147,6 @@ namespace TLibs
             else if (type == MySqlDbType.Bit) value = Convert.ToBoolean(value);
             return TSQL.Parameter(name, type, value);
         }
-
-        public static IHttpActionResult ErrMsg(Exception ex) => TWebUtil.Error(ex);
     }
 
     /// <summary>

@@ -126,9 +126,5 @@ namespace TWebApi
             Trace.TraceError(e.ToString());
             return Json(HttpStatusCode.InternalServerError, JSON.Serialize(e.Message, JHelper.Op));
         }
-
-        public static IHttpActionResult ToInternalServerError(this Exception e) => Error(e);
-
-        public static IHttpActionResult ToHttpResult(this Exception e) => Error(e);
     }
 }
