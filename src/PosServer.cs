@@ -23,7 +23,6 @@ namespace PosServer {
     /// The company's accounts, a table of TApp.Database.
     /// </summary>
     public static readonly string dbAccounts = "accounts";
-    public static readonly Options j5 = JHelper.Op;
     /// <summary>
     /// Separates the parts of a ticket's state that a client sends in one parameter.
     /// </summary>

@@ -13,9 +13,6 @@ namespace PosServer.Controllers
 {
     public partial class TableController
     {
-        static Options _Opt => JHelper.Op;
-        static Options JilOptions => JHelper.Op;
-
         /// <summary>
         /// What each upload wrote, by the fileRootPath that its client gave it.
         /// </summary>
@@ -30,7 +27,7 @@ namespace PosServer.Controllers
         /// </summary>
         IHttpActionResult OkNothing() => StatusCode(HttpStatusCode.NoContent);
 
-        IHttpActionResult BadJson(string message) => Content(HttpStatusCode.BadRequest, JSON.Serialize(message, _Opt));
+        IHttpActionResult BadJson(string message) => Content(HttpStatusCode.BadRequest, JSON.Serialize(message, JHelper.Op));
 
         static int DateToInt(DateTime d) => d.Year * 10000 + d.Month * 100 + d.Day;
 

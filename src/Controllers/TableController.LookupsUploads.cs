@@ -91,7 +91,7 @@ namespace PosServer.Controllers
 				var found = Connection.ExecuteScalar("select id from " + SqlName(requestObject.TableName) + " where name=@NAME", nameParam);
 				if (found != null)
 				{
-					return this.Ok(JSON.Serialize(Convert.ToUInt32(found), JilOptions));
+					return this.Ok(JSON.Serialize(Convert.ToUInt32(found), JHelper.Op));
 				}
 
 				var newId = 0L;
@@ -112,7 +112,7 @@ namespace PosServer.Controllers
 						ref newId, ref outRows,
 						nameParam, NewParameter("@ACTFORM", MySqlDbType.UByte, 0));
 				}
-				return this.Ok(JSON.Serialize((uint)newId, JilOptions));
+				return this.Ok(JSON.Serialize((uint)newId, JHelper.Op));
 			}
 			catch (Exception ex)
 			{
@@ -164,7 +164,7 @@ namespace PosServer.Controllers
 						(nextId == 0 ? string.Empty : ("@" + nextId)) + requestObject.ActInfo);
 				}
 
-				return Ok(JSON.Serialize(new long[] { nextId, outRows }, JilOptions));
+				return Ok(JSON.Serialize(new long[] { nextId, outRows }, JHelper.Op));
 			}
 			catch (Exception ex)
 			{
@@ -231,7 +231,7 @@ namespace PosServer.Controllers
 				{
 				 deleteLogs = string.Empty;
 				}
-				return Ok(Jil.JSON.Serialize(deleteLogs, JilOptions));
+				return Ok(Jil.JSON.Serialize(deleteLogs, JHelper.Op));
 			}
 			catch (Exception ex)
 			{

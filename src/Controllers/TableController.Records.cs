@@ -60,7 +60,7 @@ namespace PosServer.Controllers
                         string[] Res = new string[Cnt];
                         for(int I = 0; I < Cnt; ++I)
                             Res[I] = DR.GetValue(I).ToString();
-                        return Ok(JSON.Serialize(Res, _Opt));
+                        return Ok(JSON.Serialize(Res, JHelper.Op));
                     }
                     else
                         return OkNothing();
@@ -184,7 +184,7 @@ namespace PosServer.Controllers
                     Program.ExecAfter[(int)T.ExecAfter](Connection, T.Pars, T.ExecPar, SqlTranType.NEW, (uint)LastId);
 
                 TLib.UserAct(Connection, T.UserId, T.UserType, T.ActForm, (byte)UserActType.NEW, $"{"#"}{LastId}{T.ActInfo}");
-                return Ok(JSON.Serialize(LastId, _Opt));
+                return Ok(JSON.Serialize(LastId, JHelper.Op));
             }
             catch (Exception ex)
             {
@@ -240,7 +240,7 @@ namespace PosServer.Controllers
                     Program.ExecAfter[(int)T.ExecAfter](Connection, T.Pars, T.ExecPar, SqlTranType.CHANGE, T.Id);
 
                 TLib.UserAct(Connection, T.UserId, T.UserType, T.ActForm, (byte)UserActType.UPDATE, $"{"#"}{T.Id}{T.ActInfo}");
-                return Ok(JSON.Serialize(RowCount, _Opt));
+                return Ok(JSON.Serialize(RowCount, JHelper.Op));
             }
             catch (Exception ex)
             {

@@ -249,7 +249,7 @@ namespace PosServer.Controllers
                         if (rb.Revalidate)
                         {
                             ret = new string[] { id.ToString() };
-                            return Ok(Jil.JSON.Serialize(ret, Program.j5));
+                            return Ok(Jil.JSON.Serialize(ret, JHelper.Op));
                         }
                         
                         int cnt = r.FieldCount;
@@ -264,7 +264,7 @@ namespace PosServer.Controllers
                             ret[i] = r[i].ToString();
 
                         if (rb.Revalidate)
-                            return Ok(Jil.JSON.Serialize(ret, Program.j5));
+                            return Ok(Jil.JSON.Serialize(ret, JHelper.Op));
 
                         ret[cnt - 2] = TStr.SpaceNot(ret[cnt - 2]);
                         ret[cnt - 1] = TStr.SpaceNot(ret[cnt - 1]);
@@ -279,7 +279,7 @@ namespace PosServer.Controllers
 
                         ret[cnt + 2] = settings.Length == 0 ? string.Empty : settings.Substring(1);
 
-                        return Ok(Jil.JSON.Serialize(ret, Program.j5));
+                        return Ok(Jil.JSON.Serialize(ret, JHelper.Op));
                     }
                     else return Ok((object)null);
             }
@@ -329,7 +329,7 @@ namespace PosServer.Controllers
                         for (int i = 0; i < cnt; ++i)
                             rrs[i] = r[i].ToString();
 
-                        return Ok(Jil.JSON.Serialize(rrs, Program.j5));
+                        return Ok(Jil.JSON.Serialize(rrs, JHelper.Op));
                     }
                     else return Ok((object)null);
                 }
@@ -379,7 +379,7 @@ namespace PosServer.Controllers
                         for (int i = 0; i < cnt; ++i)
                             rrs[i] = r[i].ToString();
 
-                        return Ok(Jil.JSON.Serialize(rrs, Program.j5));
+                        return Ok(Jil.JSON.Serialize(rrs, JHelper.Op));
                     }
                     else return Ok(new string[] { });
                 }
@@ -421,7 +421,7 @@ namespace PosServer.Controllers
                         for (int i = 0; i < cnt; ++i)
                             rrs[i] = r.RString(i);
 
-                        return Ok(Jil.JSON.Serialize(rrs, Program.j5));
+                        return Ok(Jil.JSON.Serialize(rrs, JHelper.Op));
                     }
                     else return Ok((object)null);
                 }

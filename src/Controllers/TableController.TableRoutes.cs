@@ -76,7 +76,7 @@ namespace PosServer.Controllers
                         var obj = Connection.ExecuteScalar($"Select Id From `{SqlName(tv[0])}` Where `{tableFieldString}` =  @Id {request.TranCond} Limit 1", id);
                         if (obj != null)
                         {
-                            return Ok(JSON.Serialize($"{tv[0]} 테이블의 {tableFieldString} 필드값을 기준으로 다른 테이블에서 사용중입니다.", JilCode.Config));
+                            return Ok(JSON.Serialize($"{tv[0]} 테이블의 {tableFieldString} 필드값을 기준으로 다른 테이블에서 사용중입니다.", JHelper.Op));
                         }
                     }
                 }
@@ -94,7 +94,7 @@ namespace PosServer.Controllers
 
                 TLib.UserAct(Connection, request.UserId, request.UserType, request.ActForm, (byte)Table_Action.Del, $"Id = {request.Id} " + request.ActInfo);
 
-                return Ok(JSON.Serialize(xDeleteWho, JilCode.Config));
+                return Ok(JSON.Serialize(xDeleteWho, JHelper.Op));
             }
             catch (Exception ex)
             {
@@ -145,7 +145,7 @@ namespace PosServer.Controllers
                 }
                 else
                 {
-                    return Ok(JSON.Serialize(newTranId, JilCode.Config));
+                    return Ok(JSON.Serialize(newTranId, JHelper.Op));
                 }
 
             }
@@ -206,7 +206,7 @@ namespace PosServer.Controllers
                     }
                 });
 
-                return Ok(JSON.Serialize(newTranId, JilCode.Config));
+                return Ok(JSON.Serialize(newTranId, JHelper.Op));
             }
             catch (Exception ex)
             {
@@ -228,7 +228,7 @@ namespace PosServer.Controllers
 
                 var ret = Connection.ExecuteScalar(strSql, tranNo);
 
-                return Ok(JSON.Serialize(ret == null ? false : true, JilCode.Config));
+                return Ok(JSON.Serialize(ret != null, JHelper.Op));
             }
             catch (Exception ex)
             {

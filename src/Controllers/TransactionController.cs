@@ -76,7 +76,7 @@ namespace PosServer.Controllers
 
                 return Ok<string>
                 (
-                    JSON.Serialize(response, Caching.JsonOptions)
+                    JSON.Serialize(response, JHelper.Op)
                 );
             }
             catch (Exception ex) { return TWebUtil.Error(ex); }
@@ -137,7 +137,7 @@ namespace PosServer.Controllers
 
                 return Ok<string>
                 (
-                    JSON.Serialize(response.ToArray(), Caching.JsonOptions)
+                    JSON.Serialize(response.ToArray(), JHelper.Op)
                 );
             }
             catch (Exception ex) { return TWebUtil.Error(ex); }

@@ -93,8 +93,6 @@ namespace TLibs
 
     public static class Caching
     {
-        public static Options JsonOptions => JHelper.Op;
-
         public static TConnection Conn() => App.MCon();
     }
 

@@ -30,11 +30,6 @@ namespace TWebApi
         NEW = 1, CHANGE = 2, Edit = 3, Update = 4
     }
 
-    public static class JilCode
-    {
-        public static Options Config => JHelper.Op;
-    }
-
     /// <summary>
     /// How far each long query has come, by the id that its client gave it.
     /// </summary>
