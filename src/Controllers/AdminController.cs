@@ -28,7 +28,7 @@ namespace PosServer.Controllers {
         }
 
 
-        static readonly TConnection conn = CGlobal.Get.ConDafault;
+        static readonly TConnection conn = App.MCon();
 
         [BasicAuthenticationFilter]
         [Route("saveoptionsadmin")]

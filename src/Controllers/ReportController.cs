@@ -11,7 +11,7 @@ using TWebApi;
 
 namespace PosServer.Controllers {
     public class ReportController : ApiController {
-        private static readonly TConnection DB = TConf.Get();
+        private static readonly TConnection DB = App.MCon();
 
         [HttpPost, Route("itemnames")]
         public async Task<IHttpActionResult> ItemNames() {

@@ -20,7 +20,7 @@ namespace PosServer.Controllers
         /// The connection is static and shared by every request. The fields below are per instance,
         /// and Web API builds one controller per request.
         /// </summary>
-        private static readonly TConnection cnn = DBConstructure.Get();
+        private static readonly TConnection cnn = App.MCon();
 
         private byte _Station;
         private MySqlParameter _pStation;

@@ -11,7 +11,7 @@ namespace PosServer.Controllers
 {
     public class TransactionController : ApiController
     {
-        private static readonly TConnection Conn = Caching.Conn();
+        private static readonly TConnection Conn = App.MCon();
 
         [HttpPost]
         [Route("retrievestockout")]

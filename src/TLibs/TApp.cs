@@ -84,28 +84,6 @@ namespace TLibs
         public static ConcurrentDictionary<int, string> DBConns() => _conns;
     }
 
-    public class CGlobal
-    {
-        public static readonly CGlobal Get = new CGlobal();
-
-        public TConnection ConDafault => App.MCon();
-    }
-
-    public static class Caching
-    {
-        public static TConnection Conn() => App.MCon();
-    }
-
-    public static class TConf
-    {
-        public static TConnection Get() => App.MCon();
-    }
-
-    public static class DBConstructure
-    {
-        public static TConnection Get() => App.MCon();
-    }
-
     public enum UserActType
     {
         NEW = 1, UPDATE = 2
