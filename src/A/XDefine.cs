@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using MySql.Data.MySqlClient;
 using TLibs;
 
 namespace A
@@ -33,15 +32,5 @@ namespace A
         /// Opens the database whose connection string is the setting of that name, else def.
         /// </summary>
         public static TConnection ToDb(this string setting, string def) => App.Open(TApp.Setting(setting, def));
-
-        public static MySqlParameter MyParameter(this string name, MySqlDbType type, object value) => TSQL.Parameter(name, type, value);
-
-        public static byte B_(this MySqlDataReader r, int i) => Convert.ToByte(r.GetValue(i));
-
-        public static string S_(this MySqlDataReader r, int i) => r.GetValue(i).Str();
-
-        public static ushort H_(this MySqlDataReader r, int i) => Convert.ToUInt16(r.GetValue(i));
-
-        public static string ToJson<T>(this T value) => value.JsonSerialize();
     }
 }

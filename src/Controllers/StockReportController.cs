@@ -45,9 +45,9 @@ namespace PosServer.Controllers
                 _Station = r.Station;
                 _pStation = cnn.Where(C.STATION_ID, MySqlDbType.UByte, r.Station);
                 // The stock-in window starts 31 days (2,678,400 seconds) before Start.
-                _pStart = cnn.Where(C.DATE_TIME_FROM, MySqlDbType.Datetime, r.Start - (86400 * 31));
-                _pEnd = cnn.Where(C.DATE_TIME, MySqlDbType.Datetime, r.Start);
-                _pBegin = cnn.Where(C.DATE_TIME_TO, MySqlDbType.Datetime, r.End);
+                _pStart = cnn.Where(C.DATE_TIME_FROM, MySqlDbType.DateTime, r.Start - (86400 * 31));
+                _pEnd = cnn.Where(C.DATE_TIME, MySqlDbType.DateTime, r.Start);
+                _pBegin = cnn.Where(C.DATE_TIME_TO, MySqlDbType.DateTime, r.End);
                 _pExportedOnly = cnn.Where(C.LEDGER_EXPORT, MySqlDbType.Bit, r.Begin);
 
                 // The order matters. Books must be loaded before Rows looks up titles. Stockin and

@@ -107,9 +107,9 @@ namespace PosServer.Controllers
 
 				parameters = new MySqlParameter[]
 				{
-					"@Id".P(MySqlDbType.UInt32, 0),
-					"@TimeStamp".P(MySqlDbType.UByte, rmv.Value),
-					"@_User".P(MySqlDbType.UInt32, rmv.User)
+					"@Id".ToParameter(MySqlDbType.UInt32, 0),
+					"@TimeStamp".ToParameter(MySqlDbType.UByte, rmv.Value),
+					"@_User".ToParameter(MySqlDbType.UInt32, rmv.User)
 				};
 
 				sql = "update " + SqlName(rmv.TableName) + " set " + SqlName(rmv.Field) + " = @TimeStamp where " +
@@ -145,9 +145,9 @@ namespace PosServer.Controllers
 
 				parameters = new MySqlParameter[]
 				{
-					"@Id".P(MySqlDbType.UInt32, 0),
-					"@TimeStamp".P(MySqlDbType.Int32, 0),
-					"@_User".P(MySqlDbType.UInt32, rmt.User)
+					"@Id".ToParameter(MySqlDbType.UInt32, 0),
+					"@TimeStamp".ToParameter(MySqlDbType.Int32, 0),
+					"@_User".ToParameter(MySqlDbType.UInt32, rmt.User)
 				};
 
 				sql = "update " + SqlName(rmt.TableName) + " set " + SqlName(rmt.Field) + " = if(@TimeStamp = 0, null, @TimeStamp) where " +
@@ -182,7 +182,7 @@ namespace PosServer.Controllers
 					return Ok<string>(0.JsonSerialize());
 
 				count = Connection.ExecuteScalar($"select count(*) from {SqlName(rcs.TableName)} where Parent = @Parent", 
-					"@Parent".P(MySqlDbType.UInt32, rcs.Parent));
+					"@Parent".ToParameter(MySqlDbType.UInt32, rcs.Parent));
 
 				return Ok<string>(count.ToInt().JsonSerialize());
 			}
@@ -209,14 +209,14 @@ namespace PosServer.Controllers
 
             try
 			{
-				UserId = "@UserId".P(MySqlDbType.UInt32, rss.UserId);
-				UserType = "@UserType".P(MySqlDbType.Int32, rss.UserType);
-				ActForm = "@ActForm".P(MySqlDbType.Int32, rss.ActForm);
-				CanSign = "@CanSign".P(MySqlDbType.Int32, 1);
-				Category = "@Category".P(MySqlDbType.String, string.Empty);
-				Title = "@Title".P(MySqlDbType.String, string.Empty);
-				Names = "@Names".P(MySqlDbType.String, string.Empty);
-				TI = "@TimeStamp".P(MySqlDbType.UInt64, 0);
+				UserId = "@UserId".ToParameter(MySqlDbType.UInt32, rss.UserId);
+				UserType = "@UserType".ToParameter(MySqlDbType.Int32, rss.UserType);
+				ActForm = "@ActForm".ToParameter(MySqlDbType.Int32, rss.ActForm);
+				CanSign = "@CanSign".ToParameter(MySqlDbType.Int32, 1);
+				Category = "@Category".ToParameter(MySqlDbType.String, string.Empty);
+				Title = "@Title".ToParameter(MySqlDbType.String, string.Empty);
+				Names = "@Names".ToParameter(MySqlDbType.String, string.Empty);
+				TI = "@TimeStamp".ToParameter(MySqlDbType.UInt64, 0);
 
 				Connection.Execute("delete from signatories where UserId = @UserId && UserType = @UserType && ActForm = @ActForm", UserId, UserType, ActForm);
                 ar = rss.Data;
@@ -228,7 +228,7 @@ namespace PosServer.Controllers
                     Category.Value = ar[e][0];
                     Title.Value = ar[e][1];
                     Names.Value = ar[e][2];
-                    TI.Value = ar[e][3].ul();
+                    TI.Value = ar[e][3].ToULong();
 
                     Connection.Execute("insert into signatories (UserId, UserType, ActForm, CanSign, Category, Title, Names, TimeStamp) values (@UserId, @UserType, @ActForm, @CanSign, @Category, @Title, @Names, @TimeStamp)", UserId, UserType, ActForm, CanSign, Category, Title, Names, TI);
                 }
@@ -256,9 +256,9 @@ namespace PosServer.Controllers
 				if (rgs.UserId == 0 || rgs.UserType == 0 || rgs.ActForm == 0)
 					return Ok<string>(Array.Empty<object>().JsonSerialize());
 
-				UserId = "@UserId".P(MySqlDbType.UInt32, rgs.UserId);
-				UserType = "@UserType".P(MySqlDbType.Int32, rgs.UserType);
-				ActForm = "@ActForm".P(MySqlDbType.Int32, rgs.ActForm);
+				UserId = "@UserId".ToParameter(MySqlDbType.UInt32, rgs.UserId);
+				UserType = "@UserType".ToParameter(MySqlDbType.Int32, rgs.UserType);
+				ActForm = "@ActForm".ToParameter(MySqlDbType.Int32, rgs.ActForm);
 
 				list = Connection.SelectList<NoNamePosition>("select Category, Title, Names from signatories where UserId = @UserId && UserType = @UserType && ActForm = @ActForm", UserId, UserType, ActForm);
 

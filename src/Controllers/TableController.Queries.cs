@@ -223,7 +223,7 @@ namespace PosServer.Controllers
                 object id = Connection.ExecuteScalar(
                     "SELECT Id " +
                     "FROM " + SqlName(req.TableName) + " " +
-                    "WHERE " + SqlName(req.Field) + "=@pValue", MySqlParameterType.Value("@pValue", req.Value));
+                    "WHERE " + SqlName(req.Field) + "=@pValue", new MySqlParameter("@pValue", req.Value));
 
                 return TWebUtil.OkJson<uint>(id == null ? 0u : id.Uint());
             }

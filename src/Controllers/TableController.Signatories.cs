@@ -40,9 +40,9 @@ namespace PosServer.Controllers
             try
             {
                 var req = await Request.RequestJson<RequestGetSignatories>();
-                var p1 = "$UserId".MyParameter(MySqlDbType.UInt32, req.UserId);
-                var p2 = "$UserType".MyParameter(MySqlDbType.UByte, req.UserType);
-                var p3 = "$ActForm".MyParameter(MySqlDbType.UByte, req.ActForm);
+                var p1 = "$UserId".ToParameter(MySqlDbType.UInt32, req.UserId);
+                var p2 = "$UserType".ToParameter(MySqlDbType.UByte, req.UserType);
+                var p3 = "$ActForm".ToParameter(MySqlDbType.UByte, req.ActForm);
                 var list = new List<NoNamePosition>();
                 // The using block disposes the reader even if Read or a column read throws. Any
                 // such exception goes to the catch and is returned through Error.
@@ -50,15 +50,15 @@ namespace PosServer.Controllers
                     while (r.Read())
                         list.Add(new NoNamePosition()
                         {
-                            No = r.B_(0),
-                            Name = r.S_(1),
-                            Position = r.S_(2),
-                            Heading = r.S_(3),
-                            Width = r.H_(4)
+                            No = r.GetByte(0),
+                            Name = r.RString(1),
+                            Position = r.RString(2),
+                            Heading = r.RString(3),
+                            Width = r.UInt16(4)
                         });
                 // When the query returns no rows, an empty JSON list is returned rather than an
                 // error.
-                return Ok(list.ToJson());
+                return Ok(list.JsonSerialize());
             }
             catch (Exception e)
             {

@@ -56,7 +56,7 @@ namespace PosServer.Controllers
 
                 var ps0 = TSQL.Parameter("@level", MySqlDbType.UByte, request.Level);
                 var ps1 = TSQL.Parameter("@course", MySqlDbType.UInt16, request.Course);
-                var ps2 = TSQL.Parameter("@now", MySqlDbType.Datetime, DateTime.Now);
+                var ps2 = TSQL.Parameter("@now", MySqlDbType.DateTime, DateTime.Now);
 
                 using var acReader = Conn.ExecuteReader(""
                     + "select "

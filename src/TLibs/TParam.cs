@@ -33,11 +33,6 @@ namespace TLibs
         public static MySqlParameter B16(string name, string value) => TSQL.Parameter(name, MySqlDbType.VarChar, value);
     }
 
-    public static class MySqlParameterType
-    {
-        public static MySqlParameter Value(string name, object value) => TParam.B(name, value);
-    }
-
     public static class DBConn
     {
         public static MySqlParameter Par(string name, object value) => TParam.B(name, value);

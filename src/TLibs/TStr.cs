@@ -88,7 +88,7 @@ namespace TLibs
 
     public static class TExt
     {
-        public static MySqlParameter P(this string name, MySqlDbType type, object value) => TSQL.Parameter(name, type, value);
+        public static MySqlParameter ToParameter(this string name, MySqlDbType type, object value) => TSQL.Parameter(name, type, value);
 
         public static bool IsNumeric(this string s)
         {
@@ -104,7 +104,7 @@ namespace TLibs
 
         public static int ToInt(this object o) => Convert.ToInt32(o);
 
-        public static ulong ul(this string s)
+        public static ulong ToULong(this string s)
         {
             return ulong.TryParse(s, out ulong v) ? v : 0;
         }
