@@ -204,12 +204,12 @@ namespace PosServer {
           select id from im_pos_sales where image_id=?image_id
           ", imageIdParam));
           if (id == 0) {
-            long id0 = 0; int flag = 0;
+            long newId = 0; int rows = 0;
             // Each built list starts with one separator character, which Substring(1) strips off.
             conn.Execute(string.Concat(@"
               insert into im_pos_sales (", fields.Substring(1), @")
-              values (", values.Substring(1), ")"), ref id0, ref flag, dataArr.ToArray());
-            id = (uint)id0;
+              values (", values.Substring(1), ")"), ref newId, ref rows, dataArr.ToArray());
+            id = (uint)newId;
           } else {
             // The record id is appended after the field parameters, so the update's where clause
             // matches the id found above.
@@ -338,9 +338,9 @@ namespace PosServer {
       string[] arr = param[col].Value.Split(new char[] { SplitCode });
       uint record_id = ToUInt(arr[0]); TranType i_type = (TranType)ToByte(arr[1]); byte operation = ToByte(arr[2]);
       int card_type = ToInt(arr[3]); byte is_near = ToByte(arr[4]);
-      bool is_girl = i_type == TranType.Sales ? true : i_type == TranType.Refund ? true : false;
+      bool is_sale_or_refund = i_type == TranType.Sales || i_type == TranType.Refund;
       // Sales and Refund log an empty mark, while every other type logs "_qty".
-      string qty_field = is_girl ? string.Empty : "_qty";
+      string qty_field = is_sale_or_refund ? string.Empty : "_qty";
       MySqlParameter[] param2 = new MySqlParameter[] {
         Field("id", MySqlDbType.UInt32, record_id),
         Field("src", MySqlDbType.UByte, (byte)i_type)
@@ -363,8 +363,8 @@ namespace PosServer {
       }
       if (i_type == TranType.ServiceSales) {
         byte itemType = ToByte(arr[5]);
-        uint thatId = ToUInt(arr[6]);
-        decimal curr = ToDecimal(arr[7]);
+        uint itemId = ToUInt(arr[6]);
+        decimal amount = ToDecimal(arr[7]);
         ushort isGift = ToUInt16(arr[8]);
         // The bare row is replaced first so that the update below always has a row to set src on.
         conn.Execute("replace im_pos_sales4_item (sales_id) values (?id)", param2[0]);
@@ -380,12 +380,12 @@ namespace PosServer {
               update im_pos_sales4_item set item_id=?item_id,card_type=?card_type,amount=?amount,item_type=?item_type
               where sales_id=?id
               and item_id!=?item_id
-            ", param2[0], Field("item_id", MySqlDbType.UInt32, thatId), cardParam,
-              Field("amount", MySqlDbType.Decimal, curr), Field("item_type", MySqlDbType.UInt16, isGift));
+            ", param2[0], Field("item_id", MySqlDbType.UInt32, itemId), cardParam,
+              Field("amount", MySqlDbType.Decimal, amount), Field("item_type", MySqlDbType.UInt16, isGift));
           }
           // Item type 2 passes the amount negated, so 12.50 is recorded as -12.50.
           if (itemType == 2)
-            NewItemTimes(conn, record_id, (byte)i_type, thatId, card_type, -curr, isGift);
+            NewItemTimes(conn, record_id, (byte)i_type, itemId, card_type, -amount, isGift);
         }
       }
     }
@@ -407,12 +407,12 @@ namespace PosServer {
     /// the times count, and the one from position 4 as the item type.
     /// </summary>
     static void SaveSales4(TConnection conn, RequestParam[] param, short group, SqlTranType type, uint id) {
-      uint rec_id = ToUInt(param[7].Value);
-      int pos_id = ToInt(param[6].Value);
+      uint item_id = ToUInt(param[7].Value);
+      int times = ToInt(param[6].Value);
       decimal amount = ToDecimal(param[5].Value);
       ushort card_type = ToUInt16(param[4].Value);
-      byte type2 = ToByte(param[3].Value);
-      NewItemTimes(conn, id, type2, rec_id, pos_id, amount, card_type);
+      byte tran_type = ToByte(param[3].Value);
+      NewItemTimes(conn, id, tran_type, item_id, times, amount, card_type);
     }
 
     static string UpData(TConnection conn, string file, NameValueCollection data) {

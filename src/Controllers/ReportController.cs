@@ -17,14 +17,14 @@ namespace PosServer.Controllers {
         public async Task<IHttpActionResult> ItemNames() {
             try {
                 await ServerAuth.Required();
-                Dictionary<ushort, string> SD = new Dictionary<ushort, string>();
+                Dictionary<ushort, string> NAMES = new Dictionary<ushort, string>();
                 using (MySqlDataReader reader = DB.ExecuteReader(Constants.SQL_ITEMNAMES)) {
                     while (reader.Read()) {
                         // A duplicate item code makes Add throw, which returns 500.
-                        SD.Add(reader.GetUInt16(ItemForm.CODE), reader.GetString(ItemForm.NAM));
+                        NAMES.Add(reader.GetUInt16(ItemForm.CODE), reader.GetString(ItemForm.NAM));
                     }
                 }
-                return Ok(JSON.Serialize(SD, Options.IncludeNullsCamelCase));
+                return Ok(JSON.Serialize(NAMES, Options.IncludeNullsCamelCase));
             } catch (Exception exc) {
                 return InternalServerError(exc);
             }
@@ -89,8 +89,8 @@ namespace PosServer.Controllers {
                     int EFF0 = 0;
                     ushort COD0 = 0;
                     decimal COST0 = 0m, RATE0 = 0m;
-                    int XLEN;
-                    List<EffectiveRate> CODEX;
+                    int KEY;
+                    List<EffectiveRate> RATES;
                     while (reader.Read()) {
                         BR0 = reader.GetByte(ItemRateForm.BR);
                         EFF0 = reader.GetInt32(ItemRateForm.EFF);
@@ -100,21 +100,21 @@ namespace PosServer.Controllers {
                         // Packs item code and branch into one key; e.g. if MAX_BRANCHES were 9,
                         // code 12 at branch 3 gives 123. Keys stay distinct only while every
                         // branch is at most MAX_BRANCHES.
-                        XLEN = ((int)COD0) * (Constants.MAX_BRANCHES + 1) + BR0;
-                        if (ITEMRATES.TryGetValue(XLEN, out CODEX)) {
+                        KEY = ((int)COD0) * (Constants.MAX_BRANCHES + 1) + BR0;
+                        if (ITEMRATES.TryGetValue(KEY, out RATES)) {
                             // Relies on rows arriving ordered by effective date within each key. A
                             // row older than Start is dropped once the kept entry is already in
                             // force at Start, so only the rate valid at Start and later changes
                             // remain.
                             if (EFF0 < RIR.Start) {
-                                EffectiveRate BK = CODEX[CODEX.Count - 1];
-                                if (BK.Effective <= RIR.Start)
+                                EffectiveRate LAST = RATES[RATES.Count - 1];
+                                if (LAST.Effective <= RIR.Start)
                                     continue;
                             }
-                            CODEX.Add(new EffectiveRate(){Effective = EFF0, Cost = COST0, Rate = RATE0});
+                            RATES.Add(new EffectiveRate(){Effective = EFF0, Cost = COST0, Rate = RATE0});
                         } else {
                             // The first row for a key is always kept, even if it predates Start.
-                            ITEMRATES.Add(XLEN, new List<EffectiveRate>(new EffectiveRate[]{new EffectiveRate(){Effective = EFF0, Cost = COST0, Rate = RATE0}}));
+                            ITEMRATES.Add(KEY, new List<EffectiveRate>(new EffectiveRate[]{new EffectiveRate(){Effective = EFF0, Cost = COST0, Rate = RATE0}}));
                         }
                     }
                 }

@@ -203,7 +203,7 @@ namespace PosServer.Controllers
 			MySqlParameter Category;
 			MySqlParameter Title;
 			MySqlParameter Names;
-			MySqlParameter TI;
+			MySqlParameter TimeStamp;
 
             string[][] ar;
 
@@ -216,7 +216,7 @@ namespace PosServer.Controllers
 				Category = "@Category".ToParameter(MySqlDbType.String, string.Empty);
 				Title = "@Title".ToParameter(MySqlDbType.String, string.Empty);
 				Names = "@Names".ToParameter(MySqlDbType.String, string.Empty);
-				TI = "@TimeStamp".ToParameter(MySqlDbType.UInt64, 0);
+				TimeStamp = "@TimeStamp".ToParameter(MySqlDbType.UInt64, 0);
 
 				Connection.Execute("delete from signatories where UserId = @UserId && UserType = @UserType && ActForm = @ActForm", UserId, UserType, ActForm);
                 ar = rss.Data;
@@ -228,9 +228,9 @@ namespace PosServer.Controllers
                     Category.Value = ar[e][0];
                     Title.Value = ar[e][1];
                     Names.Value = ar[e][2];
-                    TI.Value = ar[e][3].ToULong();
+                    TimeStamp.Value = ar[e][3].ToULong();
 
-                    Connection.Execute("insert into signatories (UserId, UserType, ActForm, CanSign, Category, Title, Names, TimeStamp) values (@UserId, @UserType, @ActForm, @CanSign, @Category, @Title, @Names, @TimeStamp)", UserId, UserType, ActForm, CanSign, Category, Title, Names, TI);
+                    Connection.Execute("insert into signatories (UserId, UserType, ActForm, CanSign, Category, Title, Names, TimeStamp) values (@UserId, @UserType, @ActForm, @CanSign, @Category, @Title, @Names, @TimeStamp)", UserId, UserType, ActForm, CanSign, Category, Title, Names, TimeStamp);
                 }
 
 				return Ok<object>(null);

@@ -20,15 +20,15 @@ namespace PosServer.Controllers
             try
             {
                 string Sql = T.Sql.Remove(0, 1);
-                string OprAndCode = T.Operator == ">" ? String.Empty : "DESC ";
+                string SortOrder = T.Operator == ">" ? String.Empty : "DESC ";
                 string Opr = T.Operator == ">" ? ">" : "<";
                 switch(Sql.Length)
                 {
                     case 0:
-                        Sql = $"{"SELECT "+TQSql.ListToFieldNames(T.OtherFields)+" FROM "}{SqlName(T.TableName)}{" WHERE Code"}{Opr}{"?Code"}{T.Cond}{" ORDER BY Code "}{OprAndCode}{"LIMIT 1"}";
+                        Sql = $"{"SELECT "+TQSql.ListToFieldNames(T.OtherFields)+" FROM "}{SqlName(T.TableName)}{" WHERE Code"}{Opr}{"?Code"}{T.Cond}{" ORDER BY Code "}{SortOrder}{"LIMIT 1"}";
                         break;
                     case 1:
-                        Sql = $"{"SELECT * FROM "}{SqlName(T.TableName)}{" WHERE Code"}{Opr}{"?Code"}{T.Cond}{" ORDER BY Code "}{OprAndCode}{"LIMIT 1"}";
+                        Sql = $"{"SELECT * FROM "}{SqlName(T.TableName)}{" WHERE Code"}{Opr}{"?Code"}{T.Cond}{" ORDER BY Code "}{SortOrder}{"LIMIT 1"}";
                         break;
                     default:
                         string IfNext;
@@ -40,7 +40,7 @@ namespace PosServer.Controllers
                             IfNext = Chr.ToString() + "'";
                         }
                         string Sqls = Sql;
-                        Sql = $"{Sqls}{" WHERE "}{IfNext}{"Code"}{Opr}{"?Code"}{T.Cond}{" ORDER BY "}{IfNext}{"Code "}{OprAndCode}{"LIMIT 1"}";
+                        Sql = $"{Sqls}{" WHERE "}{IfNext}{"Code"}{Opr}{"?Code"}{T.Cond}{" ORDER BY "}{IfNext}{"Code "}{SortOrder}{"LIMIT 1"}";
                         break;
                 }
                 MySqlParameter[] Pars;

@@ -86,7 +86,7 @@ namespace PosServer.Controllers
                     Program.BeforeDelete[request.BeforeDelete](Connection, request.Id);
                 }
 
-                Connection.ExecQueryDeleteFirst($"Delete From `{SqlName(request.TableName)}` Where Id = @Id {request.Cond} Limit 1", out long lastId, out int xDeleteWho, new MySqlParameter("Id", request.Id));
+                Connection.ExecQueryDeleteFirst($"Delete From `{SqlName(request.TableName)}` Where Id = @Id {request.Cond} Limit 1", out long lastId, out int xDeleted, new MySqlParameter("Id", request.Id));
                 if (request.ExecAfter > 0)
                 {
                     Program.ExecAfter[request.ExecAfter].Invoke(Connection, request.ExecPars, 0, SqlTranType.Edit, request.Id);
@@ -94,7 +94,7 @@ namespace PosServer.Controllers
 
                 TLib.UserAct(Connection, request.UserId, request.UserType, request.ActForm, (byte)Table_Action.Del, $"Id = {request.Id} " + request.ActInfo);
 
-                return Ok(JSON.Serialize(xDeleteWho, JHelper.Op));
+                return Ok(JSON.Serialize(xDeleted, JHelper.Op));
             }
             catch (Exception ex)
             {
@@ -120,8 +120,8 @@ namespace PosServer.Controllers
                 {
                     string xStationWhere = request.StationField.Length == 0 ? string.Empty : $" And " + SqlName(request.StationField) + " = @StationId";
 
-                    var iau = Connection.ExecuteScalar($"Select Id From `{SqlName(request.TranTable)}` Where `{SqlName(request.TranField)}` = @TranNo {xStationWhere}", xTranNoPar, xStationPar);
-                    if (iau != null)
+                    var existingId = Connection.ExecuteScalar($"Select Id From `{SqlName(request.TranTable)}` Where `{SqlName(request.TranField)}` = @TranNo {xStationWhere}", xTranNoPar, xStationPar);
+                    if (existingId != null)
                     {
                         return 1u;
                     }
