@@ -346,8 +346,8 @@ namespace PosServer {
         Field("src", MySqlDbType.UByte, (byte)i_type)
       };
       MySqlParameter cardParam = Field("card_type", MySqlDbType.Int32, card_type);
-      bool b = conn.Execute("im_cacl_carry_status", param2);
-      bool b2 = conn.Execute("replace im_pos_sales_item (sales_id,src) values (?id,?src)", param2);
+      conn.Execute("im_cacl_carry_status", param2);
+      conn.Execute("replace im_pos_sales_item (sales_id,src) values (?id,?src)", param2);
 
       // The status update and the operation log run only when is_near is 0.
       if (is_near == 0) {
@@ -355,7 +355,7 @@ namespace PosServer {
         // operation 4 the row ends at 5, and repeating the same operation leaves it unchanged.
         conn.Execute("update im_pos_sales set status=status|?status,card_type=?card_type where id=?id and src=?src",
           param2[0], param2[1], Field("status", MySqlDbType.UInt32, operation), cardParam);
-        bool logged = conn.Execute(@"
+        conn.Execute(@"
             insert im_oplog (c_type,c_cashier,t_time,c_id,c_mark,c_operation)
             values (?src,'',now(),?id,?c_mark,?c_operation)",
           param2[0], param2[1], Field("c_mark", MySqlDbType.String, qty_field),
@@ -368,7 +368,7 @@ namespace PosServer {
         ushort isGift = ToUInt16(arr[8]);
         // The bare row is replaced first so that the update below always has a row to set src on.
         conn.Execute("replace im_pos_sales4_item (sales_id) values (?id)", param2[0]);
-        bool ok = conn.Execute(@"
+        conn.Execute(@"
           update im_pos_sales4_item set src=?src
           where sales_id=?id
         ", param2);
@@ -376,7 +376,7 @@ namespace PosServer {
           // Item type 0 rewrites the row only when the item id differs, so repeating the same item
           // leaves it untouched.
           if (itemType == 0) {
-            bool changed = conn.Execute(@"
+            conn.Execute(@"
               update im_pos_sales4_item set item_id=?item_id,card_type=?card_type,amount=?amount,item_type=?item_type
               where sales_id=?id
               and item_id!=?item_id
@@ -399,7 +399,7 @@ namespace PosServer {
         Field("amount", MySqlDbType.Decimal, amount),
         Field("item_type", MySqlDbType.UInt16, item_type)
       };
-      bool ok = conn.Execute("im_cacl_item_times", param);
+      conn.Execute("im_cacl_item_times", param);
     }
 
     /// <summary>

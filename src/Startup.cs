@@ -14,14 +14,13 @@ namespace PosServer
             try
             {
                 Console.WriteLine("Server starting");
-                IAppBuilder _app = app.MapSignalR();
+                app.MapSignalR();
             
                 GlobalHost.Configuration.DisconnectTimeout = TimeSpan.FromSeconds(30);
                 GlobalHost.Configuration.KeepAlive = TimeSpan.FromSeconds(10);
                 IConfigurationManager config = GlobalHost.Configuration;
             
-                int? maxMessageSize = null;
-                config.MaxIncomingWebSocketMessageSize = maxMessageSize;
+                config.MaxIncomingWebSocketMessageSize = null;
             } catch (Exception ex) {
                 Console.WriteLine(ex.Message);
             }

@@ -100,7 +100,7 @@ namespace PosServer.Controllers {
                         // Packs item code and branch into one key; e.g. if MAX_BRANCHES were 9,
                         // code 12 at branch 3 gives 123. Keys stay distinct only while every
                         // branch is at most MAX_BRANCHES.
-                        KEY = ((int)COD0) * (Constants.MAX_BRANCHES + 1) + BR0;
+                        KEY = COD0 * (Constants.MAX_BRANCHES + 1) + BR0;
                         if (ITEMRATES.TryGetValue(KEY, out RATES)) {
                             // Relies on rows arriving ordered by effective date within each key. A
                             // row older than Start is dropped once the kept entry is already in

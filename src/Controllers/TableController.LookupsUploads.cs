@@ -23,8 +23,7 @@ namespace PosServer.Controllers
 		{
 			try
 			{
-				var requestJson = await TWebUtil.RequestJson<RequestFieldFromId>(Request);
-				var requestObject = requestJson;
+				var requestObject = await TWebUtil.RequestJson<RequestFieldFromId>(Request);
 				var sql = "select " + SqlName(requestObject.Field) + " from " + SqlName(requestObject.TableName) + " where id=@ID";
 				var result = Connection.ExecuteScalar(sql,
 						NewParameter("@ID", MySqlDbType.Int64, requestObject.Id)
@@ -41,8 +40,7 @@ namespace PosServer.Controllers
 		{
 			try
 			{
-				var requestJson = await TWebUtil.RequestJson<RequestFieldsFromId>(Request);
-				var requestObject = requestJson;
+				var requestObject = await TWebUtil.RequestJson<RequestFieldsFromId>(Request);
 				var sp = NewParameter("@ID", MySqlDbType.Int64, requestObject.Id);
 				var sql = "select " + TQSql.ListToFieldNames(requestObject.Fields) + " from " + SqlName(requestObject.TableName) + " where id=@ID";
 				var result = new string[0];
@@ -70,8 +68,7 @@ namespace PosServer.Controllers
 		{
 			try
 			{
-				var requestJson = await TWebUtil.RequestJson<RequestIdCheckExist>(Request);
-				var requestObject = requestJson;
+				var requestObject = await TWebUtil.RequestJson<RequestIdCheckExist>(Request);
 				var found = Connection.ExecuteScalar("select id from " + SqlName(requestObject.Table) + " where " + requestObject.Cond + " limit 1", new MySqlParameter[0]);
 				return TWebUtil.OkJson(found == null ? 0 : 1);
 			}
@@ -85,8 +82,7 @@ namespace PosServer.Controllers
 		{
 			try
 			{
-				var requestJson = await TWebUtil.RequestJson<RequestIdName>(Request);
-				var requestObject = requestJson;
+				var requestObject = await TWebUtil.RequestJson<RequestIdName>(Request);
 				var nameParam = NewParameter("@NAME", MySqlDbType.String, requestObject.Name);
 				var found = Connection.ExecuteScalar("select id from " + SqlName(requestObject.TableName) + " where name=@NAME", nameParam);
 				if (found != null)
@@ -124,8 +120,7 @@ namespace PosServer.Controllers
 		{
 			try
 			{
-				var requestJson = await TWebUtil.RequestJson<RequestNonQuery>(Request);
-				var requestObject = requestJson;
+				var requestObject = await TWebUtil.RequestJson<RequestNonQuery>(Request);
 				var sql = requestObject.Sql.Replace("postgres.", "");
 
 				var spc = requestObject.ExecPar == 0 ? requestObject.Pars.Length : requestObject.ExecPar;
@@ -145,14 +140,13 @@ namespace PosServer.Controllers
 					{
 						var st = sql.IndexOf(';');
 						if (st == -1) break;
-						var single = Connection.Execute(sql.Substring(0, st), sp);
-						var s = sql.Substring(st + 1);
-						sql = s;
+						Connection.Execute(sql.Substring(0, st), sp);
+						sql = sql.Substring(st + 1);
 					}
 				}
 				long nextId = 0;
 				int outRows = 0;
-				var executed = Connection.Execute(sql, ref nextId, ref outRows, sp);
+				Connection.Execute(sql, ref nextId, ref outRows, sp);
 
 				if (requestObject.ExecAfter != 0)
 				{
@@ -224,8 +218,7 @@ namespace PosServer.Controllers
 		{
 			try
 			{
-				var requestJson = await TWebUtil.RequestJson<int>(Request);
-				var fileRootPath = requestJson;
+				var fileRootPath = await TWebUtil.RequestJson<int>(Request);
 				string deleteLogs = null;
 				if (!DeleteFile(FileLog, fileRootPath, ref deleteLogs))
 				{

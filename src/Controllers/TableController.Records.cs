@@ -25,22 +25,18 @@ namespace PosServer.Controllers
                 switch(Sql.Length)
                 {
                     case 0:
-                        Sql = $"{"SELECT "+TQSql.ListToFieldNames(T.OtherFields)+" FROM "}{SqlName(T.TableName)}{" WHERE Code"}{Opr}{"?Code"}{T.Cond}{" ORDER BY Code "}{SortOrder}{"LIMIT 1"}";
+                        Sql = $"SELECT {TQSql.ListToFieldNames(T.OtherFields)} FROM {SqlName(T.TableName)} WHERE Code{Opr}?Code{T.Cond} ORDER BY Code {SortOrder}LIMIT 1";
                         break;
                     case 1:
-                        Sql = $"{"SELECT * FROM "}{SqlName(T.TableName)}{" WHERE Code"}{Opr}{"?Code"}{T.Cond}{" ORDER BY Code "}{SortOrder}{"LIMIT 1"}";
+                        Sql = $"SELECT * FROM {SqlName(T.TableName)} WHERE Code{Opr}?Code{T.Cond} ORDER BY Code {SortOrder}LIMIT 1";
                         break;
                     default:
                         string IfNext;
                         if(Sql[0] != '>')
                             IfNext = String.Empty;
                         else
-                        {
-                            char Chr = Sql[0];
-                            IfNext = Chr.ToString() + "'";
-                        }
-                        string Sqls = Sql;
-                        Sql = $"{Sqls}{" WHERE "}{IfNext}{"Code"}{Opr}{"?Code"}{T.Cond}{" ORDER BY "}{IfNext}{"Code "}{SortOrder}{"LIMIT 1"}";
+                            IfNext = Sql[0] + "'";
+                        Sql = $"{Sql} WHERE {IfNext}Code{Opr}?Code{T.Cond} ORDER BY {IfNext}Code {SortOrder}LIMIT 1";
                         break;
                 }
                 MySqlParameter[] Pars;
@@ -80,11 +76,11 @@ namespace PosServer.Controllers
                 switch(Sql.Length)
                 {
                     case 0:
-                        Sql = $"{"SELECT "+TQSql.ListToFieldNames(T.OtherFields)+" FROM "}{SqlName(T.TableName)}";
+                        Sql = $"SELECT {TQSql.ListToFieldNames(T.OtherFields)} FROM {SqlName(T.TableName)}";
                         break;
                         
                     case 1:
-                        Sql = $"{"SELECT * FROM "}{SqlName(T.TableName)}";
+                        Sql = $"SELECT * FROM {SqlName(T.TableName)}";
                         break;
                 }
                 string[] Vls = T.Value.Split(',');
@@ -126,7 +122,7 @@ namespace PosServer.Controllers
 
                 long LastId = 0;
                 int RowCount = 0;
-                DBConn.NonQuery(Connection, $"{"UPDATE "}{SqlName(T.TableName)}{" SET "}{SqlName(T.PpField)}{" = ?NewPp WHERE Id = ?Id AND "}{SqlName(T.PpField)}{" = ?OldPp"}", ref LastId, ref RowCount,
+                DBConn.NonQuery(Connection, $"UPDATE {SqlName(T.TableName)} SET {SqlName(T.PpField)} = ?NewPp WHERE Id = ?Id AND {SqlName(T.PpField)} = ?OldPp", ref LastId, ref RowCount,
                     DBConn.Par("Id", MySqlDbType.Int64, T.UserId), 
                     DBConn.Par("?OldPp", MySqlDbType.String, T.OldPp.Sha256()), 
                     DBConn.Par("?NewPp", MySqlDbType.String, T.NewPp.Sha256()));
@@ -159,9 +155,9 @@ namespace PosServer.Controllers
                         string Value = T.Pars[J].Value;
                         if(!TWebUtil.ParamEmpty[DataType](Value))
                         {
-                            if(DBConn.GetCode(Connection, $"{"SELECT Code FROM "}{SqlName(T.TableName)}{" WHERE "}{SqlName(T.Pars[J].Name)}{" = ?Uniq"}{T.UniqCond}", 
+                            if(DBConn.GetCode(Connection, $"SELECT Code FROM {SqlName(T.TableName)} WHERE {SqlName(T.Pars[J].Name)} = ?Uniq{T.UniqCond}", 
                                 DBConn.Par("?Uniq", TWebUtil.SqlDataTypes[DataType], TWebUtil.ParamValue[DataType](Value))) != null)
-                                return BadJson($"{"빠른갱신> 값이 겹치므로 고유값 설정에 실패했습니다 : "}{(T.Pars[J].Name.IsNumeric() ? "F"+T.Pars[J].Name:T.Pars[J].Name)}{Value}");
+                                return BadJson($"빠른갱신> 값이 겹치므로 고유값 설정에 실패했습니다 : {(T.Pars[J].Name.IsNumeric() ? "F"+T.Pars[J].Name:T.Pars[J].Name)}{Value}");
                         }
                     } while(Loop != 0);
                 }
@@ -181,9 +177,9 @@ namespace PosServer.Controllers
                 DBConn.NonQuery(Connection, Txt.ToString(), ref LastId, ref RowCount, _Pars);
 
                 if(T.ExecAfter != 0)
-                    Program.ExecAfter[(int)T.ExecAfter](Connection, T.Pars, T.ExecPar, SqlTranType.NEW, (uint)LastId);
+                    Program.ExecAfter[T.ExecAfter](Connection, T.Pars, T.ExecPar, SqlTranType.NEW, (uint)LastId);
 
-                TLib.UserAct(Connection, T.UserId, T.UserType, T.ActForm, (byte)UserActType.NEW, $"{"#"}{LastId}{T.ActInfo}");
+                TLib.UserAct(Connection, T.UserId, T.UserType, T.ActForm, (byte)UserActType.NEW, $"#{LastId}{T.ActInfo}");
                 return Ok(JSON.Serialize(LastId, JHelper.Op));
             }
             catch (Exception ex)
@@ -210,10 +206,10 @@ namespace PosServer.Controllers
                         string Value = T.Pars[J].Value;
                         if(!TWebUtil.ParamEmpty[DataType](Value))
                         {
-                            if(DBConn.GetCode(Connection, $"{"SELECT Code FROM "}{SqlName(T.TableName)}{" WHERE "}{SqlName(T.Pars[J].Name)}{" = ?Uniq AND Id!=?Id"}{T.UniqCond}", 
+                            if(DBConn.GetCode(Connection, $"SELECT Code FROM {SqlName(T.TableName)} WHERE {SqlName(T.Pars[J].Name)} = ?Uniq AND Id!=?Id{T.UniqCond}", 
                                 DBConn.Par("?Uniq", TWebUtil.SqlDataTypes[DataType], TWebUtil.ParamValue[DataType](Value)),
                                 DBConn.Par("Id", MySqlDbType.Int32, T.Id)) != null)
-                                return BadJson($"{"빠른갱신> 값이 겹치므로 고유값 설정에 실패했습니다 : "}{(T.Pars[J].Name.IsNumeric() ? "F"+T.Pars[J].Name:T.Pars[J].Name)}{Value}");
+                                return BadJson($"빠른갱신> 값이 겹치므로 고유값 설정에 실패했습니다 : {(T.Pars[J].Name.IsNumeric() ? "F"+T.Pars[J].Name:T.Pars[J].Name)}{Value}");
                         }
                     } while(Loop != 0);
                 }
@@ -237,9 +233,9 @@ namespace PosServer.Controllers
                 DBConn.NonQuery(Connection, Txt.ToString(), ref LastId, ref RowCount, _Pars);
 
                 if(T.ExecAfter != 0)
-                    Program.ExecAfter[(int)T.ExecAfter](Connection, T.Pars, T.ExecPar, SqlTranType.CHANGE, T.Id);
+                    Program.ExecAfter[T.ExecAfter](Connection, T.Pars, T.ExecPar, SqlTranType.CHANGE, T.Id);
 
-                TLib.UserAct(Connection, T.UserId, T.UserType, T.ActForm, (byte)UserActType.UPDATE, $"{"#"}{T.Id}{T.ActInfo}");
+                TLib.UserAct(Connection, T.UserId, T.UserType, T.ActForm, (byte)UserActType.UPDATE, $"#{T.Id}{T.ActInfo}");
                 return Ok(JSON.Serialize(RowCount, JHelper.Op));
             }
             catch (Exception ex)

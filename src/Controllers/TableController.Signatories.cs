@@ -62,7 +62,7 @@ namespace PosServer.Controllers
             }
             catch (Exception e)
             {
-                return (Error(e));
+                return Error(e);
             }
         }
 
@@ -74,7 +74,7 @@ namespace PosServer.Controllers
             }
             catch (Exception e)
             {
-                return (Error(e));
+                return Error(e);
             }
         }
     }

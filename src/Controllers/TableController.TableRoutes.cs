@@ -118,7 +118,7 @@ namespace PosServer.Controllers
 
                 uint newTranId = Connection.StaticLock.UpgradeableReadLock($"Track_TranById{request.TranType.ToString().PadRight(12, '\0')}{request.StationId.ToString().PadLeft(8, '0')}", (xLock) =>
                 {
-                    string xStationWhere = request.StationField.Length == 0 ? string.Empty : $" And " + SqlName(request.StationField) + " = @StationId";
+                    string xStationWhere = request.StationField.Length == 0 ? string.Empty : " And " + SqlName(request.StationField) + " = @StationId";
 
                     var existingId = Connection.ExecuteScalar($"Select Id From `{SqlName(request.TranTable)}` Where `{SqlName(request.TranField)}` = @TranNo {xStationWhere}", xTranNoPar, xStationPar);
                     if (existingId != null)
@@ -134,8 +134,7 @@ namespace PosServer.Controllers
 
                             Connection.ExecQueryDeleteFirst(string.Format("Insert Into `" + SqlName(request.TranTable) + "` (TranNo, User{0}) Values (@TranNo, @User{1})", xPStation, xPStationValue), out long lastId, out int affected, xTranNoPar, xStationPar, xUserPar);
 
-                            uint tranId = (uint)lastId;
-                            return tranId;
+                            return (uint)lastId;
                         }
                     }
                 });
@@ -193,16 +192,14 @@ namespace PosServer.Controllers
                     {
                         tranId = Convert.ToUInt32(Connection.ExecuteScalar("Select Max(MaxTranNo) From Track_TranNoInfo Where TranType = @TranType" + xStationField, xTranTypePar, xStationPar)) + 1;
 
-                        string insertStation = request.StationField.Length == 0 ? string.Empty : $", " + SqlName(request.StationField);
-                        string insertStationValue = request.StationField.Length == 0 ? string.Empty : $", @StationId";
+                        string insertStation = request.StationField.Length == 0 ? string.Empty : ", " + SqlName(request.StationField);
+                        string insertStationValue = request.StationField.Length == 0 ? string.Empty : ", @StationId";
                         maxTranNo.Value = tranId;
-                        Connection.Execute($"Insert Into Track_TranNoInfo (TranType, User, MaxTranNo " + insertStation + ")" +
+                        Connection.Execute("Insert Into Track_TranNoInfo (TranType, User, MaxTranNo " + insertStation + ")" +
                             $" Values(@TranType, @User, @TranNo {insertStationValue})" +
-                            $" On Duplicate Key Update MaxTranNo = @TranNo", xTranTypePar, xStationPar, xUserPar, maxTranNo);
+                            " On Duplicate Key Update MaxTranNo = @TranNo", xTranTypePar, xStationPar, xUserPar, maxTranNo);
 
-                        uint newMaxTranNo = Convert.ToUInt32(maxTranNo.Value);
-
-                        return newMaxTranNo;
+                        return Convert.ToUInt32(maxTranNo.Value);
                     }
                 });
 

@@ -95,7 +95,7 @@ namespace PosServer.Controllers
             {
                 var request = await TWebUtil.RequestJson<RequestStmtAcct>(Request);
 
-                var response = new List<string[]>([]);
+                var response = new List<string[]>();
 
                 var ps0 = TSQL.Parameter("@id", MySqlDbType.UInt32, request.Sub);
 
