@@ -8,7 +8,7 @@ using static PosServer.Tests.Server;
 namespace PosServer.Tests
 {
     /// <summary>
-    /// Uploads with Program's upload hooks, their results, and reading stored files back (issue 6).
+    /// Uploads with Program's upload hooks, their results, and reading stored files back.
     /// </summary>
     public class FileTests
     {

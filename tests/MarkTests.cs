@@ -7,7 +7,7 @@ using static PosServer.Tests.Server;
 namespace PosServer.Tests
 {
     /// <summary>
-    /// Marks, the sub-account count, signatories and new codes (issue 7).
+    /// Marks, the sub-account count, signatories and new codes.
     /// </summary>
     public class MarkTests
     {

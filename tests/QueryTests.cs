@@ -5,7 +5,7 @@ using static PosServer.Tests.Server;
 namespace PosServer.Tests
 {
     /// <summary>
-    /// The client's queries and the look-ups by id, field and name (issue 5).
+    /// The client's queries and the look-ups by id, field and name.
     /// </summary>
     public class QueryTests
     {

@@ -5,7 +5,7 @@ using static PosServer.Tests.Server;
 namespace PosServer.Tests
 {
     /// <summary>
-    /// Writing records, transaction numbers and Program's after-save hooks (issue 4).
+    /// Writing records, transaction numbers and Program's after-save hooks.
     /// </summary>
     public class RecordTests
     {

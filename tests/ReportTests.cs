@@ -9,7 +9,7 @@ using static PosServer.Tests.Server;
 namespace PosServer.Tests
 {
     /// <summary>
-    /// Admin options, enrollment and statements, the item and stock reports (issue 8).
+    /// Admin options, enrollment and statements, the item and stock reports.
     /// </summary>
     public class ReportTests
     {

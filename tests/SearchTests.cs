@@ -6,7 +6,7 @@ using static PosServer.Tests.Server;
 namespace PosServer.Tests
 {
     /// <summary>
-    /// company, login, the searches and changepassword (issue 3).
+    /// company, login, the searches and changepassword.
     /// </summary>
     public class SearchTests
     {
