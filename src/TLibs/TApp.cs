@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using Jil;
 using MySql.Data.MySqlClient;
 
 namespace TLibs

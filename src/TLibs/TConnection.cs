@@ -4,9 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Reflection;
 using System.Threading;
-using System.Web.Http;
 using MySql.Data.MySqlClient;
-using TWebApi;
 
 namespace TLibs
 {
