@@ -255,7 +255,7 @@ namespace PosServer.Controllers
                         int cnt = r.FieldCount;
                         ret = new string[cnt + 3];
 
-                        decimal num = id * new decimal(27, 0, 0, false, 1);
+                        decimal num = id * 2.7m;
                         decimal salt = decimal.Truncate((num - decimal.Truncate(num)) * 7);
 
                         ret[0] = salt + "." + id;
