@@ -135,7 +135,7 @@ begin
 end//
 delimiter ;
 
--- Uploaded files (FileData.Sub): the file itself is kept in the upload folder under its Id.
+-- Uploaded files (FileData.Save): the file itself is kept in the upload folder under its Id.
 create table images (
   Id int unsigned not null auto_increment primary key,
   FileName varchar(255) not null default '',

@@ -416,8 +416,8 @@ namespace PosServer {
     }
 
     static string UpData(TConnection conn, string file, NameValueCollection data) {
-      var rid = FileData.Sub(conn, file, data);
-      return rid.ImageId.ToString();
+      var saved = FileData.Save(conn, file, data);
+      return saved.ImageId.ToString();
     }
 
     static string DownData(TConnection conn, string file, NameValueCollection data) {

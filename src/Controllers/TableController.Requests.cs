@@ -7,6 +7,7 @@ using MySql.Data.MySqlClient;
 using Jil;
 
 using TLibs;
+using TUTILDB;
 
 namespace PosServer.Controllers
 {
@@ -240,7 +241,7 @@ namespace PosServer.Controllers
                     " AND ", SqlName(rb.PpField), " = ?pp AND ", rb.Cond);
 
                 using (MySqlDataReader r = Connection.Query(s, new MySqlParameter[] { 
-                    TParam.B4("code", rb.Cc), TParam.B16("pp", rb.Pp.To16B()) }))
+                    TDBUtil.varcharPar("code", rb.Cc), TDBUtil.varcharPar("pp", rb.Pp.Sha256()) }))
                     if (r.HasRows)
                     {
                         uint id = r.UInt16(0);
@@ -291,7 +292,7 @@ namespace PosServer.Controllers
         {
             try
             {
-                string x = TUri.Esc(rb.Sql);
+                string x = TUri.Unescape(rb.Sql);
                 string s;
 
                 switch (x.Length)
@@ -341,7 +342,7 @@ namespace PosServer.Controllers
         {
             try
             {
-                string x = TUri.Esc(rb.Sql);
+                string x = TUri.Unescape(rb.Sql);
                 string s;
 
                 switch (x.Length)

@@ -27,10 +27,6 @@ namespace TLibs
         {
             return TSQL.Parameter(name, TWebUtil.SqlDataTypes[par.Type], TWebUtil.ParamValue[par.Type](par.Value));
         }
-
-        public static MySqlParameter B4(string name, string value) => TSQL.Parameter(name, MySqlDbType.VarChar, value);
-
-        public static MySqlParameter B16(string name, string value) => TSQL.Parameter(name, MySqlDbType.VarChar, value);
     }
 
     public static class DBConn

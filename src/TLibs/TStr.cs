@@ -42,7 +42,7 @@ namespace TLibs
         /// <summary>
         /// The client's text with its %-escapes undone; empty when none was sent.
         /// </summary>
-        public static string Esc(string s)
+        public static string Unescape(string s)
         {
             return s == null ? string.Empty : Uri.UnescapeDataString(s);
         }
@@ -126,8 +126,6 @@ namespace TLibs
             using (var sha = SHA256.Create())
                 return string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(s)).Select(b => b.ToString("x2")));
         }
-
-        public static string To16B(this string s) => s.Sha256();
 
         public static string ToMoney(this decimal value, int decimals, bool grouped, bool blankZero)
         {

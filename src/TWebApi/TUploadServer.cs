@@ -54,7 +54,7 @@ namespace TWebApi
         /// <summary>
         /// Stores the file under the upload's fields saveFolder, database and imageTable.
         /// </summary>
-        public static FileData Sub(TConnection conn, string file, NameValueCollection data)
+        public static FileData Save(TConnection conn, string file, NameValueCollection data)
         {
             string database = data["database"], imageTable = data["imageTable"];
             long id = 0;
