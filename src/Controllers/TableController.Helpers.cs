@@ -35,8 +35,6 @@ namespace PosServer.Controllers
 
         static MySqlParameter NewParameter(string name, MySqlDbType type, object value) => TSQL.Parameter(name, type, value);
 
-        static void LogN(TConnection conn, uint userId, byte userType, byte actForm, byte action, string info) => TLib.UserAct(conn, userId, userType, actForm, action, info);
-
         static void AddLog(ConcurrentDictionary<int, string> log, int key, string line)
         {
             log.AddOrUpdate(key, line, (k, lines) => lines + "\n" + line);
@@ -79,7 +77,5 @@ namespace PosServer.Controllers
         /// The accounts table that the company is read from.
         /// </summary>
         public static Task<string> Company() => Task.FromResult(Program.dbAccounts);
-
-        public static Task<T> ReadRequest<T>(HttpRequestMessage request) => request.RequestJson<T>();
     }
 }

@@ -154,7 +154,7 @@ namespace PosServer.Controllers
 				}
 				if (requestObject.UserId != 0)
 				{
-					LogN(Connection, requestObject.UserId, requestObject.UserType, requestObject.ActForm, (byte)(UserLogType.Update),
+					TLib.UserAct(Connection, requestObject.UserId, requestObject.UserType, requestObject.ActForm, (byte)(UserLogType.Update),
 						(nextId == 0 ? string.Empty : ("@" + nextId)) + requestObject.ActInfo);
 				}
 

@@ -29,7 +29,7 @@ namespace PosServer.Controllers
         [Route("login"), HttpPost]
         public async System.Threading.Tasks.Task<IHttpActionResult> Login()
         {
-            return await Login(await TableMicro.ReadRequest<RequestLoginData>(Request));
+            return await Login(await ReadRequest<RequestLoginData>(Request));
         }
 
         public class RequestSearchId
